@@ -1,0 +1,9 @@
+namespace ElviLor.Enc.Net;
+
+/// <summary>
+/// Parameterless unit of work accepted by Execute and Schedule.
+/// </summary>
+public interface IRunnable
+{
+    void Run();
+}

@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace ElviLor.Enc.Net
+{
+    public class RecorderSchema : IDisposable, IAsyncDisposable
+    {
+        private Type _targetType = typeof(object);
+        private string _savePath = ".";
+        /// <summary>
+        /// The default name joins folder, type name and local time to the second.
+        /// </summary>
+        private Func<string, Type, string> _pathFormatter = (path, value) => $"{path}\\{value.Name}_{DateTime.Now:yyyy_MM_dd_HH_mm_ss}.bin";
+        private CancellationTokenSource _cts = new CancellationTokenSource();
+        private FileStream stream;
+
+        public bool IsRecording { get; set; } = false;
+        public Type TargetType { get => _targetType; private set => _targetType = value; }
+        public string SavePath { get => _savePath; private set => _savePath = value; }
+        public Func<string, Type, string> PathFormatter { get => _pathFormatter; init => _pathFormatter = value; }
+
+        public void Initialize()
+        {
+            if (!Directory.Exists(SavePath)) {
+                Directory.CreateDirectory(SavePath);
+            }
+            // A fresh token source on each Initialize lets recording restart after Dispose
+            // cancelled the previous one.
+            _cts = new CancellationTokenSource();
+            string fileName = PathFormatter.Invoke(SavePath, TargetType);
+            // CreateNew throws if the file exists, so with the default formatter two Initialize
+            // calls within one second for the same type fail.
+            stream = new FileStream(fileName, FileMode.CreateNew, FileAccess.Write, FileShare.Read, 4096, true);
+        }
+        public Task RecordAsync(ReadOnlyMemory<byte> binary)
+        {
+            TaskCompletionSource tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            try {
+                stream?.WriteAsync(binary, _cts.Token)
+                .AsTask()
+                .ContinueWith(v => v.IsCompleted ? stream.FlushAsync() : v)
+                .ContinueWith(v => tcs.TrySetResult());
+            } catch (OperationCanceledException) {
+                tcs.TrySetCanceled(_cts.Token);
+            } catch (IOException ex) {
+                tcs.TrySetException(ex);
+            } catch (Exception ex) {
+                tcs.TrySetException(ex);
+            }
+            return tcs.Task;
+        }
+
+        public ValueTask DisposeAsync() => stream?.DisposeAsync() ?? ValueTask.CompletedTask;
+        public void Dispose()
+        {
+            // Cancelling first signals pending writes using the token before the stream closes.
+            _cts.Cancel();
+            stream?.Dispose();
+            GC.SuppressFinalize(this);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace ElviLor.Enc.Presentation {
+    using System.Windows;
+
+    /// <summary>
+    /// Internal. Build yields a ResourceDictionary for WPF resource lookup.
+    /// </summary>
+    interface IMappingBuilder {
+        ResourceDictionary Build();
+    }
+}

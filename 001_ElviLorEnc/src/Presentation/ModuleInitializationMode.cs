@@ -1,0 +1,11 @@
+namespace ElviLor.Enc.Presentation;
+
+public enum ModuleInitializationMode
+{
+    /// <summary>
+    /// WhenAvailable loads at startup, OnDemand loads only when requested.
+    /// </summary>
+    WhenAvailable,
+
+    OnDemand
+}

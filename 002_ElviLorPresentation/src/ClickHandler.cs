@@ -1,0 +1,82 @@
+using System;
+using System.Windows;
+using System.Windows.Input;
+
+namespace ElviLorPresentation
+{
+    /// <summary>
+    /// Moves the chart to the point where the mouse is released on an ElviLor source.
+    /// </summary>
+    public class ClickHandler : HandlerBase
+    {
+        private MouseButtonEventHandler OnMouseUpHandler;
+
+        /// <summary>
+        /// If the delegate cannot be created the handler disposes itself, and the exception still
+        /// propagates.
+        /// </summary>
+        public ClickHandler()
+        {
+            bool initialized = false;
+            try
+            {
+                OnMouseUpHandler = new MouseButtonEventHandler(OnMouseUp);
+                initialized = true;
+            }
+            finally
+            {
+                if (!initialized)
+                {
+                    this.Dispose(true);
+                }
+            }
+        }
+
+        protected override void OnInit(object source)
+        {
+            // An exact type check, so subclasses of ElviLor are not hooked.
+            if (source.GetType() == typeof(ElviLor))
+            {
+                ElviLor chart = ((ElviLor)source);
+                chart.MouseUp += OnMouseUpHandler;
+            }
+            GC.KeepAlive(this);
+        }
+
+        protected override void OnRelease(object source)
+        {
+            if (source.GetType() == typeof(ElviLor))
+            {
+                ElviLor chart = ((ElviLor)source);
+                chart.MouseUp -= OnMouseUpHandler;
+            }
+            GC.KeepAlive(this);
+        }
+
+        /// <summary>
+        /// A hard cast, so a sender that is not an ElviLor throws instead of being null; the null
+        /// test therefore never rejects anything.
+        /// </summary>
+        private void OnMouseUp(object sender, MouseButtonEventArgs e)
+        {
+            ElviLor chart = ((ElviLor)sender);
+            if ((chart != null) && chart.Context != null)
+            {
+                double screenX;
+                double screenY;
+                Point position = e.GetPosition(chart);
+                screenY = position.Y;
+                screenX = position.X;
+                // Coordinates are truncated to whole pixels; for example 10.7 and 5.2 become 10
+                // and 5.
+                chart.Context.MoveXY(((int)(screenX)), ((int)(screenY)));
+                GC.KeepAlive(this);
+            }
+            else
+            {
+                GC.KeepAlive(this);
+            }
+        }
+    }
+
+}

@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.ExceptionServices;
+
+namespace ElviLorPresentation
+{
+    /// <summary>
+    /// Base class for handlers that attach to several sources; each source is initialised once and
+    /// tracked until released.
+    /// </summary>
+    public abstract class HandlerBase : IChartHandler
+    {
+        protected List<object> sources;
+
+        protected bool isDisposed;
+
+        protected bool isSyncMode;
+
+        public HandlerBase()
+        {
+            this.isDisposed = false;
+            this.isSyncMode = false;
+            this.sources = new List<object> { };
+        }
+
+        /// <summary>
+        /// Destroy and Cleanup do the same work: they clear the sources and mark the handler
+        /// disposed.
+        /// </summary>
+        private void Destroy()
+        {
+            Cleanup();
+        }
+
+        private void Cleanup()
+        {
+            this.sources.Clear();
+            this.isDisposed = true;
+        }
+
+        public virtual bool IsSyncMode
+        {
+            get
+            {
+                return this.isSyncMode;
+            }
+            set
+            {
+                this.isSyncMode = value;
+            }
+        }
+
+        /// <summary>
+        /// Null sources and calls after disposal are ignored, and a source that is already present
+        /// is skipped so its events are not hooked twice.
+        /// </summary>
+        public virtual void Init(object source)
+        {
+            if (!this.isDisposed && source != null)
+            {
+                if (this.sources.Contains(source))
+                {
+                    GC.KeepAlive(this);
+                    return;
+                }
+                // OnInit runs before the source is added, so if OnInit throws the source is not
+                // recorded.
+                OnInit(source);
+                this.sources.Add(source);
+                GC.KeepAlive(this);
+            }
+        }
+
+        /// <summary>
+        /// OnRelease runs even when the source was never initialised; List.Remove on an absent item
+        /// has no effect.
+        /// </summary>
+        private void Release(object source, bool isRemoved)
+        {
+            OnRelease(source);
+            if (isRemoved)
+            {
+                this.sources.Remove(source);
+            }
+            GC.KeepAlive(this);
+        }
+
+        /// <summary>
+        /// Does nothing after disposal or when the source is null.
+        /// </summary>
+        public virtual void Release(object source)
+        {
+            if (!this.isDisposed && source != null)
+            {
+                Release(source, true);
+            }
+        }
+
+        protected abstract void OnInit(object source);
+
+        protected abstract void OnRelease(object source);
+
+        /// <summary>
+        /// The attribute lets corrupted-state exceptions thrown inside this method be caught on
+        /// .NET Framework.
+        /// </summary>
+        [HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                Destroy();
+                return;
+            }
+            Cleanup();
+        }
+
+        /// <summary>
+        /// Clears the sources without calling OnRelease, so event hooks are not detached.
+        /// </summary>
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+            GC.KeepAlive(this);
+        }
+    }
+}
