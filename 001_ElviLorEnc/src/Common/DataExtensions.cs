@@ -22,7 +22,7 @@ public static class DataExtensions
 
         // Uses the runtime type, so a derived instance is copied as its own type, not just T.
         var type = source.GetType();
-        var instance = ConstructorBuilderFactory.Create(type)
+        var instance = new ConstructorBuilder(type)
             .Arguments(type)
             .BindingFlags(BindingFlags.Public | BindingFlags.Instance)
             .Create(source);

@@ -101,6 +101,39 @@ namespace ElviLor.Enc.Common
                 }
             });
         }
+        // Loggers handed out resolve through the current factory on each call, so a reconfigure
+        // reaches them too.
+        private static readonly ILoggerFactory Reconfigurable = new ReconfigurableLoggerFactory();
+
+        private sealed class ReconfigurableLoggerFactory : ILoggerFactory
+        {
+            public ILogger CreateLogger(string categoryName) => new ReconfigurableLogger(categoryName);
+            public void AddProvider(ILoggerProvider provider) => CurrentFactory.AddProvider(provider);
+            public void Dispose() { }
+        }
+
+        private sealed class ReconfigurableLogger(string categoryName) : ILogger
+        {
+            private Tuple<ILoggerFactory, ILogger>? _current;
+
+            private ILogger Current
+            {
+                get
+                {
+                    var factory = CurrentFactory;
+                    var current = _current;
+                    if (current == null || !ReferenceEquals(current.Item1, factory))
+                        _current = current = Tuple.Create(factory, factory.CreateLogger(categoryName));
+                    return current.Item2;
+                }
+            }
+
+            public IDisposable? BeginScope<TState>(TState state) where TState : notnull => Current.BeginScope(state);
+            public bool IsEnabled(LogLevel logLevel) => Current.IsEnabled(logLevel);
+            public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception,
+                Func<TState, Exception?, string> formatter) => Current.Log(logLevel, eventId, state, exception, formatter);
+        }
+
         // ==================== 工厂方法 ====================
         /// <summary>
         /// 创建普通Logger（非泛型类型）
@@ -114,7 +147,7 @@ namespace ElviLor.Enc.Common
         public static ILogger CreateLogger(string categoryName, LoggerType loggerType)
         {
             ArgumentNullException.ThrowIfNull(categoryName);
-            return CurrentFactory.CreateLogger(categoryName);
+            return Reconfigurable.CreateLogger(categoryName);
         }
 
         /// <summary>
@@ -129,14 +162,14 @@ namespace ElviLor.Enc.Common
         public static ILogger CreateLogger(Type type, LoggerType loggerType)
         {
             ArgumentNullException.ThrowIfNull(type);
-            return CurrentFactory.CreateLogger(type);
+            return Reconfigurable.CreateLogger(type);
         }
 
         /// <summary>
         /// 创建强类型Logger（使用类型名作为Category）
         /// </summary>
         public static ILogger<T> CreateLogger<T>()
-            => CurrentFactory.CreateLogger<T>();
+            => new Logger<T>(Reconfigurable);
 
         /// <summary>
         /// 获取实例化的强类型Logger

@@ -12,3 +12,8 @@ public interface ILogListener
 
     void Log(LogMessage message);
 }
+
+/// <summary>
+/// One log entry as handed to an <see cref="ILogListener"/>.
+/// </summary>
+public sealed record LogMessage(DateTimeOffset Timestamp, LogLevel Level, string Category, string Message, Exception? Exception = null);
