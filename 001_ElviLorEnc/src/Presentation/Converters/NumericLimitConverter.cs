@@ -45,6 +45,13 @@ public class NumericLimitConverter : MarkupConverterExtension<NumericLimitConver
                 // The value is clamped as a decimal and converted back to its own type code, so an
                 // int stays an int. For example, with a range of 0 to 100, an input of 150 comes
                 // back as 100.
+                // A float or double that no decimal can hold clamps as decimal's own limit on its
+                // side would; NaN lies on neither side and passes through unchanged.
+                if (value is float or double && System.Convert.ToDouble(value) is var d && !(Math.Abs(d) < (double)decimal.MaxValue))
+                {
+                    return double.IsNaN(d) ? value : System.Convert.ChangeType(Clamp(d > 0 ? decimal.MaxValue : decimal.MinValue), System.Convert.GetTypeCode(value), culture);
+                }
+
                 return System.Convert.ChangeType(Clamp(value.To<decimal>()), System.Convert.GetTypeCode(value), culture);
         }
 
@@ -65,8 +72,8 @@ public class NumericLimitConverter : MarkupConverterExtension<NumericLimitConver
                 return Binding.DoNothing;
             }
 
-            // The result is a decimal, not the source property's type.
-            return Clamp(result);
+            // The result takes the source property's type (the underlying one for a Nullable).
+            return System.Convert.ChangeType(Clamp(result), Nullable.GetUnderlyingType(targetType) ?? targetType, culture);
         }
 
         return Convert(value, targetType, parameter, culture);

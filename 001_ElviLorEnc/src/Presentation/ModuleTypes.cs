@@ -1,0 +1,7 @@
+namespace ElviLor.Enc.Presentation;
+
+public interface IModule { }
+
+public class ModuleDescriptor { }
+
+public class ModuleStateChangedEventArgs : EventArgs { }

@@ -1,0 +1,7 @@
+namespace ElviLor.Enc.Presentation;
+
+public class NavigationResult { }
+
+public class NavigationCatalogEntry { }
+
+public class ZoneNavigatedEventArgs : EventArgs { }
