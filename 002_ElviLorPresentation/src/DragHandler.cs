@@ -72,8 +72,8 @@ namespace ElviLorPresentation
         /// <param name="e"></param>
         private void OnMouseLeave(object sender, MouseEventArgs e)
         {
-            // Ends the drag on leave unless leaving is allowed; isDragging is not cleared here, so
-            // the next move with the button held calls DragMove instead of DragBegin.
+            // Ends the drag on leave unless leaving is allowed; the next move with the button held
+            // begins a new drag.
             if (isLeavingAllowed != true)
             {
                 if (IsSyncMode)
@@ -94,6 +94,7 @@ namespace ElviLorPresentation
                         chart.Context.DragEnd();
                     }
                 }
+                isDragging = false;
             }
         }
 

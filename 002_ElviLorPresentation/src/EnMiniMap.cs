@@ -128,7 +128,7 @@ namespace ElviLorPresentation
                 if (this.mWriteableBitmap == null)
                 {
                     mWriteableBitmap = 
-                        new WriteableBitmap(this.Context.m_options.height, this.Context.m_options.width, 96, 96, PixelFormats.Bgra32, null);
+                        new WriteableBitmap(this.Context.m_options.width, this.Context.m_options.height, 96, 96, PixelFormats.Bgra32, null);
 
                     mContentImage.Source = mWriteableBitmap;
                     GC.KeepAlive(this);

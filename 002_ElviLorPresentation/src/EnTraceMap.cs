@@ -162,7 +162,7 @@ namespace ElviLorPresentation
             if (this.Context != null)
                 if (this.mWriteableBitmap == null)
                 {
-                    this.mWriteableBitmap = new WriteableBitmap(this.Context.m_options.height, this.Context.m_options.width, 96, 96, PixelFormats.Bgra32, null);
+                    this.mWriteableBitmap = new WriteableBitmap(this.Context.m_options.width, this.Context.m_options.height, 96, 96, PixelFormats.Bgra32, null);
                     this.mContentImage.Source = this.mWriteableBitmap;
 
                     GC.KeepAlive(this);

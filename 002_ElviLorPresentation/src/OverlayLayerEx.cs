@@ -33,6 +33,20 @@ namespace ElviLorPresentation
 
         #endregion
 
+        /// <summary>
+        /// Hands the render handler to the engine once the layer is made, so LayerRendered is
+        /// raised each time the engine draws the layer.
+        /// </summary>
+        public override unsafe bool Init(ElviLorContext context)
+        {
+            bool result = base.Init(context);
+            if (m_renderHandler != null)
+            {
+                EncNative.LayerSetRenderHandler(m_iLayer, m_renderHandler);
+            }
+            return result;
+        }
+
         #region Events
 
         public event LayerRenderEvent LayerRendered

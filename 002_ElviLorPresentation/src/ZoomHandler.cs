@@ -73,10 +73,9 @@ namespace ElviLorPresentation
                     // if sync mode is true, every source chart is zoomed
                     foreach (object source in this.sources)
                     {
-                        // The loop stops at the first source that is not exactly an ElviLor, so
-                        // any sources after it are not zoomed.
+                        // Sources that are not exactly an ElviLor are skipped.
                         if (source.GetType() != typeof(ElviLor))
-                            break;
+                            continue;
 
                         ElviLor eChart = (ElviLor)source;
 
