@@ -31,7 +31,7 @@ public class WritableRentedBuffer<T>(int capacity, bool allowResize) : AbstractR
     /// <summary>
     /// 버퍼가 확장될 수 있는 최대 용량
     /// </summary>
-    private readonly int _maxCapacity;
+    private readonly int _maxCapacity = Array.MaxLength;
 
     /// <summary>
     /// 사용 가능한 빈 공간의 크기를 가져옵니다.
@@ -192,14 +192,14 @@ public class WritableRentedBuffer<T>(int capacity, bool allowResize) : AbstractR
     }
 
     /// <summary>
-    /// 지정된 오프셋 위치에 데이터를 쓰고 길이 정보를 업데이트합니다.
+    /// 기록된 데이터의 끝(쓰기 위치)에 데이터를 이어 쓰고 길이 정보를 업데이트합니다.
     /// </summary>
     /// <param name="data">쓸 데이터</param>
     /// <exception cref="ObjectDisposedException">버퍼가 이미 해제된 경우</exception>
     public void WriteAtOffset(ReadOnlyMemory<T> data)
     {
-        // Writes at the reader index, overwriting already-written data from that point on.
-        Write(data, Offset);
+        // Appends after the written data, at the writer index.
+        Write(data, Length);
     }
 
     /// <summary>

@@ -80,7 +80,7 @@ public struct UShortBitField
     /// <param name="mask">Mask value.</param>
     /// <param name="shift">Shift value.</param>
     public UShortBitField(ushort high, ushort low, int mask, int shift)
-        : this((ushort)((high << shift) | low), mask, shift) { }
+        : this((ushort)((high << shift) | (low & mask)), mask, shift) { }
 
     #endregion // Constructors
 }
