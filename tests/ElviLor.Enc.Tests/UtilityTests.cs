@@ -1,0 +1,93 @@
+using System.Collections.Concurrent;
+using System.Reflection;
+using ElviLor.Enc.Common;
+using ElviLor.Enc.Net;
+using ElviLor.Enc.Net.interfaces;
+using Xunit;
+
+namespace ElviLor.Enc.Tests;
+
+public class UtilityTests
+{
+    public class Holder<T> : IEquatable<Holder<T>>
+    {
+        public Holder() { }
+
+        private Holder(T value, int count) => (Value, Count) = (value, count);
+
+        public Holder(Holder<T> other) : this(other.Value, other.Count) { }
+
+        public T Value { get; set; }
+
+        public int Count { get; set; }
+
+        public string Describe<TTag>(int times) => $"{typeof(TTag).Name}:{Value}x{times * Count}";
+
+        public bool Equals(Holder<T>? other) => other is not null && Equals(Value, other.Value) && Count == other.Count;
+    }
+
+    [Fact]
+    public async Task CommonUtilitiesGuardCompareTrackAndRepeat()
+    {
+        Assert.Throws<ArgumentOutOfRangeException>(() => Validation.InRange(11, 0, 10));
+        Assert.Throws<ArgumentException>(() => Validation.NotNullOrWhiteSpace(" \t"));
+        Assert.True(DoubleUtil.Equals(0.1 + 0.2, 0.3));
+        Assert.Equal(-1, DoubleUtil.Compare(1.0, 1.1));
+
+        var map = new ConcurrentDictionary<string, int> { ["a"] = 1 };
+        var removed = new List<int>();
+        var token = new DictionaryRemovalToken<string, int>(map, "a", (_, v) => removed.Add(v));
+        await token.DisposeAsync();
+        Assert.True(token.WasRemoved && token.IsDisposed && map.IsEmpty);
+        Assert.Equal([1], removed);
+
+        var reference = new AtomicReference<string>("a");
+        Assert.Equal("ab", reference.UpdateAtomically(v => v + "b"));
+        Assert.Equal([1, 2, 4, 8], 1.Repeat(v => v * 2, 4));
+        Assert.True(5.IsInRange(1, 5));
+        Assert.Equal(new[] { 1, 2 }.GetSequenceHashCode(), new[] { 1, 2 }.GetSequenceHashCode());
+
+        using var cts = new CancellationTokenSource(100);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => LOHCollector.StartAsync(TimeSpan.FromMilliseconds(10), cts.Token));
+    }
+
+    [Fact]
+    public void ReflectionBuildersConstructCallAndClone()
+    {
+        var holder = (Holder<int>)ConstructorBuilderFactory.Create(typeof(Holder<>))
+            .Generic(typeof(int))
+            .Arguments(typeof(int), typeof(int))
+            .BindingFlags(BindingFlags.NonPublic | BindingFlags.Instance)
+            .New(7, 3);
+
+        var described = MethodBuilderFactory.Create(typeof(Holder<int>), nameof(Holder<int>.Describe))
+            .Generic(typeof(string))
+            .Arguments(typeof(int))
+            .BindingFlags(BindingFlags.Public | BindingFlags.Instance)
+            .Instance(holder)
+            .Call<string>(2);
+        var copy = ElviLor.Enc.Net.Extensions.DataExtensions.Clone(holder);
+
+        Assert.Equal("String:7x6", described);
+        Assert.NotSame(holder, copy);
+        Assert.True(holder.Equals(copy));
+    }
+
+    [Fact]
+    public void PostedItemsReachEveryRegisteredHandlerInOrder()
+    {
+        var first = new List<int>();
+        var second = new List<int>();
+        var queue = new AsyncBufferedQueue<int>();
+        queue.RegisterHandler(new ActionHandler<int>("first", i => { first.Add(i); return Task.CompletedTask; }));
+        queue.RegisterHandler(new ActionHandler<int>("second", async i => { await Task.Yield(); second.Add(i); }));
+
+        Assert.True(queue.Post(1));
+        Assert.True(queue.SendAsync(2).Result);
+        queue.Post(3);
+        queue.Dispose();
+
+        Assert.Equal([1, 2, 3], first);
+        Assert.Equal([1, 2, 3], second);
+    }
+}
