@@ -8,7 +8,6 @@ using System.Runtime.CompilerServices;
 using System.Threading.Channels;
 using Microsoft.Extensions.Logging;
 using ElviLor.Enc.Common;
-using ElviLor.Enc.Options;
 
 namespace ElviLor.Enc.Net;
 

@@ -66,13 +66,10 @@ namespace ElviLor.Enc.Net
         IChannelConfiguration Configuration { get; }
         ChannelMetadata Metadata { get; }
 
+        Task RegisterAsync(IEventLoop eventLoop);
         Task DeregisterAsync();
         Task StartAsync();
         Task StopAsync();
-    }
-    internal interface IChannelAssignable
-    {
-        void Assign(IDdsChannel channel);
     }
     /// <summary>
     /// A named set of channels whose operations run on every member or on those the matcher

@@ -1,5 +1,4 @@
 using System.Net;
-using ElviLor.Enc.Options;
 
 namespace ElviLor.Enc.Net;
 

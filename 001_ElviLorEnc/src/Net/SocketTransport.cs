@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Threading.Channels;
 using Microsoft.Extensions.Logging;
 using ElviLor.Enc.Common;
-using ElviLor.Enc.Options;
 
 namespace ElviLor.Enc.Net;
 

@@ -5,7 +5,6 @@ using System.Reactive.Disposables;
 using System.Threading.Channels;
 using Microsoft.Extensions.Logging;
 using ElviLor.Enc.Common;
-using ElviLor.Enc.Options;
 
 namespace ElviLor.Enc.Net;
 
@@ -253,6 +252,8 @@ public class TcpServerTransport : SocketTransport<TcpServerTransport>, IListenab
 
 	protected override EndPoint? RemoteAddressInternal => null;
 	public override bool IsActive => Socket.IsBound;
+	// A listening socket accepts; it is never read from.
+	public override bool AutoRead => false;
 	public override ChannelType TransportChannelType => ChannelType.Tcp;
 
 	#region Send and Receive

@@ -97,6 +97,43 @@ public class TransportChannel : IChannel, IWritable
         _eventLoop = null;
     }
 
+    public IByteBufferAllocator Allocator => Configuration.Allocator;
+
+    public IChannelConfiguration Configuration => _configuration ??= new DefaultChannelConfiguration(this);
+    private IChannelConfiguration? _configuration;
+
+    public bool IsWritable => _transport?.IsWritable ?? false;
+
+    public ChannelMetadata Metadata { get; } = new(true);
+
+    public IChannelUnsafe Unsafe => _unsafe ??= new TransportUnsafe(this);
+    private IChannelUnsafe? _unsafe;
+
+    /// <summary>Completes when the transport is closed.</summary>
+    public Task CloseCompletion => (_transport as IClosable)?.CloseCompletion ?? Task.CompletedTask;
+
+    public Task CloseAsync() => _pipeline.CloseAsync();
+
+    public void CloseForcibly() => (_transport as IClosable)?.CloseForcibly();
+
+    /// <summary>Outbound work of a transport channel goes straight to its transport.</summary>
+    private sealed class TransportUnsafe(TransportChannel channel) : IChannelUnsafe
+    {
+        public ChannelOutboundBuffer OutboundBuffer => null!;
+
+        public Task RegisterAsync(IEventLoop eventLoop) => channel.RegisterAsync(eventLoop);
+
+        public Task DeregisterAsync() => channel.DeregisterAsync();
+
+        public Task WriteAsync(object message)
+        {
+            channel.Transport?.Write(message);
+            return Task.CompletedTask;
+        }
+
+        public void Flush() => (channel.Transport as ITransportInternal)?.Flush();
+    }
+
     /// <summary>
     /// 채널의 고유 식별자를 가져옵니다.
     /// </summary>

@@ -1,0 +1,7 @@
+namespace ElviLor.Enc.Net
+{
+    internal interface IChannelAssignable
+    {
+        void Assign(IDdsChannel channel);
+    }
+}
