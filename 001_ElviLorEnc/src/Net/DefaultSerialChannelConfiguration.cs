@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
-using ElviLor.Enc.Common.Transports.Serial;
 
 namespace ElviLor.Enc.Net
 {

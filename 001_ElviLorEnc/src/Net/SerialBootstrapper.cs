@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 using ElviLor.Enc.Common;
-using ElviLor.Enc.Common.Transports.Serial;
 using ElviLor.Enc.Net.Transport.Channels.internals;
 
 namespace ElviLor.Enc.Net

@@ -483,7 +483,7 @@ public class SerialChannel : AbstractChannel, ISerialChannel
         IReceiveByteBufAllocatorHandle? IReadableUnsafe.RecvBufAllocHandle => RecvBufAllocHandle;
     }
 
-    protected interface ISerialChannelUnsafe : IChannelUnsafe
+    protected interface ISerialChannelUnsafe : IChannelUnsafe, IReadableUnsafe
     {
         void FinishRead();
     }
