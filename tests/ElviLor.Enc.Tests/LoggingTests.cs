@@ -1,4 +1,5 @@
 using ElviLor.Enc.Common;
+using ElviLor.Enc.Net;
 using Microsoft.Extensions.Logging;
 using Xunit;
 
@@ -48,5 +49,27 @@ public class LoggingTests
         Assert.Contains("InvalidOperationException: boom", text);
         Assert.Contains("[Connect] Port: 5000 Host: local - structured-line", text);
         Assert.DoesNotContain("dropped-debug", text);
+    }
+
+    [Fact]
+    public void LoggingHandlersLogEachEventInTheirForm()
+    {
+        var config = LoggerConfiguration.Instance;
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "handlers.log");
+        config.LogFilePath = path;
+        config.Targets = LoggerTarget.File;
+        config.MinimumLevel = LogLevel.Debug;
+        var pipeline = new DefaultTransportChannel(new TcpTransport()).Pipeline.AddLast(
+            new DefaultLoggingHandler("default-handler"), new RawDataLoggingHandler("raw-handler"), new JsonFormatLoggingHandler("json-handler"));
+
+        pipeline.FireChannelRead(RentedBuffer.Create(new byte[] { 0xAB, 0xCD }.AsMemory()));
+        pipeline.FireExceptionCaught(new InvalidOperationException("handler-boom"));
+
+        var text = WaitForText(path, "json-handler");
+        Assert.Contains("RECEIVED: 2B ABCD", text);
+        Assert.Contains("[ReadOnlyRentedBuffer`1] => \"q80=\"", text);
+        Assert.Contains("EXCEPTION: System.InvalidOperationException: handler-boom", text);
+        // The cause is logged as the exception too, not only in the message.
+        Assert.Contains("EXCEPTION: System.InvalidOperationException: handler-boom" + Environment.NewLine + "System.InvalidOperationException: handler-boom", text);
     }
 }

@@ -64,4 +64,21 @@ public class TcpChannelTests : IDisposable
         Assert.Equal("one", await first.TextAsync(3));
         Assert.Equal("two", await second.TextAsync(3));
     }
+
+    [Fact]
+    public async Task ClosedClientIsInactiveAndANewConnectionIsServed()
+    {
+        var port = await StartEchoServerAsync();
+        var first = new Collector();
+        var channel = await ConnectAsync(port, first);
+
+        await channel.CloseAsync();
+        await Wait.UntilAsync(() => first.Events.Contains("inactive"));
+        Assert.False(channel.Active);
+
+        var second = new Collector();
+        var again = await ConnectAsync(port, second);
+        await again.WriteAndFlushAsync(Encoding.UTF8.GetBytes("again"));
+        Assert.Equal("again", await second.TextAsync(5));
+    }
 }

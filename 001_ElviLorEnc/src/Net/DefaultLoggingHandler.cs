@@ -76,8 +76,8 @@ public class DefaultLoggingHandler : AbstractLoggingHandler
     public override void ExceptionCaught(IChannelHandlerContext ctx, Exception cause)
     {
         // The cause goes into the message and is also passed as the exception argument, so the
-        // logger can record its stack trace.
-        Logger.Log(Level, Format(ctx, "EXCEPTION", cause), cause);
+        // logger records its stack trace.
+        Logger.Log(Level, cause, Format(ctx, "EXCEPTION", cause));
         ctx?.FireExceptionCaught(cause);
     }
 
