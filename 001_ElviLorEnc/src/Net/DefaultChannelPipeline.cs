@@ -375,6 +375,6 @@ public class DefaultChannelPipeline : IChannelPipeline
         public override void ChannelRead(IChannelHandlerContext context, object message) => ReferenceCountUtil.Release(message);
 
         public override void ExceptionCaught(IChannelHandlerContext context, Exception exception)
-            => Logger.LogWarning(exception, "An exception reached the tail of the pipeline of {Channel}", context.Channel);
+            => DefaultChannelPipeline.Logger.LogWarning(exception, "An exception reached the tail of the pipeline of {Channel}", context.Channel);
     }
 }
