@@ -27,9 +27,9 @@ namespace ElviLor.Enc.Net
 
         private Parity _parity = Parity.None;
         /// <summary>
-        /// StopBits.None is the starting value. SerialPort itself rejects None when it is assigned.
+        /// StopBits.One is the starting value; SerialPort rejects None.
         /// </summary>
-        private StopBits _stopBits = StopBits.None;
+        private StopBits _stopBits = StopBits.One;
 
         private int _waitTime = 8;
         private int _readTimeout = 500;
@@ -100,10 +100,18 @@ namespace ElviLor.Enc.Net
             // Each value is cast to the type its option expects. A mismatched type throws
             // InvalidCastException.
             var objValue = (object)value;
-            // DTR and RTS have no branch here, so they cannot be set through SetOption and keep
-            // their defaults.
             if (SerialChannelOptions.PortName.Equals(option)) {
                 PortName = (string)objValue;
+                return true;
+            }
+            if (SerialChannelOptions.DTR.Equals(option))
+            {
+                DTR = (bool)objValue;
+                return true;
+            }
+            if (SerialChannelOptions.RTS.Equals(option))
+            {
+                RTS = (bool)objValue;
                 return true;
             }
             if (SerialChannelOptions.BaudRate.Equals(option))
@@ -154,9 +162,10 @@ namespace ElviLor.Enc.Net
                     return;
                 }
 
-                // Only ports that exist when the setter runs are accepted. Setting the current
+                // Only ports that exist when the setter runs are accepted: a listed port, or a
+                // device path (the list leaves out pseudo-terminals and links). Setting the current
                 // value again returns early, before this check.
-                if (!ExceptPortNames.Contains(value)) {
+                if (!ExceptPortNames.Contains(value) && !File.Exists(value)) {
                     throw new ArgumentOutOfRangeException(nameof(PortName), "Serial Port Out Of Range");
                 }
                 _portName = value;

@@ -195,8 +195,8 @@ public class SerialChannel : AbstractChannel, ISerialChannel
         }
     }
     /// <summary>
-    /// Marks a read as wanted and runs FinishRead once; the ReadScheduled flag stops a second run
-    /// from being started while one is pending.
+    /// Marks a read as wanted; the port's DataReceived event runs FinishRead, so the loop thread
+    /// never waits on the port here.
     /// </summary>
     protected void DoBeginRead()
     {
@@ -210,16 +210,12 @@ public class SerialChannel : AbstractChannel, ISerialChannel
             return;
         }
         ReadPending = true;
-        if (!IsInState(StateFlags.ReadScheduled))
-        {
-            _state |= StateFlags.ReadScheduled;
-            Unsafe?.FinishRead();
-        }
+        SetState(StateFlags.ReadScheduled);
     }
 
     /// <summary>
-    /// Reads into the writable tail of the buffer and advances the writer index by the count;
-    /// returns -1 for a null buffer or a missing port.
+    /// Reads what the port holds, at most the writable tail of the buffer, without waiting, and
+    /// advances the writer index by the count; returns -1 for a null buffer or a missing port.
     /// </summary>
     protected int DoReadBytes(IByteBuffer? byteBuffer)
     {
@@ -231,7 +227,7 @@ public class SerialChannel : AbstractChannel, ISerialChannel
         {
             throw new NotImplementedException("Only IByteBuffer implementations backed by array are supported.");
         }
-        var receivedBytes = serialPort?.Read(byteBuffer.Array, byteBuffer.ArrayOffset + byteBuffer.WriterIndex, byteBuffer.WritableBytes) ?? -1;
+        var receivedBytes = serialPort?.Read(byteBuffer.Array, byteBuffer.ArrayOffset + byteBuffer.WriterIndex, Math.Min(byteBuffer.WritableBytes, serialPort.BytesToRead)) ?? -1;
 
         byteBuffer.SetWriterIndex(byteBuffer.WriterIndex + receivedBytes);
 
@@ -257,8 +253,8 @@ public class SerialChannel : AbstractChannel, ISerialChannel
         private SerialChannel Channel => (SerialChannel)_channel;
 
         /// <summary>
-        /// Writes byte buffers straight to the port, bypassing the outbound buffer; the returned
-        /// task is not completed here.
+        /// Writes byte buffers straight to the port, bypassing the outbound buffer, and releases the
+        /// message; the task completes when the write returns and faults when it throws.
         /// </summary>
         public override Task WriteAsync(object? msg)
         {
@@ -278,14 +274,24 @@ public class SerialChannel : AbstractChannel, ISerialChannel
                 return TaskEx.FromException(e);
             }
 
-            TaskCompletionSource future = new TaskCompletionSource();
-            switch (msg)
+            try
             {
-                case IByteBuffer bytes:
-                    Channel.DoWriteBytes(bytes);
-                    break;
+                switch (msg)
+                {
+                    case IByteBuffer bytes:
+                        Channel.DoWriteBytes(bytes);
+                        break;
+                }
+                return TaskEx.Completed;
             }
-            return future.Task;
+            catch (Exception e)
+            {
+                return TaskEx.FromException(e);
+            }
+            finally
+            {
+                _ = ReferenceCountUtil.Release(msg);
+            }
         }
         /// <summary>
         /// Must run on the event loop; a failure is reported to the pipeline later and the channel
@@ -442,8 +448,8 @@ public class SerialChannel : AbstractChannel, ISerialChannel
             }
             finally
             {
-                // Unless closing, a new read is scheduled when one is still pending or auto-read
-                // is on.
+                // Unless closing, a new read is marked when one is still pending or auto-read is
+                // on; the next DataReceived event runs it.
                 if (!close)
                 {
                     if (Channel.ReadPending || (config != null && config.AutoRead))

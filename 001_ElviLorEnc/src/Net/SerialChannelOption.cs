@@ -5,11 +5,11 @@ namespace ElviLor.Enc.Net
     public class SerialChannelOptions(int id, string name) : ChannelOption(id, name)
     {
         /// <summary>
-        /// Option keys for port settings; DTR and RTS are string-typed here.
+        /// Option keys for port settings.
         /// </summary>
         public static readonly ChannelOption<string> PortName = ChannelOption.ValueOf<string>("SERIAL_PORT_NAME");
-        public static readonly ChannelOption<string> DTR = ChannelOption.ValueOf<string>("SERIAL_DTR");
-        public static readonly ChannelOption<string> RTS = ChannelOption.ValueOf<string>("SERIAL_RTS");
+        public static readonly ChannelOption<bool> DTR = ChannelOption.ValueOf<bool>("SERIAL_DTR");
+        public static readonly ChannelOption<bool> RTS = ChannelOption.ValueOf<bool>("SERIAL_RTS");
         public static readonly ChannelOption<int> BaudRate = ChannelOption.ValueOf<int>("SERIAL_BAUD_RATE");
         public static readonly ChannelOption<int> DataBits = ChannelOption.ValueOf<int>("SERIAL_DATA_BITS");
         public static readonly ChannelOption<Parity> ParityBit = ChannelOption.ValueOf<Parity>("SERIAL_PARITY_BIT");
