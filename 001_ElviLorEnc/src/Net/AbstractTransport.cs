@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 
+using ElviLor.Enc.Net.Codecs;
 using Microsoft.Extensions.Logging;
 
 namespace ElviLor.Enc.Net;
@@ -226,8 +227,8 @@ public abstract class AbstractTransport<TTransport> : AbstractTransport, ITransp
         DoBeginRead(readSize);
     }
     /// <summary>
-    /// Any other type, or a segment with a null array, is dropped silently. A rented buffer is
-    /// disposed as soon as Write returns.
+    /// Any other type, or a segment with a null array, is dropped silently. A rented buffer, also
+    /// one in an addressed envelope (sent with WriteTo), is disposed as soon as Write returns.
     /// </summary>
     public override void Write(object sample)
     {
@@ -239,6 +240,9 @@ public abstract class AbstractTransport<TTransport> : AbstractTransport, ITransp
             case ArraySegment<byte> actual when actual.Array is not null: Write(actual.AsMemory()); break;
             case IReadOnlyRentedBuffer<byte> buf:
                 using (buf) { Write(buf.ArraySegment.AsMemory(buf.ReaderIndex, buf.ReadableBytes)); }
+                break;
+            case IAddressedEnvelope<IReadOnlyRentedBuffer<byte>> env when this is IAddressableTransport addressable:
+                using (env.Content) { addressable.WriteTo(env.Content.ArraySegment.AsMemory(env.Content.ReaderIndex, env.Content.ReadableBytes), env.Recipient); }
                 break;
             default: return;
         }

@@ -11,7 +11,7 @@ namespace ElviLor.Enc.Net
     /// 이 클래스는 시리얼 포트를 통한 데이터 송수신을 처리합니다.
     /// 비동기 작업을 지원하며 이벤트 기반 아키텍처를 사용합니다.
     /// </remarks>
-    public class SerialTransport : AbstractTransport<SerialTransport>, ISerialTransportInternal
+    public class SerialTransport : AbstractTransport<SerialTransport>, ISerialTransport, ISerialTransportInternal
     {
         // 포트 이름, 전송률, 패리티, 데이터 비트, 스톱 비트 등의 설정
         private readonly SerialPort _serialPort;

@@ -231,9 +231,11 @@ public abstract class SocketTransport : AbstractTransport<SocketTransport>, ISoc
 
 	public virtual void Bind(EndPoint localEp)
 	{
-		// Binding is skipped when the socket is already bound, so repeated calls do nothing.
+		// An already bound socket is not bound again, but Bind0 still runs, so a transport that
+		// was disconnected while bound becomes active again on the next Connect.
 		if (Socket.IsBound)
 		{
+			Bind0(localEp);
 			return;
 		}
 

@@ -83,27 +83,20 @@ namespace ElviLor.Enc.Net
 
 
         /// <summary>
-        /// Returns the adapter's position in the GetAllNetworkInterfaces array, or -1 when its Id
-        /// is not found.
+        /// Returns the adapter's OS interface index for the family, or -1 when the adapter does not
+        /// support that family.
         /// </summary>
-        private static int GetNetworkInterfaceIndex(NetworkInterface networkInterface)
+        private static int GetNetworkInterfaceIndex(NetworkInterface networkInterface, AddressFamily family)
         {
-
-            var networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
-            for (var i = 0; i < networkInterfaces.Length; i++)
-            {
-                var ni = networkInterfaces[i];
-                if (ni.Id == networkInterface.Id)
-                {
-                    return i;
-                }
-            }
-            return -1;
+            if (family == AddressFamily.InterNetworkV6)
+                return networkInterface.Supports(NetworkInterfaceComponent.IPv6) ? networkInterface.GetIPProperties().GetIPv6Properties().Index : -1;
+            return networkInterface.Supports(NetworkInterfaceComponent.IPv4) ? networkInterface.GetIPProperties().GetIPv4Properties().Index : -1;
         }
 
         /// <summary>
-        /// A null adapter, or one that isn't found, leaves InterfaceIndex unset so the OS picks
-        /// one. The source address is applied only on IPv4.
+        /// A null adapter, or one without the socket's family, leaves InterfaceIndex unset so the
+        /// OS picks one. The source address is applied only on IPv4 and only without an adapter,
+        /// because setting it clears InterfaceIndex.
         /// </summary>
         private object CreateMulticastOption(
             IPAddress multicastAddress,
@@ -113,7 +106,7 @@ namespace ElviLor.Enc.Net
             int ifIndex = -1;
             if (networkInterface != null)
             {
-                int idx = GetNetworkInterfaceIndex(networkInterface);
+                int idx = GetNetworkInterfaceIndex(networkInterface, Socket.AddressFamily);
                 if (idx >= 0)
                     ifIndex = idx;
             }
@@ -123,7 +116,7 @@ namespace ElviLor.Enc.Net
                 var v4 = new MulticastOption(multicastAddress);   // groupIP의 조인
                 if (ifIndex >= 0)
                     v4.InterfaceIndex = ifIndex; // NIC 지정
-                if (source != null)
+                else if (source != null)
                     v4.LocalAddress = source;   // ASM에서는 비워 두면 커널이 기본 NIC 선택
                 return v4;
             }
@@ -211,10 +204,9 @@ namespace ElviLor.Enc.Net
             // 2) 소켓 패밀리를 그룹에 맞춘다 (아직 바인드 전이라 안전)
             EnsureSocketAddressFamily(multicastAddress.AddressFamily);
 
-            // A null local address binds to IPv4 Any. With an IPv6 group the socket is IPv6, so
-            // this endpoint's family differs from the socket's.
+            // A null local address binds to Any of the group's family, which the socket now has.
             if (localAddress == null)
-                localAddress = IPAddress.Any;
+                localAddress = multicastAddress.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any;
 
             try
             {
