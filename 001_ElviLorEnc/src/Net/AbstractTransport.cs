@@ -240,6 +240,9 @@ public abstract class AbstractTransport<TTransport> : AbstractTransport, ITransp
             case IReadOnlyRentedBuffer<byte> buf:
                 using (buf) { Write(buf.ArraySegment.AsMemory(buf.ReaderIndex, buf.ReadableBytes)); }
                 break;
+            case Codecs.IAddressedEnvelope<IReadOnlyRentedBuffer<byte>> env when this is IAddressableTransport addressable:
+                using (env.Content) { addressable.WriteTo(env.Content.ArraySegment.AsMemory(env.Content.ReaderIndex, env.Content.ReadableBytes), env.Recipient); }
+                break;
             default: return;
         }
     }

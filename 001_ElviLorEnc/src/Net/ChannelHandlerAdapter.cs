@@ -42,7 +42,13 @@ public class ChannelHandlerAdapter : DisposableBase, IChannelHandler
     public virtual Task WriteAsync(IChannelHandlerContext context, object message) => context.WriteAsync(message);
     public virtual void Flush(IChannelHandlerContext context) => context.Flush();
     public virtual void Read(IChannelHandlerContext context) => context.Read();
-    public virtual Task WriteAndFlushAsync(IChannelHandlerContext context, object message) => context.WriteAndFlushAsync(message);
+    /// <summary>This handler's WriteAsync, then its Flush, so handlers that only override WriteAsync (codecs, loggers) see it.</summary>
+    public virtual Task WriteAndFlushAsync(IChannelHandlerContext context, object message)
+    {
+        var task = WriteAsync(context, message);
+        Flush(context);
+        return task;
+    }
     public virtual Task StartAsync(IChannelHandlerContext context) => context.StartAsync();
     public virtual Task StopAsync(IChannelHandlerContext context) => context.StopAsync();
     public virtual void UserEventTriggered(IChannelHandlerContext context, object evt) => context.FireUserEventTriggered(evt);

@@ -1,4 +1,5 @@
 using System;
+using System.Buffers;
 
 namespace ElviLor.Enc.Net;
 
@@ -8,9 +9,9 @@ namespace ElviLor.Enc.Net;
 /// </summary>
 public interface IDecoder
 {
-    bool Decode<T>(IByteBuffer buffer, out T? source);
+    bool Decode<T>(ReadOnlySequence<byte> buffer, out T? source);
 
-    bool Decode(IByteBuffer buffer, Type type, out object? source);
+    bool Decode(ReadOnlySequence<byte> buffer, Type type, out object? source);
 
-    bool DecodeDirect(IByteBuffer buffer, Type type, object source);
+    bool DecodeDirect(ReadOnlySequence<byte> buffer, Type type, object source);
 }

@@ -6,6 +6,6 @@ namespace ElviLor.Enc.Net;
 /// </summary>
 public interface IEncoder
 {
-    bool Encode(object message, out IByteBuffer? buffer);
+    bool Encode(object message, out IReadOnlyRentedBuffer<byte> buffer);
     bool EncodeDirect(object message, IByteBuffer buffer);
 }

@@ -5,20 +5,20 @@ using System.Threading.Tasks;
 
 namespace ElviLor.Enc.Net
 {
-    public class RecorderSchema : IDisposable, IAsyncDisposable
+    public class BinaryRecorderSchema : IDisposable, IAsyncDisposable
     {
         private Type _targetType = typeof(object);
         private string _savePath = ".";
         /// <summary>
         /// The default name joins folder, type name and local time to the second.
         /// </summary>
-        private Func<string, Type, string> _pathFormatter = (path, value) => $"{path}\\{value.Name}_{DateTime.Now:yyyy_MM_dd_HH_mm_ss}.bin";
+        private Func<string, Type, string> _pathFormatter = (path, value) => Path.Combine(path, $"{value.Name}_{DateTime.Now:yyyy_MM_dd_HH_mm_ss}.bin");
         private CancellationTokenSource _cts = new CancellationTokenSource();
         private FileStream stream;
 
         public bool IsRecording { get; set; } = false;
-        public Type TargetType { get => _targetType; private set => _targetType = value; }
-        public string SavePath { get => _savePath; private set => _savePath = value; }
+        public Type TargetType { get => _targetType; init => _targetType = value; }
+        public string SavePath { get => _savePath; init => _savePath = value; }
         public Func<string, Type, string> PathFormatter { get => _pathFormatter; init => _pathFormatter = value; }
 
         public void Initialize()
@@ -34,22 +34,13 @@ namespace ElviLor.Enc.Net
             // calls within one second for the same type fail.
             stream = new FileStream(fileName, FileMode.CreateNew, FileAccess.Write, FileShare.Read, 4096, true);
         }
-        public Task RecordAsync(ReadOnlyMemory<byte> binary)
+        public async Task RecordAsync(ReadOnlyMemory<byte> binary)
         {
-            TaskCompletionSource tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            try {
-                stream?.WriteAsync(binary, _cts.Token)
-                .AsTask()
-                .ContinueWith(v => v.IsCompleted ? stream.FlushAsync() : v)
-                .ContinueWith(v => tcs.TrySetResult());
-            } catch (OperationCanceledException) {
-                tcs.TrySetCanceled(_cts.Token);
-            } catch (IOException ex) {
-                tcs.TrySetException(ex);
-            } catch (Exception ex) {
-                tcs.TrySetException(ex);
-            }
-            return tcs.Task;
+            // Without a stream (before Initialize, or after it failed) there is nothing to write.
+            if (stream is null) { return; }
+            // Write, flush, cancel and disposed-stream errors fault the returned task.
+            await stream.WriteAsync(binary, _cts.Token).ConfigureAwait(false);
+            await stream.FlushAsync(_cts.Token).ConfigureAwait(false);
         }
 
         public ValueTask DisposeAsync() => stream?.DisposeAsync() ?? ValueTask.CompletedTask;

@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
+using ElviLor.Enc.Net.Codecs;
+
 namespace ElviLor.Enc.Net
 {
-    public class StringDecoder : MessageToMessageDecoder<IByteBuffer>
+    public class StringDecoder : MessageToMessageDecoder<IReadOnlyRentedBuffer<byte>>
     {
         readonly Encoding _encoding;
 
@@ -23,19 +25,19 @@ namespace ElviLor.Enc.Net
         /// </summary>
         public override bool IsSharable => true;
 
-        public override void Decode(IChannelHandlerContext context, IByteBuffer input, List<object> output)
+        public override void Decode(IChannelHandlerContext context, IReadOnlyRentedBuffer<byte> input, IList<object> output)
         {
             string decoded = Decode(context, input);
             output?.Add(decoded);
         }
 
-        protected string Decode(IChannelHandlerContext context, IByteBuffer input)
+        protected string Decode(IChannelHandlerContext context, IReadOnlyRentedBuffer<byte> input)
         {
             // A null buffer yields null, which is still added to the output.
             if(input == null)
                 return null;
 
-            return input.ToString(this._encoding);
+            return this._encoding.GetString(input.WrittenSpan[input.ReaderIndex..]);
         }
     }
 }

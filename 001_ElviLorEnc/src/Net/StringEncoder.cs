@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
+using ElviLor.Enc.Net.Codecs;
+
 namespace ElviLor.Enc.Net
 {
     public class StringEncoder : MessageToMessageEncoder<string>
@@ -20,7 +22,7 @@ namespace ElviLor.Enc.Net
 
         public override bool IsSharable => true;
 
-        public override void Encode(IChannelHandlerContext context, string message, List<object> output)
+        public override void Encode(IChannelHandlerContext context, string message, IList<object> output)
         {
             switch (message) {
                 // An empty string adds nothing, which makes the base encoder fail with an
@@ -30,7 +32,7 @@ namespace ElviLor.Enc.Net
                 }
 
                 default: {
-                    output.Add(ByteBufferUtil.EncodeString(context?.Allocator, message, this._encoding));
+                    output.Add(RentedBuffer.Create(this._encoding.GetBytes(message).AsMemory()));
                     break;
                 }
             }

@@ -13,6 +13,9 @@ namespace ElviLor.Enc.Net.Codecs
     {
         public const int HeaderLength = 4;
 
+        /// <summary>A frame is at least its header.</summary>
+        public int MinimumFrameLength => HeaderLength;
+
         private readonly IDecoder _decoder;
         private readonly IDictionary<(long NamespaceId, long MessageTypeId), Type> _typeTables;
 

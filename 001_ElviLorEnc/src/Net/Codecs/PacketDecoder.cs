@@ -30,7 +30,7 @@ namespace ElviLor.Enc.Net.Codecs
                     return;
                 }
 
-                // NamespaceId(0-based) + MessageTypeId + Total(HeaderSize + DataSize)
+                // NamespaceId(0-based) + MessageTypeId; Length = Total(HeaderSize + DataSize) of the packet type
                 PacketHeaderInfo headerInfo = _packetParser.OnParseHeader(input, input.ReaderIndex);
                 if (headerInfo.Length < _packetParser.MinimumFrameLength)
                 {

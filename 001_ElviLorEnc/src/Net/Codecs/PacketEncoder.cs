@@ -21,7 +21,7 @@ namespace ElviLor.Enc.Net.Codecs
             if (message is IReadOnlyRentedBuffer<byte> readonlyRentedBuffer)
             {
                 // Raw buffers are copied as they are, without going through Encoder.
-                output.Write(readonlyRentedBuffer.WrittenMemory, 0);
+                output.Write(readonlyRentedBuffer.WrittenMemory[readonlyRentedBuffer.ReaderIndex..], 0);
                 return;
             }
             // When this returns false, nothing is written and the base class sends
