@@ -1,4 +1,4 @@
-using System.Net;
+using System.Reflection;
 using System.Text;
 using ElviLor.Enc.Net;
 using Xunit;
@@ -103,5 +103,32 @@ public class PipelineTests
         {
             await group.ShutdownGracefullyAsync(TimeSpan.Zero, TimeSpan.FromSeconds(1));
         }
+    }
+
+    /// <summary>The caller's engine and type utility: notes each call; every int answer is 7.</summary>
+    public class CallLog : DispatchProxy
+    {
+        public List<string> Calls { get; } = [];
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            lock (Calls) Calls.Add($"{method!.Name}({string.Join(", ", args ?? [])})");
+            return method.ReturnType == typeof(int) ? 7 : null;
+        }
+    }
+
+    [Fact]
+    public async Task SimulationEngineHandlerHandsEachReadToItsEngines()
+    {
+        var engine = DispatchProxy.Create<ISimulationEngine, CallLog>();
+        var typeUtil = DispatchProxy.Create<ITypeUtil, CallLog>();
+        var collector = new Collector();
+        var channel = new DefaultTransportChannel(new TcpTransport());
+        channel.Pipeline.AddLast(new SimulationEngineHandler(typeUtil).Register(engine), collector);
+
+        channel.Pipeline.FireChannelRead("sample");
+
+        Assert.Equal("sample", await collector.NextAsync());
+        Assert.Equal([$"UpdateConnectedDomain(7, {channel})", "Read(Tcp, sample, 7)"], ((CallLog)(object)engine).Calls);
     }
 }
