@@ -3,9 +3,7 @@ using Microsoft.Extensions.Options;
 using Omg.Dds.Core;
 using System.Reactive.Disposables;
 using ElviLor.Enc.Common;
-using ElviLor.Enc.Common.Logging;
 using ElviLor.Enc.Net.Extensions;
-using ElviLor.Enc.Net.LoggerExtensions;
 using ElviLor.Enc.Net.Transport.Channels.internals;
 using Rti.Dds.Core;
 using Rti.Dds.Subscription;
@@ -240,7 +238,7 @@ internal class DataReaderInstance<T>
         try
         {
             // The topic name is used as the QoS lookup key together with the profile name.
-            var qos = QosProvider.GetDataReaderQos(this.Key.TopicName, profile)
+            var qos = QosResolver.GetDataReaderQos(this.Key.TopicName, profile)
                      ?? throw new InvalidOperationException($"Failed to get QoS for profile: {profile}");
             
             this.Entity.Qos = qos;

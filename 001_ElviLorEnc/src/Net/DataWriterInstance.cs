@@ -40,8 +40,7 @@ public class DataWriterInstance<T>
     /// </summary>
     /// <param name="provider">The publisher provider.</param>
     /// <param name="config">The DataWriter configuration.</param>
-    internal DataWriterInstance(IPublisherProvider provider, DataWriterConfiguration config)
-        : base(config, DataQueryKind.Datawriter) {
+    internal DataWriterInstance(IPublisherProvider provider, DataWriterConfiguration config) {
         _provider = provider;
         Key = config.TopicKey;
         // The logger is named from topic and type, so two writers on one topic with different
@@ -231,7 +230,7 @@ public class DataWriterInstance<T>
         try {
             // Looks up the profile QoS by this writer's topic name. A missing profile is turned
             // into an exception and reported as false.
-            var qos = QosProvider.GetDataWriterQos(Key.TopicName, profile)
+            var qos = QosResolver.GetDataWriterQos(Key.TopicName, profile)
                      ?? throw new InvalidOperationException($"Failed to get QoS for profile: {profile}");
 
             Entity.Qos = qos;

@@ -2,10 +2,6 @@ using System.Collections.Concurrent;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using ElviLor.Enc.Common;
-using ElviLor.Enc.Common.Concurrent;
-using ElviLor.Enc.Common.Exceptions;
-using ElviLor.Enc.Common.Utilities;
-using ElviLor.Enc.Net.LoggerExtensions;
 
 
 namespace ElviLor.Enc.Net;

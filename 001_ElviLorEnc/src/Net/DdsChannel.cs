@@ -1,7 +1,4 @@
 using ElviLor.Enc.Common;
-using ElviLor.Enc.Common.Concurrent;
-using ElviLor.Enc.Common.Logging;
-using ElviLor.Enc.Net.LoggerExtensions;
 using Rti.Dds.Subscription;
 using ElviLor.Enc.Net.Transport.Channels.internals;
 

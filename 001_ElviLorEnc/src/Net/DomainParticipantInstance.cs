@@ -19,7 +19,7 @@ namespace ElviLor.Enc.Net;
 /// <summary>
 /// Instance representing a DomainParticipant that manages DDS domain connections.
 /// </summary>
-public class DomainParticipantInstance : DdsInstance<DomainParticipantInstance, int, DomainParticipant, DomainParticipantQos>, IDomainParticipantProvider {
+public class DomainParticipantInstance : DdsInstance<DomainParticipantInstance, int, DomainParticipant, DomainParticipantQos>, IDomainParticipantProvider, IChannelAssignable {
     /// <summary>
     /// One shared factory serves every participant instance for lookup and creation.
     /// </summary>
@@ -60,8 +60,7 @@ public class DomainParticipantInstance : DdsInstance<DomainParticipantInstance, 
     /// </summary>
     /// <param name="channel">The DDS Channel.</param>
     /// <param name="config">The participant configuration.</param>
-    internal DomainParticipantInstance(IDdsChannel channel, ParticipantConfiguration config)
-        : base(config, DataQueryKind.Participant) {
+    internal DomainParticipantInstance(IDdsChannel channel, ParticipantConfiguration config) {
         _channel = channel;
         // Domain ID -1 means the participant is identified by name, so the logger is labelled with
         // the name instead, for example "DomainParticipant[Sensors]".
@@ -183,7 +182,7 @@ public class DomainParticipantInstance : DdsInstance<DomainParticipantInstance, 
 
     public override bool SetQos(string profile) {
         try {
-            var qos = QosProvider.GetDomainParticipantQos(profile)
+            var qos = QosResolver.GetDomainParticipantQos(profile)
                      ?? throw new InvalidOperationException($"Failed to get QoS for profile: {profile}");
 
             if (Entity is not null) {

@@ -327,7 +327,7 @@ public class PublisherInstance
         {
             // A profile that resolves to null throws inside the try and returns false. With no
             // entity the call still returns true, although nothing was applied.
-            var newQos = QosProvider.GetPublisherQos(profile)
+            var newQos = QosResolver.GetPublisherQos(profile)
                          ?? throw new InvalidOperationException($"Failed to get QoS for profile: {profile}");
             if (Entity != null)
             {

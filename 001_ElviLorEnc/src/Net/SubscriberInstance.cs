@@ -329,7 +329,7 @@ public class SubscriberInstance
         {
             // A profile that resolves to null throws inside the try and yields false. With no
             // entity the call returns true, although nothing was applied.
-            var newQos = QosProvider.GetSubscriberQos(profile)
+            var newQos = QosResolver.GetSubscriberQos(profile)
                          ?? throw new InvalidOperationException($"Failed to get QoS for profile: {profile}");
             if (Entity != null)
             {
@@ -536,7 +536,7 @@ public class SubscriberInstance
                 {
                     // The QoS is resolved only when a reader is actually created. A failure here
                     // is wrapped like a constructor failure.
-                    var qos = QosProvider.GetDataReaderQos(profile, "");
+                    var qos = QosResolver.GetDataReaderQos("", profile);
                     // This uses the non-public (ISubscriberProvider, ITopic, DataReaderQos)
                     // constructor, closed over topic.Key.TopicType.
                     return (IDataReader)ConstructorBuilderFactory

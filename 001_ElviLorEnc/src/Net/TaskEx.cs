@@ -51,4 +51,12 @@ public static class TaskEx
                 tcs.TrySetResult(t is Task<T> typed ? typed.Result : default!);
             }
         }, source, TaskContinuationOptions.ExecuteSynchronously);
+
+    /// <summary>
+    /// Lets <paramref name="task"/> run on without awaiting it; a fault is observed, so it is
+    /// never rethrown as an unobserved task exception.
+    /// </summary>
+    public static void SafeFireAndForget(this Task task)
+        => task.ContinueWith(static t => _ = t.Exception,
+            TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously);
 }

@@ -268,7 +268,7 @@ namespace ElviLor.Enc.Net
             // Filtered topics are cached by type and topicName only; a later call with the same
             // topicName returns the cached instance and ignores the new expression and parameters.
             return _contentFilteredTopics.GetOrAdd(
-                TopicKey.Create(Key.TopicType, topicName, ""),
+                TopicKey.Create(Key.TopicType, string.IsNullOrEmpty(topicName) ? "filtered_" + Name : topicName, ""),
                 key =>
                 {
                     // The factory may run on more than one thread at once; GetOrAdd keeps just one
@@ -329,7 +329,7 @@ namespace ElviLor.Enc.Net
             {
                 // The profile is resolved against this topic's Name, which falls back to the data
                 // type name when Entity is null.
-                var topicQos = QosProvider.GetTopicQos(Name, profile)
+                var topicQos = QosResolver.GetTopicQos(Name, profile)
                     ?? throw new InvalidOperationException($"Failed to get QoS for profile: {profile}");
 
                 Entity.Qos = topicQos;

@@ -14,70 +14,68 @@ public static class DataReaderEventExtensions
 	public static IObservable<(AnyDataReader Reader, SubscriptionMatchedStatus)> SubscriptionMatched(
 		this IDataReader reader)
 	{
-		// The Reader is read again when subscribing and when disposing, so it must not change
-		// between those two points.
-		if (reader.Reader is null) return Observable.Empty<(AnyDataReader, SubscriptionMatchedStatus)>();
+		if (reader.Reader is not { } entity) return Observable.Empty<(AnyDataReader, SubscriptionMatchedStatus)>();
 
 		return Observable.Create<(AnyDataReader, SubscriptionMatchedStatus)>(observer =>
 		{
 			SubscriptionMatchedEventHandler handler = (r, status) => { observer.OnNext((r, status)); };
 
 			reader.Reader.SubscriptionMatched += handler;
-			return () => { reader.Reader.SubscriptionMatched -= handler; };
+			return () => { entity.SubscriptionMatched -= handler; };
 		});
 	}
 
 	public static IObservable<(AnyDataReader Reader, RequestedDeadlineMissedStatus)> RequestedDeadlineMissed(
 		this IDataReader reader)
 	{
-		if (reader.Reader is null) return Observable.Empty<(AnyDataReader, RequestedDeadlineMissedStatus)>();
+		if (reader.Reader is not { } entity) return Observable.Empty<(AnyDataReader, RequestedDeadlineMissedStatus)>();
 
 		return Observable.Create<(AnyDataReader, RequestedDeadlineMissedStatus)>(observer =>
 		{
 			RequestedDeadlineMissedEventHandler handler = (r, status) => { observer.OnNext((r, status)); };
 
 			reader.Reader.RequestedDeadlineMissed += handler;
-			return () => { reader.Reader.RequestedDeadlineMissed -= handler; };
+			return () => { entity.RequestedDeadlineMissed -= handler; };
 		});
 	}
 
 	public static IObservable<(AnyDataReader Reader, RequestedIncompatibleQosStatus)> RequestedIncompatibleQos(
 		this IDataReader reader)
 	{
-		if (reader.Reader is null) return Observable.Empty<(AnyDataReader, RequestedIncompatibleQosStatus)>();
+		if (reader.Reader is not { } entity) return Observable.Empty<(AnyDataReader, RequestedIncompatibleQosStatus)>();
 
 		return Observable.Create<(AnyDataReader, RequestedIncompatibleQosStatus)>(observer =>
 		{
 			RequestedIncompatibleQosEventHandler handler = (r, status) => { observer.OnNext((r, status)); };
 
 			reader.Reader.RequestedIncompatibleQos += handler;
-			return () => { reader.Reader.RequestedIncompatibleQos -= handler; };
+			return () => { entity.RequestedIncompatibleQos -= handler; };
 		});
 	}
 
 	public static IObservable<(AnyDataReader Reader, SampleLostStatus)> SampleLost(this IDataReader reader)
 	{
-		if (reader.Reader is null) return Observable.Empty<(AnyDataReader, SampleLostStatus)>();
+		if (reader.Reader is not { } entity) return Observable.Empty<(AnyDataReader, SampleLostStatus)>();
 
 		return Observable.Create<(AnyDataReader, SampleLostStatus)>(observer =>
 		{
 			SampleLostEventHandler handler = (r, status) => { observer.OnNext((r, status)); };
 
 			reader.Reader.SampleLost += handler;
-			return () => { reader.Reader.SampleLost -= handler; };
+			return () => { entity.SampleLost -= handler; };
 		});
 	}
 
 	public static IObservable<(AnyDataReader Reader, SampleRejectedStatus)> SampleRejected(this IDataReader reader)
 	{
-		if (reader.Reader is null) return Observable.Empty<(AnyDataReader, SampleRejectedStatus)>();
+		if (reader.Reader is not { } entity) return Observable.Empty<(AnyDataReader, SampleRejectedStatus)>();
 
 		return Observable.Create<(AnyDataReader, SampleRejectedStatus)>(observer =>
 		{
 			SampleRejectedEventHandler handler = (r, status) => { observer.OnNext((r, status)); };
 
 			reader.Reader.SampleRejected += handler;
-			return () => { reader.Reader.SampleRejected -= handler; };
+			return () => { entity.SampleRejected -= handler; };
 		});
 	}
 
@@ -178,7 +176,7 @@ public static class DataReaderEventExtensions
 			};
 
 			reader.Reader.DataAvailable += handler;
-			return System.Reactive.Disposables.Disposable.Create(() => { reader.Reader.DataAvailable -= handler; });
+			return System.Reactive.Disposables.Disposable.Create(() => { typedReader.DataAvailable -= handler; });
 		});
 	}
 

@@ -4,7 +4,6 @@ using Rti.Dds.Publication;
 using System;
 using System.Reactive.Linq;
 using ElviLor.Enc.Common;
-using ElviLor.Enc.Net.Transmission.Packets.Messages;
 
 namespace ElviLor.Enc.Net.Extensions
 {
@@ -22,7 +21,7 @@ namespace ElviLor.Enc.Net.Extensions
         {
             // A writer without an underlying DDS writer yields an empty stream that completes at
             // once, so subscribers see completion and never an event.
-            if (writer.Writer == null)
+            if (writer.Writer is not { } entity)
             {
                 return Observable.Empty<(AnyDataWriter, LivelinessLostStatus)>();
             }
@@ -35,10 +34,8 @@ namespace ElviLor.Enc.Net.Extensions
                     observer.OnNext((w, status));
                 };
                 writer.Writer.LivelinessLost += handler;
-                // The returned action is the unsubscribe. It reads writer.Writer again at dispose
-                // time, so replacing that property after subscribing would detach from a different
-                // object than the one subscribed to.
-                return () => writer.Writer.LivelinessLost -= handler;
+                // The returned action is the unsubscribe, from the writer captured above.
+                return () => entity.LivelinessLost -= handler;
             });
         }
 
@@ -47,7 +44,7 @@ namespace ElviLor.Enc.Net.Extensions
         /// </summary>
         public static IObservable<(AnyDataWriter Writer, AcknowledgmentInfo Info)> ApplicationAcknowledgementReceived(this IDataWriter writer)
         {
-            if (writer.Writer == null)
+            if (writer.Writer is not { } entity)
             {
                 return Observable.Empty<(AnyDataWriter, AcknowledgmentInfo)>();
             }
@@ -58,7 +55,7 @@ namespace ElviLor.Enc.Net.Extensions
                     observer.OnNext((w, info));
                 };
                 writer.Writer.ApplicationAcknowledgementReceived += handler;
-                return () => writer.Writer.ApplicationAcknowledgementReceived -= handler;
+                return () => entity.ApplicationAcknowledgementReceived -= handler;
             });
         }
 
@@ -67,7 +64,7 @@ namespace ElviLor.Enc.Net.Extensions
         /// </summary>
         public static IObservable<(AnyDataWriter Writer, InstanceHandle Handle)> InstanceReplaced(this IDataWriter writer)
         {
-            if (writer.Writer == null)
+            if (writer.Writer is not { } entity)
             {
                 return Observable.Empty<(AnyDataWriter, InstanceHandle)>();
             }
@@ -78,7 +75,7 @@ namespace ElviLor.Enc.Net.Extensions
                     observer.OnNext((w, handle));
                 };
                 writer.Writer.InstanceReplaced += handler;
-                return () => writer.Writer.InstanceReplaced -= handler;
+                return () => entity.InstanceReplaced -= handler;
             });
         }
 
@@ -87,7 +84,7 @@ namespace ElviLor.Enc.Net.Extensions
         /// </summary>
         public static IObservable<(AnyDataWriter Writer, OfferedDeadlineMissedStatus Status)> OfferedDeadlineMissed(this IDataWriter writer)
         {
-            if (writer.Writer == null)
+            if (writer.Writer is not { } entity)
             {
                 return Observable.Empty<(AnyDataWriter, OfferedDeadlineMissedStatus)>();
             }
@@ -98,7 +95,7 @@ namespace ElviLor.Enc.Net.Extensions
                     observer.OnNext((w, status));
                 };
                 writer.Writer.OfferedDeadlineMissed += handler;
-                return () => writer.Writer.OfferedDeadlineMissed -= handler;
+                return () => entity.OfferedDeadlineMissed -= handler;
             });
         }
 
@@ -107,7 +104,7 @@ namespace ElviLor.Enc.Net.Extensions
         /// </summary>
         public static IObservable<(AnyDataWriter Writer, OfferedIncompatibleQosStatus Status)> OfferedIncompatibleQos(this IDataWriter writer)
         {
-            if (writer.Writer == null)
+            if (writer.Writer is not { } entity)
             {
                 return Observable.Empty<(AnyDataWriter, OfferedIncompatibleQosStatus)>();
             }
@@ -118,7 +115,7 @@ namespace ElviLor.Enc.Net.Extensions
                     observer.OnNext((w, status));
                 };
                 writer.Writer.OfferedIncompatibleQos += handler;
-                return () => writer.Writer.OfferedIncompatibleQos -= handler;
+                return () => entity.OfferedIncompatibleQos -= handler;
             });
         }
 
@@ -127,7 +124,7 @@ namespace ElviLor.Enc.Net.Extensions
         /// </summary>
         public static IObservable<(AnyDataWriter Writer, PublicationMatchedStatus Status)> PublicationMatched(this IDataWriter writer)
         {
-            if (writer.Writer == null)
+            if (writer.Writer is not { } entity)
             {
                 return Observable.Empty<(AnyDataWriter, PublicationMatchedStatus)>();
             }
@@ -138,7 +135,7 @@ namespace ElviLor.Enc.Net.Extensions
                     observer.OnNext((w, status));
                 };
                 writer.Writer.PublicationMatched += handler;
-                return () => writer.Writer.PublicationMatched -= handler;
+                return () => entity.PublicationMatched -= handler;
             });
         }
 
@@ -147,7 +144,7 @@ namespace ElviLor.Enc.Net.Extensions
         /// </summary>
         public static IObservable<(AnyDataWriter Writer, ReliableReaderActivityChangedStatus Status)> ReliableReaderActivityChanged(this IDataWriter writer)
         {
-            if (writer.Writer == null)
+            if (writer.Writer is not { } entity)
             {
                 return Observable.Empty<(AnyDataWriter, ReliableReaderActivityChangedStatus)>();
             }
@@ -158,7 +155,7 @@ namespace ElviLor.Enc.Net.Extensions
                     observer.OnNext((w, status));
                 };
                 writer.Writer.ReliableReaderActivityChanged += handler;
-                return () => writer.Writer.ReliableReaderActivityChanged -= handler;
+                return () => entity.ReliableReaderActivityChanged -= handler;
             });
         }
 
@@ -168,7 +165,7 @@ namespace ElviLor.Enc.Net.Extensions
         /// </summary>
         public static IObservable<(AnyDataWriter Writer, ReliableWriterCacheChangedStatus Status)> ReliableWriterCacheChanged(this IDataWriter writer)
         {
-            if (writer.Writer == null)
+            if (writer.Writer is not { } entity)
             {
                 return Observable.Empty<(AnyDataWriter, ReliableWriterCacheChangedStatus)>();
             }
@@ -179,7 +176,7 @@ namespace ElviLor.Enc.Net.Extensions
                     observer.OnNext((w, status));
                 };
                 writer.Writer.ReliableWriterCacheChanged += handler;
-                return () => writer.Writer.ReliableWriterCacheChanged -= handler;
+                return () => entity.ReliableWriterCacheChanged -= handler;
             });
         }
 
@@ -189,7 +186,7 @@ namespace ElviLor.Enc.Net.Extensions
         /// </summary>
         public static IObservable<(AnyDataWriter Writer, Cookie Cookie)> SampleRemoved(this IDataWriter writer)
         {
-            if (writer.Writer == null)
+            if (writer.Writer is not { } entity)
             {
                 return Observable.Empty<(AnyDataWriter, Cookie)>();
             }
@@ -202,7 +199,7 @@ namespace ElviLor.Enc.Net.Extensions
                     observer.OnNext((w, cookie));
                 };
                 writer.Writer.SampleRemoved += handler;
-                return () => writer.Writer.SampleRemoved -= handler;
+                return () => entity.SampleRemoved -= handler;
             });
         }
 
@@ -214,7 +211,7 @@ namespace ElviLor.Enc.Net.Extensions
         /// </remarks>
         public static IObservable<(AnyDataWriter Writer, ServiceRequestAcceptedStatus Status)> ServiceRequestAccepted(this IDataWriter writer)
         {
-            if (writer.Writer == null)
+            if (writer.Writer is not { } entity)
             {
                 return Observable.Empty<(AnyDataWriter, ServiceRequestAcceptedStatus)>();
             }
@@ -225,7 +222,7 @@ namespace ElviLor.Enc.Net.Extensions
                     observer.OnNext((w, status));
                 };
                 writer.Writer.ServiceRequestAccepted += handler;
-                return () => writer.Writer.ServiceRequestAccepted -= handler;
+                return () => entity.ServiceRequestAccepted -= handler;
             });
         }
 
@@ -306,8 +303,8 @@ namespace ElviLor.Enc.Net.Extensions
             // The channel is not passed on here, so Write and Flush touch only the DDS writer. The
             // pipeline gets the value exactly once, through WriteAndFlushAsync below, and only
             // after the DDS flush.
-            writer.Write(value);
-            writer.Flush();
+            Write(writer, value);
+            Flush(writer);
             if (channel != null)
             {
                 channel.Pipeline?.WriteAndFlushAsync(value!).SafeFireAndForget();

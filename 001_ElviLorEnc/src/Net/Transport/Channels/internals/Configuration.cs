@@ -11,7 +11,7 @@ using Rti.Dds.Publication;
 using Rti.Dds.Subscription;
 using Rti.Dds.Topics;
 
-using static ElviLor.Enc.Net.Transport.Channels.internals.QosProvider;
+using static ElviLor.Enc.Net.QosResolver;
 
 namespace ElviLor.Enc.Net.Transport.Channels.internals;
 
@@ -160,9 +160,9 @@ internal record DataWriterConfiguration : BaseConfiguration<DataWriterConfigurat
         // An empty topic name means profile lookups ignore this record's topic.
         this.QosResolver = (profile) => {
 
-            return QosProvider.GetDataWriterQos("",profile);
+            return Net.QosResolver.GetDataWriterQos("",profile);
         };
-        this.Qos = QosProvider.GetDataWriterQos();
+        this.Qos = Net.QosResolver.GetDataWriterQos();
     }
 
     public override string ToString() {

@@ -48,8 +48,8 @@ namespace ElviLor.Enc.Net.Transport.Channels.internals
             ParticipantName = participantName;
             // The resolver is stored per record so that WithQos can resolve a named profile with
             // the same provider method family.
-            QosResolver = QosProvider.GetDomainParticipantQos;
-            Qos = QosProvider.GetDomainParticipantQos();
+            QosResolver = Net.QosResolver.GetDomainParticipantQos;
+            Qos = Net.QosResolver.GetDomainParticipantQos();
         }
     }
 
@@ -65,8 +65,8 @@ namespace ElviLor.Enc.Net.Transport.Channels.internals
         {
             // An empty name falls back to "DefaultSubscriber".
             SubscriberName = String.IsNullOrEmpty(subscriberName) ? "DefaultSubscriber" : subscriberName;
-            QosResolver = QosProvider.GetSubscriberQos;
-            Qos = QosProvider.CreateDefaultSubscriberQos();
+            QosResolver = Net.QosResolver.GetSubscriberQos;
+            Qos = Net.QosResolver.CreateDefaultSubscriberQos().WithSubscriberName(builder => builder.Name = SubscriberName);
         }
     }
 
@@ -82,8 +82,8 @@ namespace ElviLor.Enc.Net.Transport.Channels.internals
         {
             // An empty name falls back to "DefaultPublisher".
             PublisherName = String.IsNullOrEmpty(publisherName) ? "DefaultPublisher" : publisherName;
-            QosResolver = QosProvider.GetPublisherQos;
-            Qos = QosProvider.CreateDefaultPublisherQos();
+            QosResolver = Net.QosResolver.GetPublisherQos;
+            Qos = Net.QosResolver.CreateDefaultPublisherQos().WithPublisherName(builder => builder.Name = PublisherName);
         }
 
     }

@@ -11,7 +11,7 @@ namespace ElviLor.Enc.Net.Transport.Channels.internals
     /// DDS 인스턴스의 기본 구현을 제공하는 추상 클래스
     /// DDS 엔티티의 생명주기 관리와 리소스 정리를 담당
     /// </summary>
-    public abstract class DdsInstance : IDdsInstance
+    public abstract class DdsInstance : IDdsInstance, Net.IDdsInstance
     {
         private bool isDisposed;
         /// <summary>
@@ -84,7 +84,7 @@ namespace ElviLor.Enc.Net.Transport.Channels.internals
     /// </summary>
     /// <typeparam name="TKey">사전 키의 타입</typeparam>
     /// <typeparam name="TValue">사전 값의 타입</typeparam>
-    internal class DictionaryRemovalToken<TKey, TValue> : IDisposable where TKey : notnull
+    file class DictionaryRemovalToken<TKey, TValue> : IDisposable where TKey : notnull
     {
         private readonly ConcurrentDictionary<TKey, TValue> _dictionary;
         private readonly TKey _key;
