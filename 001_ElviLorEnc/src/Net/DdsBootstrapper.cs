@@ -63,7 +63,16 @@ public sealed class DdsBootstrapper : AbstractBootstrapper<DdsBootstrapper, IDds
     private readonly ConcurrentQueue<DdsObject> readerActions = [];
 
     public DdsBootstrapper() { }
-    public DdsBootstrapper(DdsBootstrapper bootstrapper) : base(bootstrapper) { }
+    public DdsBootstrapper(DdsBootstrapper bootstrapper) : base(bootstrapper)
+    {
+        _domainID = bootstrapper._domainID;
+        _participant = bootstrapper._participant;
+        topicActions = new(bootstrapper.topicActions);
+        publisherActions = new(bootstrapper.publisherActions);
+        subscriberActions = new(bootstrapper.subscriberActions);
+        writerActions = new(bootstrapper.writerActions);
+        readerActions = new(bootstrapper.readerActions);
+    }
 
     public DdsBootstrapper DomainID(int domainID)
     {
@@ -178,6 +187,7 @@ public sealed class DdsBootstrapper : AbstractBootstrapper<DdsBootstrapper, IDds
 
     protected override void Init(IDdsChannel channel)
     {
+        channel.Configuration?.SetOption(DdsChannelOption.DomainID, _domainID);
         base.Init(channel);
         if (this._participant != null)
         {

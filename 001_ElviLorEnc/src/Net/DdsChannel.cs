@@ -71,16 +71,18 @@ public class DdsChannel : AbstractChannel, IDdsChannel, IParticipantUpdater, IDi
                 return TaskEx.FromException(cause);
             }
 
-            // This task is never completed by the code shown, so awaiting it does not finish.
-            var promise = new TaskCompletionSource();
-            return promise.Task;
-
+            // The sample itself goes to DDS through the writer; the pipeline write is done here.
+            return TaskEx.Completed;
         }
 
         protected override void Flush0()
         {
             return;
         }
+    }
+
+    protected interface IDdsChannelUnsafe : IChannelUnsafe
+    {
     }
 
     /// <summary>
