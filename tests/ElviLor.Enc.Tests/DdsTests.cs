@@ -29,7 +29,7 @@ public sealed class Sample : IEquatable<Sample>
     public override int GetHashCode() => HashCode.Combine(Id, Name);
 }
 
-/// <summary>Counts the messages written into the pipeline, flushed or not.</summary>
+/// <summary>Counts the messages written into the pipeline (WriteAndFlushAsync comes through WriteAsync).</summary>
 internal sealed class WriteCounter : ChannelHandlerAdapter
 {
     public int Writes;
@@ -38,12 +38,6 @@ internal sealed class WriteCounter : ChannelHandlerAdapter
     {
         Interlocked.Increment(ref Writes);
         return base.WriteAsync(context, message);
-    }
-
-    public override Task WriteAndFlushAsync(IChannelHandlerContext context, object message)
-    {
-        Interlocked.Increment(ref Writes);
-        return base.WriteAndFlushAsync(context, message);
     }
 }
 
