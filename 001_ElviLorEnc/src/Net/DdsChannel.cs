@@ -1,7 +1,4 @@
 using ElviLor.Enc.Common;
-using ElviLor.Enc.Common.Concurrent;
-using ElviLor.Enc.Common.Logging;
-using ElviLor.Enc.Net.LoggerExtensions;
 using Rti.Dds.Subscription;
 using ElviLor.Enc.Net.Transport.Channels.internals;
 
@@ -74,16 +71,18 @@ public class DdsChannel : AbstractChannel, IDdsChannel, IParticipantUpdater, IDi
                 return TaskEx.FromException(cause);
             }
 
-            // This task is never completed by the code shown, so awaiting it does not finish.
-            var promise = new TaskCompletionSource();
-            return promise.Task;
-
+            // The sample itself goes to DDS through the writer; the pipeline write is done here.
+            return TaskEx.Completed;
         }
 
         protected override void Flush0()
         {
             return;
         }
+    }
+
+    protected interface IDdsChannelUnsafe : IChannelUnsafe
+    {
     }
 
     /// <summary>
