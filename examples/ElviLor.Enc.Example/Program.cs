@@ -3,6 +3,7 @@
 using System.Net;
 using System.Text;
 using ElviLor.Enc.Net;
+using ElviLor.Enc.Net.Extensions;
 
 // The library logs to the console by default; this example prints only what it does.
 ElviLor.Enc.Common.LoggerConfiguration.Instance.Targets = ElviLor.Enc.Common.LoggerTarget.None;
@@ -39,6 +40,20 @@ await new TransportChannelBootstrapper().Group(loop).Handler(datagram).Transport
 await channelA.WriteAndFlushAsync(Encoding.UTF8.GetBytes("hello over UDP"));
 Console.WriteLine($"UDP datagram: {await datagram.NextAsync()}");
 
+// DDS: a writer and a reader of one topic, on the in-process stand-in of RTI Connext. The reader's
+// samples go into the channel's pipeline, where the handler prints them.
+var ddsSample = new TextReceiver();
+var dds = (DdsChannel)(await new DdsBootstrapper().Group(loop).Handler(ddsSample).DomainID(7)
+    .RegisterTopic(new DdsTopic<Greeting> { TopicName = "Greetings" })
+    .RegisterDataWriter(new DdsWriter<Greeting> { TopicName = "Greetings" })
+    .RegisterDataReader(new DdsReader<Greeting> { TopicName = "Greetings" })
+    .StartAsync())!;
+using (dds.GetSubscriber()!.GetOrCreateDataReader(TopicKey.Create(typeof(Greeting), "Greetings")).DataAvailable<Greeting>(dds).Subscribe())
+{
+    dds.Write(new Greeting("hello over DDS"), "Greetings");
+    Console.WriteLine($"DDS sample: {await ddsSample.NextAsync()}");
+}
+
 // Serial: with a port name, echo what arrives on it until Enter is pressed.
 if (args.Length > 0)
 {
@@ -49,13 +64,29 @@ if (args.Length > 0)
     serial.Dispose();
 }
 
+dds.Dispose();
 client.Dispose();
 server.Dispose();
 udpA.Dispose();
 udpB.Dispose();
 await loop.ShutdownGracefullyAsync(TimeSpan.Zero, TimeSpan.FromSeconds(1));
 
-/// <summary>Hands on each byte message it reads as text.</summary>
+/// <summary>A DDS sample: readers hand on copies, made with its copy constructor.</summary>
+sealed class Greeting : IEquatable<Greeting>
+{
+    public Greeting() { }
+    public Greeting(string text) => Text = text;
+    public Greeting(Greeting other) => Text = other.Text;
+
+    public string Text { get; set; } = "";
+
+    public bool Equals(Greeting? other) => other?.Text == Text;
+    public override bool Equals(object? obj) => Equals(obj as Greeting);
+    public override int GetHashCode() => Text.GetHashCode();
+    public override string ToString() => Text;
+}
+
+/// <summary>Hands on each message it reads as text.</summary>
 sealed class TextReceiver : ChannelHandlerAdapter
 {
     private readonly System.Threading.Channels.Channel<string> _texts = System.Threading.Channels.Channel.CreateUnbounded<string>();
@@ -67,6 +98,7 @@ sealed class TextReceiver : ChannelHandlerAdapter
             _texts.Writer.TryWrite(Encoding.UTF8.GetString(buffer.WrittenSpan[buffer.ReaderIndex..]));
             buffer.Release();
         }
+        else _texts.Writer.TryWrite(message.ToString()!);
     }
 
     public async Task<string> NextAsync() => await _texts.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(5));

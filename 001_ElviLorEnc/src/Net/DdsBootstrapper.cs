@@ -62,7 +62,7 @@ public sealed class DdsBootstrapper : AbstractBootstrapper<DdsBootstrapper, IDds
     private readonly ConcurrentQueue<DdsObject> writerActions = [];
     private readonly ConcurrentQueue<DdsObject> readerActions = [];
 
-    public DdsBootstrapper() { }
+    public DdsBootstrapper() => ChannelFactory(() => new DdsChannel());
     public DdsBootstrapper(DdsBootstrapper bootstrapper) : base(bootstrapper)
     {
         _domainID = bootstrapper._domainID;
