@@ -13,10 +13,10 @@ public abstract class DdsObject
     internal abstract void Build(DomainParticipantInstance? instance);
 }
 
-/// <summary>A topic registration; empty names take the defaults of TopicKey.Create.</summary>
-public abstract class DdsTopic : DdsObject
+/// <summary>A registration of the topic its names give; empty names take the defaults of TopicKey.Create.</summary>
+public abstract class DdsTopicObject : DdsObject
 {
-    protected DdsTopic(Type dataType) => DataType = dataType;
+    protected DdsTopicObject(Type dataType) => DataType = dataType;
 
     public Type DataType { get; }
 
@@ -27,33 +27,14 @@ public abstract class DdsTopic : DdsObject
     public TopicKey TopicKey => TopicKey.Create(DataType, TopicName, TypeName);
 }
 
-/// <summary>A reader registration of the topic its names give.</summary>
-public abstract class DdsReader : DdsObject
-{
-    protected DdsReader(Type dataType) => DataType = dataType;
+/// <summary>A topic registration.</summary>
+public abstract class DdsTopic(Type dataType) : DdsTopicObject(dataType);
 
-    public Type DataType { get; }
+/// <summary>A reader registration.</summary>
+public abstract class DdsReader(Type dataType) : DdsTopicObject(dataType);
 
-    public string TopicName { get; init; } = "";
-
-    public string TypeName { get; init; } = "";
-
-    public TopicKey TopicKey => TopicKey.Create(DataType, TopicName, TypeName);
-}
-
-/// <summary>A writer registration of the topic its names give.</summary>
-public abstract class DdsWriter : DdsObject
-{
-    protected DdsWriter(Type dataType) => DataType = dataType;
-
-    public Type DataType { get; }
-
-    public string TopicName { get; init; } = "";
-
-    public string TypeName { get; init; } = "";
-
-    public TopicKey TopicKey => TopicKey.Create(DataType, TopicName, TypeName);
-}
+/// <summary>A writer registration.</summary>
+public abstract class DdsWriter(Type dataType) : DdsTopicObject(dataType);
 
 /// <summary>
 /// Typed writer registration. The publisher is looked up or created by PublisherName before the
