@@ -55,7 +55,7 @@ public class DdsTests : IDisposable
     }
 
     private DdsBootstrapper Bootstrapper(int domain, IChannelHandler handler)
-        => new DdsBootstrapper().Group(_loop).Handler(handler).Channel<DdsChannel>().DomainID(domain);
+        => new DdsBootstrapper().Group(_loop).Handler(handler).DomainID(domain);
 
     private async Task<DdsChannel> StartAsync(DdsBootstrapper bootstrapper)
     {

@@ -255,7 +255,7 @@ public abstract class AbstractChannel : IChannel
             }
 
             var promise = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            _outboundBuffer.AddMessage(message, message is IByteBuffer buffer ? buffer.ReadableBytes : 0, promise);
+            _outboundBuffer.AddMessage(message, promise);
             return promise.Task;
         }
 

@@ -9,20 +9,15 @@ public sealed class ChannelOutboundBuffer
     private readonly object _sync = new();
     private readonly Queue<(object Message, TaskCompletionSource Promise)> _unflushed = new();
     private readonly Queue<(object Message, TaskCompletionSource Promise)> _flushed = new();
-    private long _pendingBytes;
-
-    /// <summary>Bytes added and not yet reported written through <see cref="RemoveBytes"/>.</summary>
-    public long TotalPendingWriteBytes => Interlocked.Read(ref _pendingBytes);
 
     public object? Current
     {
         get { lock (_sync) return _flushed.TryPeek(out var entry) ? entry.Message : null; }
     }
 
-    public void AddMessage(object message, int size, TaskCompletionSource promise)
+    public void AddMessage(object message, TaskCompletionSource promise)
     {
         lock (_sync) _unflushed.Enqueue((message, promise));
-        Interlocked.Add(ref _pendingBytes, size);
     }
 
     public void AddFlush()
@@ -52,8 +47,13 @@ public sealed class ChannelOutboundBuffer
         return true;
     }
 
-    /// <summary>Counts bytes of the current message as written; the writer advances the message itself.</summary>
-    public void RemoveBytes(long writtenBytes) => Interlocked.Add(ref _pendingBytes, -writtenBytes);
+    /// <summary>
+    /// Reports bytes of the current message as written. The writer advances the message itself
+    /// and removes it when done, so nothing is kept per byte.
+    /// </summary>
+    public void RemoveBytes(long writtenBytes)
+    {
+    }
 
     /// <summary>Fails and releases every message still held, flushed or not.</summary>
     public void FailAll(Exception cause)
