@@ -1,3 +1,6 @@
+using DotNetty.Common;
+using DotNetty.Common.Internal;
+
 namespace ElviLor.Enc.Net;
 
 /// <summary>
@@ -17,7 +20,7 @@ internal sealed class RecyclableQueue : CompatibleConcurrentQueue<object>
     /// </summary>
     public void Recycle()
     {
-        ((IQueue<object>)this).Clear();
+        ((DotNetty.Common.Internal.IQueue<object>)this).Clear();
         // A null handle skips returning it to the pool.
         this.handle?.Release(this);
     }
