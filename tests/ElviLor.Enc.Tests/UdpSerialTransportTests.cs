@@ -117,10 +117,11 @@ public class UdpSerialTransportTests : IDisposable
         var name = $"/tmp/elvilor-pty-{Guid.NewGuid():N}";
         using var socat = Process.Start(new ProcessStartInfo("socat",
             $"-d -d pty,raw,echo=0,link={name}A pty,raw,echo=0,link={name}B") { RedirectStandardError = true })!;
+        SerialTransport? transport = null;
         try
         {
             await Wait.UntilAsync(() => File.Exists(name + "A") && File.Exists(name + "B"));
-            var transport = Track(SerialBuilder.Create().WithPortName(name + "A").Build());
+            transport = SerialBuilder.Create().WithPortName(name + "A").Build();
             var collector = new Collector();
             var channel = await StartAsync(transport, collector);
             using var other = new SerialPort(name + "B");
@@ -136,6 +137,8 @@ public class UdpSerialTransportTests : IDisposable
         }
         finally
         {
+            // The port closes before its pseudo-terminal goes away.
+            transport?.Dispose();
             socat.Kill();
             socat.WaitForExit(5000);
             File.Delete(name + "A");
