@@ -295,13 +295,6 @@ public class DefaultChannelPipeline : IChannelPipeline
             return context.Channel.Unsafe.WriteAsync(message);
         }
 
-        public override Task WriteAndFlushAsync(IChannelHandlerContext context, object message)
-        {
-            var task = WriteAsync(context, message);
-            Flush(context);
-            return task;
-        }
-
         public override void Flush(IChannelHandlerContext context)
         {
             if (context.Transport is { } transport) (transport as ITransportInternal)?.Flush();
