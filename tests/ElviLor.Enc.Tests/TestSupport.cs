@@ -15,7 +15,7 @@ public sealed class Collector : ChannelHandlerAdapter
 
     public override void ChannelActive(IChannelHandlerContext context)
     {
-        lock (Events) Events.Add("active");
+        lock (Events) Events.Add(context.Channel.EventLoop.IsEventLoop ? "active" : "active off the loop");
         base.ChannelActive(context);
     }
 
@@ -27,6 +27,7 @@ public sealed class Collector : ChannelHandlerAdapter
 
     public override void ChannelRead(IChannelHandlerContext context, object message)
     {
+        lock (Events) Events.Add("read");
         if (message is IReadOnlyRentedBuffer<byte> buffer)
         {
             _received.Writer.TryWrite(Encoding.UTF8.GetString(buffer.WrittenSpan[buffer.ReaderIndex..]));

@@ -202,6 +202,17 @@ public abstract class AbstractTransport<TTransport> : AbstractTransport, ITransp
         TaskScheduler.Default);
     }
 
+    /// <summary>
+    /// Takes no more received data and disposes once the receive loop has handed on what is
+    /// queued, so data read before a peer's close reaches the pipeline before ChannelInactive.
+    /// </summary>
+    protected void DisposeAfterReceived()
+    {
+        ReceiveChannel.Writer.TryComplete();
+        (_receiveLoopTask ?? Task.CompletedTask).ContinueWith(static (_, state) => ((IDisposable)state!).Dispose(), this,
+            CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+    }
+
     private Task? _sendLoopTask;
     private Task? _receiveLoopTask;
     /// <summary>

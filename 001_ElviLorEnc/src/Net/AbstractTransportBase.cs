@@ -126,12 +126,19 @@ public abstract class AbstractTransport : ITransport, ITransportInternal, IClosa
         else eventLoop.Execute(callback, instance, operation);
     }
 
-    protected void FireActive() => InvokeTransportContext(() =>
+    /// <summary>
+    /// Only a channel registered before this call hears ChannelActive from here; one that registers
+    /// later, even from an Active handler, fires it itself when it registers.
+    /// </summary>
+    protected void FireActive()
     {
-        Active?.Invoke(this);
-        // A channel not registered yet fires ChannelActive itself when it registers.
-        if (TransportChannel is { Registered: true } channel) channel.Pipeline.FireChannelActive();
-    });
+        var registered = TransportChannel is { Registered: true } ? TransportChannel : null;
+        InvokeTransportContext(() =>
+        {
+            Active?.Invoke(this);
+            registered?.Pipeline.FireChannelActive();
+        });
+    }
 
     protected void FireInactive() => InvokeTransportContext(() =>
     {

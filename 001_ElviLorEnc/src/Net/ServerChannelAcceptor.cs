@@ -79,8 +79,8 @@ public class ServerChannelAcceptor(Action<IChannel>? childInitializer = null)
     {
         if (!child.Registered || child.EventLoop is not { } eventLoop) return;
 
-        if (eventLoop.IsEventLoop) child.DeregisterAsync();
-        else ((IExecutor)eventLoop).Execute(static state => ((IChannel)state!).DeregisterAsync(), child);
+        if (eventLoop.IsEventLoop) child.Pipeline.DeregisterAsync();
+        else ((IExecutor)eventLoop).Execute(static state => ((IChannel)state!).Pipeline.DeregisterAsync(), child);
     }
 
     private static void Fail(IChannel child, Exception exception) =>

@@ -165,7 +165,7 @@ public class TcpTransport : SocketTransport<TcpTransport>, IConnectable
 
 			if (processDisconnect)
 			{
-				Dispose();
+				DisposeAfterReceived();
 			}
 			else if (this.ReadPending && this.AutoRead)
 			{
