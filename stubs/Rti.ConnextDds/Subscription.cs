@@ -108,7 +108,8 @@ namespace Rti.Dds.Subscription {
             handler?.Invoke(this, new());
         }
 
-        public QueryCondition CreateQueryCondition(Filter filter, DataState state) => new(filter);
+        public QueryCondition CreateQueryCondition(Filter filter, DataState state)
+            => new(filter.Validate(GetType().GetGenericArguments()[0]));
 
         internal abstract void Receive(object sample);
 
@@ -196,6 +197,31 @@ namespace Rti.Dds.Subscription {
 
         [GeneratedRegex(@"'[^']*'|<>|<=|>=|[=<>]|[^\s=<>']+")]
         private static partial Regex Token();
+
+        /// <summary>
+        /// Throws unless the expression is comparisons of members of the sample type, with operators
+        /// evaluated here, joined by AND or OR, and each %n is below the parameter count.
+        /// </summary>
+        internal Filter Validate(Type sampleType) {
+            var tokens = Token().Matches(Expression).Select(m => m.Value).ToList();
+            string[] operators = ["=", "<>", "<", ">", "<=", ">="];
+            for (int i = 0; i < tokens.Count; i++) {
+                var token = tokens[i];
+                var valid = (i % 4) switch {
+                    0 => sampleType.GetProperty(token) is not null || sampleType.GetField(token) is not null,
+                    1 => operators.Contains(token),
+                    2 => token.StartsWith('%')
+                        ? int.TryParse(token[1..], NumberStyles.None, CultureInfo.InvariantCulture, out var n) && n < Parameters.Length
+                        : !operators.Contains(token),
+                    _ => token.Equals("AND", StringComparison.OrdinalIgnoreCase) || token.Equals("OR", StringComparison.OrdinalIgnoreCase),
+                };
+                if (!valid)
+                    throw new ArgumentException($"Invalid filter expression {Expression} at {token}", nameof(Expression));
+            }
+            if (tokens.Count % 4 != 3 && tokens.Count > 0)
+                throw new ArgumentException($"Incomplete filter expression {Expression}", nameof(Expression));
+            return this;
+        }
 
         internal bool Matches(object sample) {
             var tokens = Token().Matches(Expression).Select(m => m.Value).ToList();

@@ -59,7 +59,7 @@ namespace Rti.Dds.Topics {
 
     public sealed class ContentFilteredTopic<T> : AnyContentFilteredTopic, ITopicDescription {
         internal ContentFilteredTopic(DomainParticipant participant, string name, Topic<T> relatedTopic, Filter filter)
-            : base(participant, name, relatedTopic, filter) { }
+            : base(participant, name, relatedTopic, filter.Validate(typeof(T))) { }
     }
 
     public sealed record TopicQos;

@@ -109,6 +109,23 @@ public class DdsTests : IDisposable
     }
 
     [Fact]
+    public async Task BadFilterFailsWhenCreatedAndOtherReadersKeepReceiving()
+    {
+        var channel = await StartAsync(Bootstrapper(91, new Collector()));
+        var topic = channel.GetTopic<Sample>(T1)!;
+        var plain = channel.GetSubscriber()!.GetOrCreateDataReader(T1);
+        var received = Received(plain);
+
+        var unknownMember = Assert.Throws<InvalidOperationException>(() => topic.WithFilter("BadMember", "Temperature > 5"));
+        Assert.IsType<ArgumentException>(unknownMember.InnerException);
+        Assert.Throws<InvalidOperationException>(() => topic.WithFilter("Malformed", "Id >"));
+        Assert.Throws<ArgumentException>(() => plain.CreateQueryCondition("Id > %1", "5"));
+
+        Assert.True(channel.Write(new Sample(1, "a"), "T1"));
+        Assert.Equal(new Sample(1, "a"), Assert.Single(received));
+    }
+
+    [Fact]
     public async Task EntitiesAndQosComeFromChannelAndGoWithIt()
     {
         var channel = await StartAsync(Bootstrapper(84, new Collector()));
