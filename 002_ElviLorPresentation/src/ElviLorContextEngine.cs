@@ -19,7 +19,8 @@ namespace ElviLorPresentation
         }
 
         /// <summary>
-        /// A size of 0 or less, as before layout, is ignored.
+        /// A size of 0 or less, as before layout, is ignored. The first valid size makes the chart
+        /// ready to draw and raises OnStartup.
         /// </summary>
         public unsafe void SetChartSize(int width, int height)
         {
@@ -27,9 +28,14 @@ namespace ElviLorPresentation
             {
                 return;
             }
+            bool firstSize = mWidth == 0;
             mWidth = width;
             mHeight = height;
             EncNative.ChartSetSize(m_iChart, width, height);
+            if (firstSize)
+            {
+                raise_OnStartup(this, EventArgs.Empty);
+            }
         }
 
         public override unsafe bool CopyToControl(byte* buffer, uint stride, uint height)
