@@ -204,13 +204,18 @@ public abstract class AbstractTransport<TTransport> : AbstractTransport, ITransp
 
     /// <summary>
     /// Takes no more received data and disposes once the receive loop has handed on what is
-    /// queued, so data read before a peer's close reaches the pipeline before ChannelInactive.
+    /// queued, so data read before a peer's close reaches the pipeline before ChannelInactive. The
+    /// disposal is queued on the event loop behind the reads the receive loop queued there.
     /// </summary>
     protected void DisposeAfterReceived()
     {
         ReceiveChannel.Writer.TryComplete();
-        (_receiveLoopTask ?? Task.CompletedTask).ContinueWith(static (_, state) => ((IDisposable)state!).Dispose(), this,
-            CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+        (_receiveLoopTask ?? Task.CompletedTask).ContinueWith(static (_, state) =>
+        {
+            var self = (AbstractTransport<TTransport>)state!;
+            if (self.EventLoop is { } loop) loop.Execute(self.Dispose);
+            else self.Dispose();
+        }, this, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
     }
 
     private Task? _sendLoopTask;
