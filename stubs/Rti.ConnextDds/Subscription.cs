@@ -198,12 +198,14 @@ namespace Rti.Dds.Subscription {
         [GeneratedRegex(@"'[^']*'|<>|<=|>=|[=<>]|[^\s=<>']+")]
         private static partial Regex Token();
 
+        private List<string> Tokens() => Token().Matches(Expression).Select(m => m.Value).ToList();
+
         /// <summary>
         /// Throws unless the expression is comparisons of members of the sample type, with operators
         /// evaluated here, joined by AND or OR, and each %n is below the parameter count.
         /// </summary>
         internal Filter Validate(Type sampleType) {
-            var tokens = Token().Matches(Expression).Select(m => m.Value).ToList();
+            var tokens = Tokens();
             string[] operators = ["=", "<>", "<", ">", "<=", ">="];
             for (int i = 0; i < tokens.Count; i++) {
                 var token = tokens[i];
@@ -224,7 +226,7 @@ namespace Rti.Dds.Subscription {
         }
 
         internal bool Matches(object sample) {
-            var tokens = Token().Matches(Expression).Select(m => m.Value).ToList();
+            var tokens = Tokens();
             if (tokens.Count == 0)
                 return true;
             bool any = false, all = true;

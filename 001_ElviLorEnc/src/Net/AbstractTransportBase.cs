@@ -132,7 +132,7 @@ public abstract class AbstractTransport : ITransport, ITransportInternal, IClosa
     /// </summary>
     protected void FireActive()
     {
-        var registered = TransportChannel is { Registered: true } ? TransportChannel : null;
+        var registered = TransportChannel is { Registered: true } channel ? channel : null;
         InvokeTransportContext(() =>
         {
             Active?.Invoke(this);
