@@ -226,6 +226,20 @@ public class CodecTests : IDisposable
         Assert.Single(after.OfType<OperationCanceledException>());
     }
 
+    [Fact]
+    public async Task RemovedRecorderFinishesItsPendingWritesFirst()
+    {
+        var recording = new ObjectToBinaryTransformation(new MarshalCodec());
+        recording.AddRecorder(new BinaryRecorderSchema { TargetType = typeof(Ping), SavePath = _dir, IsRecording = true });
+        var pipeline = new DefaultTransportChannel(new TcpTransport()).Pipeline.AddLast(recording, new Collector());
+
+        for (var i = 0; i < 50; i++) pipeline.FireChannelRead(new Ping(i));
+        Assert.True(recording.RemoveRecorder(typeof(Ping)));
+
+        var file = Assert.Single(Directory.GetFiles(_dir));
+        await Wait.UntilAsync(() => new FileInfo(file).Length == 50 * Frame(0).Length);
+    }
+
     public static TheoryData<byte[], int, int> FramingCases => new()
     {
         // A header not yet complete: nothing is read, the bytes wait for more.

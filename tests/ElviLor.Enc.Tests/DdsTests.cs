@@ -29,6 +29,8 @@ public sealed class Sample : IEquatable<Sample>
     public override int GetHashCode() => HashCode.Combine(Id, Name);
 }
 
+public sealed record OtherSample(int Id);
+
 /// <summary>Counts the messages written into the pipeline (WriteAndFlushAsync comes through WriteAsync).</summary>
 internal sealed class WriteCounter : ChannelHandlerAdapter
 {
@@ -141,6 +143,17 @@ public class DdsTests : IDisposable
         Assert.True(subscriber.SetQos("Lib::Reliable"));
         Assert.NotNull(QosResolver.GetDataWriterQos("T1", "Lib::Reliable"));
         Assert.NotNull(Net.Transport.Channels.internals.QosProvider.GetTopicQos("T1", "Lib::Reliable"));
+        Assert.Throws<InvalidOperationException>(() => channel.GetDataWriter<OtherSample>(T1, publisherName: "P1"));
+        try
+        {
+            QosResolver.Initialize("file:///qos.xml", "Lib", "Reliable");
+            Assert.Equal("Lib::Reliable", QosResolver.DefaultDataWriterQosProfile);
+        }
+        finally
+        {
+            QosResolver.Initialize("file:///qos.xml");
+            QosResolver.Initialize();
+        }
 
         channel.Dispose();
 

@@ -23,7 +23,14 @@ public class UtilityTests
 
         public string Describe<TTag>(int times) => $"{typeof(TTag).Name}:{Value}x{times * Count}";
 
+        public void Scale(ref int times) => times *= Count;
+
         public bool Equals(Holder<T>? other) => other is not null && Equals(Value, other.Value) && Count == other.Count;
+    }
+
+    public class Plain
+    {
+        public List<int> Values { get; set; } = [];
     }
 
     [Fact]
@@ -33,6 +40,7 @@ public class UtilityTests
         Assert.Throws<ArgumentException>(() => Validation.NotNullOrWhiteSpace(" \t"));
         Assert.True(DoubleUtil.Equals(0.1 + 0.2, 0.3));
         Assert.Equal(-1, DoubleUtil.Compare(1.0, 1.1));
+        Assert.Single(new HashSet<double>(new DoubleComparer()) { 1e6, 1e6 + 1e-5 });
 
         var map = new ConcurrentDictionary<string, int> { ["a"] = 1 };
         var removed = new List<int>();
@@ -67,10 +75,20 @@ public class UtilityTests
             .Instance(holder)
             .Call<string>(2);
         var copy = ElviLor.Enc.Net.Extensions.DataExtensions.Clone(holder);
+        // Without BindingFlags public instance members are found; a ref argument is accepted.
+        var plainHolder = (Holder<int>)ConstructorBuilderFactory.Create(typeof(Holder<int>)).New();
+        object[] scaled = [5];
+        MethodBuilderFactory.Create(typeof(Holder<int>), nameof(Holder<int>.Scale)).Instance(holder).Call(scaled);
+        var plain = new Plain { Values = [1, 2] };
+        var plainCopy = ElviLor.Enc.Common.DataExtensions.Clone(plain);
 
         Assert.Equal("String:7x6", described);
         Assert.NotSame(holder, copy);
         Assert.True(holder.Equals(copy));
+        Assert.Equal(0, plainHolder.Count);
+        Assert.Equal(15, scaled[0]);
+        Assert.NotSame(plain.Values, plainCopy.Values);
+        Assert.Equal([1, 2], plainCopy.Values);
     }
 
     [Fact]
@@ -89,5 +107,25 @@ public class UtilityTests
 
         Assert.Equal([1, 2, 3], first);
         Assert.Equal([1, 2, 3], second);
+    }
+
+    [Fact]
+    public void ItemsLeftWhenDisposeTimesOutGoToTheDropHandlerOnly()
+    {
+        var handled = new List<int>();
+        var dropped = new List<int>();
+        using var release = new ManualResetEventSlim();
+        var queue = new AsyncBufferedQueue<int>();
+        queue.RegisterHandler(new ActionHandler<int>("slow", i => { release.Wait(5000); lock (handled) handled.Add(i); return Task.CompletedTask; }));
+        // The first drop lets the slow handler finish while the rest are still being dropped.
+        queue.DropHandler = i => { lock (dropped) dropped.Add(i); release.Set(); Thread.Sleep(300); };
+        queue.Post(1);
+        queue.Post(2);
+        queue.Post(3);
+
+        queue.Dispose();
+
+        Assert.Equal([2, 3], dropped);
+        lock (handled) Assert.Equal([1], handled);
     }
 }

@@ -16,7 +16,8 @@ namespace ElviLor.Enc.Common
 
         public Type[] ArgumentType { get; private set; } = Type.EmptyTypes;
 
-        public BindingFlags Binding { get; private set; }
+        public BindingFlags Binding { get; private set; } =
+            System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance;
 
         public IConstructorBuilder Generic(params Type[] genericType)
         {
@@ -71,9 +72,8 @@ namespace ElviLor.Enc.Common
                         throw new InvalidOperationException("Generic type definition requires Generic(...) type arguments");
                 }
 
-                // Binding defaults to no flags; without Instance and Public or NonPublic set
-                // through BindingFlags, the lookup finds no constructor and the exception below is
-                // thrown.
+                // Binding defaults to public instance constructors, as with
+                // Type.GetConstructor(types).
                 constructorInfo = targetType.GetConstructor(Binding, ArgumentType);
                 if (constructorInfo == null)
                     throw new MissingMethodException($"Constructor not found for type {targetType}");

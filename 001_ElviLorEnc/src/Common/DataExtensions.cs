@@ -22,6 +22,9 @@ public static class DataExtensions
 
         // Uses the runtime type, so a derived instance is copied as its own type, not just T.
         var type = source.GetType();
+        // A type without a public copy constructor is copied through JSON.
+        if (type.GetConstructor([type]) is null)
+            return (T)JsonSerializer.Deserialize(JsonSerializer.Serialize(source, type), type)!;
         var instance = new ConstructorBuilder(type)
             .Arguments(type)
             .BindingFlags(BindingFlags.Public | BindingFlags.Instance)

@@ -44,8 +44,10 @@ namespace ElviLor.Enc.Common
                 _currentFileProvider?.Dispose();
                 _currentFileProvider = null;
 
-                // 创建新的工厂实例
+                // 创建新的工厂实例，并释放旧工厂及其Provider
+                var oldFactory = _currentFactory;
                 _currentFactory = CreateConfiguredFactory();
+                oldFactory?.Dispose();
             }
         }
         // 创建预配置的LoggerFactory

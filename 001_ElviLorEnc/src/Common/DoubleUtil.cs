@@ -133,17 +133,9 @@ public class DoubleComparer : EqualityComparer<double>, IComparer<double>
         if (double.IsNegativeInfinity(obj))
             return int.MinValue;
 
-        // Buckets by tolerance steps. Example with 1e-10: 3.00000000004 gives about 30000000000.4,
-        // rounding to 30000000000. Two values within tolerance can still round to neighbouring
-        // buckets, so equal values do not always share a hash.
-        var rounded = obj / _tolerance;
-        // Guards the long cast, which is undefined for out-of-range doubles.
-        if (rounded > long.MaxValue)
-            return int.MaxValue;
-
-        if (rounded < long.MinValue)
-            return int.MinValue;
-
-        return ((long)Math.Round(rounded)).GetHashCode();
+        // Equality within a tolerance chains from any finite value to any other (each double
+        // equals its neighbour), so no bucketing keeps every equal pair in one bucket: all finite
+        // values share one hash and Equals decides.
+        return 0;
     }
 }

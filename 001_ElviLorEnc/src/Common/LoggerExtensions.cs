@@ -243,7 +243,7 @@ namespace ElviLor.Enc.Common
                 string s => s,
                 DateTime dt => dt.ToString("yyyy-MM-dd HH:mm:ss.fff", formatProvider),
                 DateTimeOffset dto => dto.ToString("yyyy-MM-dd HH:mm:ss.fff zzz", formatProvider),
-                TimeSpan ts => ts.ToString(@"hh\:mm\:ss\.fff", formatProvider),
+                TimeSpan ts => (ts < TimeSpan.Zero ? "-" : "") + ts.ToString(ts.Days != 0 ? @"d\.hh\:mm\:ss\.fff" : @"hh\:mm\:ss\.fff", formatProvider),
                 System.Collections.IEnumerable enumerable when value is not string
                     => $"[{string.Join(", ", enumerable.Cast<object?>().Select(o => FormatValue(o, formatProvider)))}]",
                 IFormattable formattable => formattable.ToString(null, formatProvider),

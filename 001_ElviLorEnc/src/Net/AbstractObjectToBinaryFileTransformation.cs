@@ -60,13 +60,21 @@ namespace ElviLor.Enc.Net
             var type = message.GetType();
             // Lookup is by exact type, so subclasses of a registered type are not recorded.
             var recorder = GetRecorder(type);
-            if (recorder != null && recorder.IsRecording) {
-                var encoded = this.Encode(message);
-                await recorder.RecordAsync(encoded.AsMemory()).ConfigureAwait(false);
-            }
-            // Forwarded after the record write completes; unrecorded messages are forwarded
-            // immediately.
+            var encoded = recorder != null && recorder.IsRecording ? this.Encode(message) : null;
+            // Forwarded before the record write, so messages keep their order whether or not they
+            // are recorded.
             context.FireChannelRead(message);
+            if (encoded == null) {
+                return;
+            }
+            // A failed write is reported to the pipeline; the encoded buffer is released either way.
+            try {
+                await recorder.RecordAsync(encoded.AsMemory()).ConfigureAwait(false);
+            } catch (Exception e) {
+                context.FireExceptionCaught(e);
+            } finally {
+                encoded.Release();
+            }
         }
     }
 }

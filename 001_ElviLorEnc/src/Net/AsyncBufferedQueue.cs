@@ -54,8 +54,8 @@ namespace ElviLor.Enc.Net
                 // 1단계: 데이터가 있을 때까지 비동기로 대기 (채널 종료 시 루프 종료)
                 while (!token.IsCancellationRequested && await _queue.Reader.WaitToReadAsync(token).ConfigureAwait(false))
                 {
-                    // 2단계: 데이터가 쌓여 있는 만큼 계속해서 꺼내서 처리
-                    while (_queue.Reader.TryRead(out var item))
+                    // 2단계: 데이터가 쌓여 있는 만큼 계속해서 꺼내서 처리 (취소 후에는 Dispose가 남은 항목을 가져감)
+                    while (!token.IsCancellationRequested && _queue.Reader.TryRead(out var item))
                     {
                         // Each item goes to every handler in turn, awaited one after another; a
                         // handler added or removed meanwhile may or may not see the current item.

@@ -22,11 +22,13 @@ namespace ElviLor.Enc.Net
         readonly BufferBlock<object> _queue = new BufferBlock<object>();
         readonly IConnectableObservable<object> _source;
         readonly CancellationTokenSource _cancellationTokenSource;
+        readonly EventLoopScheduler _ownScheduler;
 
         public ObservableTransformation(IScheduler scheduler = null)
         {
-            // Without a scheduler, a dedicated EventLoopScheduler thread drains the queue.
-            scheduler ??= new EventLoopScheduler();
+            // Without a scheduler, a dedicated EventLoopScheduler thread drains the queue; it is
+            // disposed with this transformation.
+            scheduler ??= _ownScheduler = new EventLoopScheduler();
             this._cancellationTokenSource = new CancellationTokenSource();
             _source = GetObservable()
                      .SubscribeOn(scheduler)
@@ -78,8 +80,12 @@ namespace ElviLor.Enc.Net
 
         public void Dispose()
         {
+            // Cancelling and completing the queue end the drain loop before the token source goes.
+            _cancellationTokenSource.Cancel();
+            _queue.Complete();
             _token.Dispose();
             _cancellationTokenSource.Dispose();
+            _ownScheduler?.Dispose();
         }
     }
 

@@ -426,7 +426,11 @@ public class PublisherInstance
                     throw new InvalidOperationException($"Failed to create DataWriter with key {key}: {ex.Message}",
                         ex);
                 }
-            }) as DataWriterInstance<T>;
+            }) as DataWriterInstance<T>
+            // GetOrAdd skips the factory for a key already held, so a writer of another type is
+            // reported here.
+            ?? throw new InvalidOperationException(
+                $"DataWriter with key {config.TopicKey} has incorrect type. Expected {typeof(Rti.Dds.Publication.DataWriter<T>).Name}");
     }
     
     /// <summary>

@@ -118,7 +118,10 @@ namespace ElviLor.Enc.Net
                         })
                     );
 
+                    // The given library and profile become the default of every entity kind.
                     var defaultProfileName = GetProfile(libraryName, profileName);
+                    DefaultParticipantQosProfile = DefaultTopicQosProfile = DefaultPublisherQosProfile = DefaultSubscriberQosProfile
+                        = DefaultDataWriterQosProfile = DefaultDataReaderQosProfile = defaultProfileName;
                 }
                 catch (UriFormatException e)
                 {

@@ -29,6 +29,8 @@ namespace ElviLor.Enc.Net
             // A fresh token source on each Initialize lets recording restart after Dispose
             // cancelled the previous one.
             _cts = new CancellationTokenSource();
+            // A stream from an earlier Initialize is closed before the new file is opened.
+            stream?.Dispose();
             string fileName = PathFormatter.Invoke(SavePath, TargetType);
             // CreateNew throws if the file exists, so with the default formatter two Initialize
             // calls within one second for the same type fail.
@@ -43,7 +45,12 @@ namespace ElviLor.Enc.Net
             await stream.FlushAsync(_cts.Token).ConfigureAwait(false);
         }
 
-        public ValueTask DisposeAsync() => stream?.DisposeAsync() ?? ValueTask.CompletedTask;
+        public ValueTask DisposeAsync()
+        {
+            // Cancelled as in Dispose, so pending writes stop before the stream closes.
+            _cts.Cancel();
+            return stream?.DisposeAsync() ?? ValueTask.CompletedTask;
+        }
         public void Dispose()
         {
             // Cancelling first signals pending writes using the token before the stream closes.

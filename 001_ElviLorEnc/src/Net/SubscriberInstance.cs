@@ -463,7 +463,11 @@ public class SubscriberInstance
                     throw new InvalidOperationException($"Failed to create DataWriter with key {key}: {ex.Message}",
                         ex);
                 }
-            }) as DataReaderInstance<T>;
+            }) as DataReaderInstance<T>
+            // GetOrAdd skips the factory for a key already held, so a reader of another type is
+            // reported here.
+            ?? throw new InvalidOperationException(
+                $"DataReader with key {config.TopicKey} has incorrect type. Expected {typeof(Rti.Dds.Subscription.DataReader<T>).Name}");
     }
     
     /// <summary>

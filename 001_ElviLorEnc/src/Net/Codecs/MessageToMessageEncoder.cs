@@ -72,7 +72,8 @@ namespace ElviLor.Enc.Net.Codecs
             }
             catch (Exceptions.EncoderException e)
             {
-                // On any failure, outputs made so far are disposed so pooled buffers are returned.
+                // On any failure, outputs made so far and not yet handed on are disposed so pooled
+                // buffers are returned.
                 DisposeOutputs(msg);
 
                 return TaskEx.FromException(e);
@@ -123,8 +124,10 @@ namespace ElviLor.Enc.Net.Codecs
             for (var i = 0; i < output.Count; i++)
             {
                 // Writes are issued in list order. The combined task completes when all finish and
-                // faults if any of them faults.
+                // faults if any of them faults. An output handed on is cleared from the list, so a
+                // later synchronous failure disposes only the outputs not yet handed on.
                 tasks[i] = context.WriteAsync(output[i]);
+                output[i] = null;
             }
 
             return Task.WhenAll(tasks);

@@ -28,10 +28,11 @@ internal class MethodBuilder : IEquatable<MethodBuilder>, IMethodBuilder
 	public Type SourceType { get; init; }
 	public string MethodName { get; init; }
 	/// <summary>
-	/// Left at its default until BindingFlags is called; with no flags set, the lookup finds no
-	/// method and throws MissingMethodException.
+	/// Until BindingFlags is called, public instance and static methods are found, as with
+	/// Type.GetMethod(name).
 	/// </summary>
-	public BindingFlags Binding { get; private set; }
+	public BindingFlags Binding { get; private set; } =
+		System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static;
 	public Type[] GenericType { get; private set; } = [];
 	public Type[] ArgumentType { get; private set; } = [];
 	public bool IsVoidMethod => GetMethod().ReturnType == typeof(void);
@@ -224,7 +225,10 @@ internal class MethodBuilder : IEquatable<MethodBuilder>, IMethodBuilder
 
 		for (int i = 0; i < parameters.Length; i++)
 		{
-			var paramType = methodParams[i].ParameterType;
+			// A ref or out parameter takes an argument of its element type.
+			var paramType = methodParams[i].ParameterType is { IsByRef: true } byRef
+				? byRef.GetElementType()!
+				: methodParams[i].ParameterType;
 			var paramValue = parameters[i];
 
 			if (paramValue == null)

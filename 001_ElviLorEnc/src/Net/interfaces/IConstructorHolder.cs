@@ -36,7 +36,12 @@ namespace ElviLor.Enc.Net.Extensions {
 
         public Type SourceType { get; init; }
 
-        public BindingFlags Binding { get; private set; }
+        /// <summary>
+        /// Public instance constructors until BindingFlags is called, as with
+        /// Type.GetConstructor(types).
+        /// </summary>
+        public BindingFlags Binding { get; private set; } =
+            System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance;
 
         public Type[] GenericType { get; private set; } = Array.Empty<Type>();
 

@@ -36,8 +36,8 @@ namespace ElviLor.Enc.Net.Codecs.Transformation
             // A schema without a target type cannot be keyed and is rejected.
             if (schema.TargetType == null) { return false; }
 
-            // 이미 등록된 스키마인 경우 제거
-            if (_recorders.TryRemove(schema.TargetType, out var old)) { old.Dispose(); }
+            // 이미 등록된 스키마인 경우 제거 (대기중인 기록 작업이 끝난 뒤 해제)
+            if (_recorders.TryRemove(schema.TargetType, out var old)) { _recordTail.ContinueWith(_ => old.Dispose(), TaskScheduler.Default); }
 
             // 스키마 등록
             if (_recorders.TryAdd(schema.TargetType, schema))
@@ -59,7 +59,8 @@ namespace ElviLor.Enc.Net.Codecs.Transformation
         {
             if (_recorders.TryRemove(targetType, out var schema))
             {
-                schema.Dispose();
+                // 대기중인 기록 작업이 끝난 뒤 해제
+                _recordTail.ContinueWith(_ => schema.Dispose(), TaskScheduler.Default);
                 return true;
             }
 
