@@ -72,8 +72,8 @@ namespace ElviLorPresentation
         /// <param name="e"></param>
         private void OnMouseLeave(object sender, MouseEventArgs e)
         {
-            // Ends the drag on leave unless leaving is allowed; the next move with the button held
-            // begins a new drag.
+            // Ends the drag on leave unless leaving is allowed; the press points are dropped, so the
+            // next move with the button held begins a new drag where the pointer is.
             if (isLeavingAllowed != true)
             {
                 if (IsSyncMode)
@@ -95,6 +95,7 @@ namespace ElviLorPresentation
                     }
                 }
                 isDragging = false;
+                movePosDict.Clear();
             }
         }
 
@@ -119,13 +120,15 @@ namespace ElviLorPresentation
                             if (source.GetType() != typeof(ElviLor)) continue;
 
                             ElviLor chart = (ElviLor)source;
-                            // A chart with no recorded press point gets no DragBegin, but
-                            // isDragging is already true, so later moves call DragMove on it
-                            // anyway.
+                            // A chart with no recorded press point begins at the current position.
                             if (movePosDict.ContainsKey(chart))
                             {
                                 Point ptMove = movePosDict[chart];
                                 chart.Context.DragBegin(ptMove);
+                            }
+                            else
+                            {
+                                chart.Context.DragBegin(e.GetPosition(chart));
                             }
                         }
                     }
@@ -154,6 +157,10 @@ namespace ElviLorPresentation
                         {
                             Point ptMove = movePosDict[chart];
                             chart.Context.DragBegin(ptMove);
+                        }
+                        else
+                        {
+                            chart.Context.DragBegin(e.GetPosition(chart));
                         }
                     }
                     else

@@ -24,11 +24,15 @@ namespace ElviLorPresentation
         }
 
         /// <summary>
-        /// Destroy and Cleanup do the same work: they clear the sources and mark the handler
-        /// disposed.
+        /// Destroy releases each source (OnRelease detaches its hooks), then Cleanup clears the
+        /// sources and marks the handler disposed.
         /// </summary>
         private void Destroy()
         {
+            foreach (object source in this.sources)
+            {
+                Release(source, false);
+            }
             Cleanup();
         }
 
@@ -116,7 +120,7 @@ namespace ElviLorPresentation
         }
 
         /// <summary>
-        /// Clears the sources without calling OnRelease, so event hooks are not detached.
+        /// Calls OnRelease for each source, so event hooks are detached, then clears the sources.
         /// </summary>
         public void Dispose()
         {
