@@ -29,7 +29,7 @@ namespace ElviLor.Enc.Net.Codecs
         /// <summary>
         /// 해당 처리기가 처리할 수 있는 메시지의 경우 true, 그렇지 않는 경우 false 를 반환합니다. </summary>
         /// <returns>true 
-        /// 송신자 또는 수신자 중 하나라도 할당되지 않은 경우 false 반환 </returns>
+        /// 수신자가 할당되지 않은 경우 false 반환 </returns>
         public override bool AcceptOutboundMessage(object msg) =>
             msg switch
             {
@@ -39,7 +39,7 @@ namespace ElviLor.Enc.Net.Codecs
                 // 2. 이미 Envelope인 경우: (IAddressedEnvelope<T>) 이미 포장된 상태라면 검증을 강화
                 IAddressedEnvelope<T> env => 
                     _encoder.AcceptOutboundMessage(env.Content) // 안에 든 내용물(Content)이 인코더가 처리 가능한가?
-                    && (env.Sender is not null || env.Recipient is not null), // 주소 정보가 완전한가?
+                    && env.Recipient is not null, // 목적지(수신자) 주소가 있는가? 송신자는 없어도 된다.
                 // 3. 그 외의 경우: 거절
                 _ => false
             };
