@@ -116,6 +116,14 @@ public class SerialChannelTests : IDisposable
         Assert.InRange(probe.Depths.Max() - probe.Depths.Min(), 0, 10);
     }
 
+    [Fact]
+    public async Task WriteOfAMessageThatIsNoBufferFails()
+    {
+        await StartAsync(new Collector());
+
+        await Assert.ThrowsAsync<NotSupportedException>(() => _channel!.WriteAndFlushAsync("text").WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
     /// <summary>Records the stack depth of every read and passes the message on.</summary>
     private sealed class StackDepthProbe : ChannelHandlerAdapter
     {

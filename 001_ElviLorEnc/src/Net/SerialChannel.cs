@@ -129,7 +129,7 @@ public class SerialChannel : AbstractChannel, ISerialChannel
     /// <summary>
     /// Writes all readable bytes in one blocking call and advances the reader index, for example
     /// reader index 4 and 10 readable bytes send 10 and move the index to 14. Returns -1 for a null
-    /// buffer.
+    /// buffer; throws when there is no port, so nothing is counted as sent.
     /// </summary>
     protected int DoWriteBytes(IByteBuffer? buf)
     {
@@ -141,7 +141,7 @@ public class SerialChannel : AbstractChannel, ISerialChannel
         {
             throw new NotImplementedException("Only IByteBuffer implementations backed by array are supported.");
         }
-        SerialPort?.Write(buf.Array, buf.ArrayOffset + buf.ReaderIndex, buf.ReadableBytes);
+        (SerialPort ?? throw new ClosedChannelException()).Write(buf.Array, buf.ArrayOffset + buf.ReaderIndex, buf.ReadableBytes);
         var sent = buf.ReadableBytes;
         if (sent > 0)
         {
@@ -254,7 +254,8 @@ public class SerialChannel : AbstractChannel, ISerialChannel
 
         /// <summary>
         /// Writes byte buffers straight to the port, bypassing the outbound buffer, and releases the
-        /// message; the task completes when the write returns and faults when it throws.
+        /// message; the task completes when the write returns and faults when it throws or the
+        /// message is no byte buffer.
         /// </summary>
         public override Task WriteAsync(object? msg)
         {
@@ -281,6 +282,8 @@ public class SerialChannel : AbstractChannel, ISerialChannel
                     case IByteBuffer bytes:
                         Channel.DoWriteBytes(bytes);
                         break;
+                    default:
+                        throw new NotSupportedException("Only IByteBuffer messages are supported.");
                 }
                 return TaskEx.Completed;
             }
@@ -444,6 +447,8 @@ public class SerialChannel : AbstractChannel, ISerialChannel
             }
             catch (Exception t)
             {
+                // A port that fails to read (e.g. the device is gone) closes the channel.
+                close = true;
                 HandleReadException(pipeline, byteBuf, t, close, allocHandle!);
             }
             finally
