@@ -129,7 +129,7 @@ public class SerialChannel : AbstractChannel, ISerialChannel
     /// <summary>
     /// Writes all readable bytes in one blocking call and advances the reader index, for example
     /// reader index 4 and 10 readable bytes send 10 and move the index to 14. Returns -1 for a null
-    /// buffer; throws when there is no port, so nothing is counted as sent.
+    /// buffer.
     /// </summary>
     protected int DoWriteBytes(IByteBuffer? buf)
     {
@@ -141,7 +141,7 @@ public class SerialChannel : AbstractChannel, ISerialChannel
         {
             throw new NotImplementedException("Only IByteBuffer implementations backed by array are supported.");
         }
-        (SerialPort ?? throw new ClosedChannelException()).Write(buf.Array, buf.ArrayOffset + buf.ReaderIndex, buf.ReadableBytes);
+        SerialPort?.Write(buf.Array, buf.ArrayOffset + buf.ReaderIndex, buf.ReadableBytes);
         var sent = buf.ReadableBytes;
         if (sent > 0)
         {
