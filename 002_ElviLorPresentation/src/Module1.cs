@@ -1,16 +1,22 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Windows.Media;
+using ElviLorPresentation;
+
 internal unsafe partial class Module1
 {
-    internal static int BytesPerPixel(global::ElviLorPresentation.ImageType type)
+    internal static int BytesPerPixel(ImageType type)
     {
         switch (type)
         {
-            case global::ElviLorPresentation.ImageType.bgra:
-            case global::ElviLorPresentation.ImageType.rgba:
-            case global::ElviLorPresentation.ImageType.abgr:
-            case global::ElviLorPresentation.ImageType.argb:
+            case ImageType.bgra:
+            case ImageType.rgba:
+            case ImageType.abgr:
+            case ImageType.argb:
                 return 4;
-            case global::ElviLorPresentation.ImageType.bgr:
-            case global::ElviLorPresentation.ImageType.rgb:
+            case ImageType.bgr:
+            case ImageType.rgb:
                 return 3;
             // Unknown formats are treated as four bytes per pixel.
             default:
@@ -18,7 +24,7 @@ internal unsafe partial class Module1
         }
     }
 
-    [return: global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)]
+    [return: MarshalAs(UnmanagedType.U1)]
     internal static bool MarshalAs(string s, std.@string* os)
     {
         if (s == null)
@@ -28,15 +34,14 @@ internal unsafe partial class Module1
 
         // The text is copied into an unmanaged ANSI buffer that is freed right after the native
         // string takes its copy.
-        global::System.IntPtr lpString = global::System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(s);
+        IntPtr lpString = Marshal.StringToHGlobalAnsi(s);
         sbyte* lpstr = (sbyte*)lpString.ToPointer();
         AssignString(os, lpstr);
-        global::System.IntPtr ptrToFree = new global::System.IntPtr((void*)lpstr);
-        global::System.Runtime.InteropServices.Marshal.FreeHGlobal(ptrToFree);
+        Marshal.FreeHGlobal(lpString);
         return true;
     }
 
-    [return: global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)]
+    [return: MarshalAs(UnmanagedType.U1)]
     internal static bool MarshalAs(string s, std.wstring* os)
     {
         if (s == null)
@@ -44,39 +49,37 @@ internal unsafe partial class Module1
             return false;
         }
 
-        global::System.IntPtr lpString = global::System.Runtime.InteropServices.Marshal.StringToHGlobalUni(s);
+        IntPtr lpString = Marshal.StringToHGlobalUni(s);
         char* lpstrw = (char*)lpString.ToPointer();
         AssignWString(os, lpstrw);
-        global::System.IntPtr ptrToFree = new global::System.IntPtr((void*)lpstrw);
-        global::System.Runtime.InteropServices.Marshal.FreeHGlobal(ptrToFree);
+        Marshal.FreeHGlobal(lpString);
         return true;
     }
 
-    [return: global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static bool MarshalAs(string s, std.@string* os, global::ElviLorPresentation.TextEncoding encoding)
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool MarshalAs(string s, std.@string* os, TextEncoding encoding)
     {
-        // Values outside 0 to 2 fall through to UTF-8, the same as UTF8 itself.
-        int x = (short)encoding;
-        if (x == 0)
+        // Any other value falls through to UTF-8, the same as UTF8 itself.
+        if (encoding == TextEncoding.UTF8)
         {
-            return MarshalAs(s, os, global::System.Text.Encoding.UTF8);
+            return MarshalAs(s, os, Encoding.UTF8);
         }
         else
         {
-            if (x == 1)
+            if (encoding == TextEncoding.unicode)
             {
-                return MarshalAs(s, os, global::System.Text.Encoding.Unicode);
+                return MarshalAs(s, os, Encoding.Unicode);
             }
             else
             {
-                if (x == 2)
+                if (encoding == TextEncoding.ascii)
                 {
-                    return MarshalAs(s, os, global::System.Text.Encoding.ASCII);
+                    return MarshalAs(s, os, Encoding.ASCII);
                 }
             }
         }
 
-        return MarshalAs(s, os, global::System.Text.Encoding.UTF8);
+        return MarshalAs(s, os, Encoding.UTF8);
     }
 
     internal static string MarshalAs(sbyte* str)
@@ -107,7 +110,7 @@ internal unsafe partial class Module1
         return s;
     }
 
-    internal static uint ColorToInt(global::System.Windows.Media.Color color, double opacity)
+    internal static uint ColorToInt(Color color, double opacity)
     {
         // Out-of-range opacity is treated as fully opaque rather than clamped, so 1.5 and -0.2
         // both keep the original alpha.
@@ -116,26 +119,26 @@ internal unsafe partial class Module1
             opacity = 1.0;
         }
         // The product is truncated, not rounded; alpha 255 at opacity 0.5 becomes 127.
-        color.A = (byte)(((uint)((uint)(color.A) * opacity)) & 0xFF);
+        color.A = (byte)((uint)(color.A * opacity) & 0xFF);
         return ColorToInt(color);
     }
 
-    internal static uint ColorToInt(global::System.Windows.Media.Color color)
+    internal static uint ColorToInt(Color color)
     {
         int result = 0;
         // A fully transparent colour always packs to 0, whatever its RGB channels hold.
         if (color.A != 0)
         {
             // Packs as 0xAARRGGBB; for example A=0x80, R=0x11, G=0x22, B=0x33 gives 0x80112233.
-            result = ((((color.R | ((int)(color.A) << 8)) << 8) | color.G) << 8) | color.B;
+            result = ((((color.R | (color.A << 8)) << 8) | color.G) << 8) | color.B;
         }
-        return (uint)(result);
+        return (uint)result;
     }
 
-    internal static global::System.Windows.Media.Color IntToColor(uint color)
+    internal static Color IntToColor(uint color)
     {
         // Reverses ColorToInt, except that 0 comes back as transparent black even if the packed
         // colour had other channels.
-        return global::System.Windows.Media.Color.FromArgb((byte)(color >> 24), (byte)(color >> 16), (byte)(color >> 8), (byte)(color));
+        return Color.FromArgb((byte)(color >> 24), (byte)(color >> 16), (byte)(color >> 8), (byte)color);
     }
 }

@@ -13,7 +13,7 @@ internal unsafe partial class Module1
     /// <summary>
     /// The text is encoded with the given encoding and a 0 terminator before it is assigned.
     /// </summary>
-    internal static bool MarshalAs(string s, std.@string* os, global::System.Text.Encoding encoding)
+    internal static bool MarshalAs(string s, std.@string* os, System.Text.Encoding encoding)
     {
         if (s == null)
         {
