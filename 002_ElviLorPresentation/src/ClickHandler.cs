@@ -37,20 +37,18 @@ namespace ElviLorPresentation
             // An exact type check, so subclasses of ElviLor are not hooked.
             if (source.GetType() == typeof(ElviLor))
             {
-                ElviLor chart = ((ElviLor)source);
+                ElviLor chart = (ElviLor)source;
                 chart.MouseUp += OnMouseUpHandler;
             }
-            GC.KeepAlive(this);
         }
 
         protected override void OnRelease(object source)
         {
             if (source.GetType() == typeof(ElviLor))
             {
-                ElviLor chart = ((ElviLor)source);
+                ElviLor chart = (ElviLor)source;
                 chart.MouseUp -= OnMouseUpHandler;
             }
-            GC.KeepAlive(this);
         }
 
         /// <summary>
@@ -59,22 +57,13 @@ namespace ElviLorPresentation
         /// </summary>
         private void OnMouseUp(object sender, MouseButtonEventArgs e)
         {
-            ElviLor chart = ((ElviLor)sender);
-            if ((chart != null) && chart.Context != null)
+            ElviLor chart = (ElviLor)sender;
+            if (chart != null && chart.Context != null)
             {
-                double screenX;
-                double screenY;
                 Point position = e.GetPosition(chart);
-                screenY = position.Y;
-                screenX = position.X;
                 // Coordinates are truncated to whole pixels; for example 10.7 and 5.2 become 10
                 // and 5.
-                chart.Context.MoveXY(((int)(screenX)), ((int)(screenY)));
-                GC.KeepAlive(this);
-            }
-            else
-            {
-                GC.KeepAlive(this);
+                chart.Context.MoveXY((int)position.X, (int)position.Y);
             }
         }
     }

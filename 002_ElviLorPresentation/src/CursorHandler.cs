@@ -95,14 +95,14 @@ namespace ElviLorPresentation
             {
                 Point ptMouse = e.GetPosition(chart);
 
-                Point ptScreen = new Point();
+                Point ptLonLat = new Point();
                 float nX = (float)ptMouse.X;
                 float nY = (float)ptMouse.Y;
                 // CursorValue is only updated when the conversion succeeds; outside the chart's
                 // valid area the last value stays.
-                if (chart.Context.XY2LL(nX, nY, out ptScreen))
+                if (chart.Context.XY2LL(nX, nY, out ptLonLat))
                 {
-                    CursorValue = ptScreen.ToString();
+                    CursorValue = ptLonLat.ToString();
                 }
             }
         }

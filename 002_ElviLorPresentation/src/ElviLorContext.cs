@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.ExceptionServices;
 using System.Windows;
 
 namespace ElviLorPresentation
@@ -15,11 +14,11 @@ namespace ElviLorPresentation
 
         internal int MaxHeight;
 
-        internal unsafe global::_iencx.IElviLor* m_iChart;
+        internal unsafe _iencx.IElviLor* m_iChart;
 
-        internal unsafe global::_iencx.IEncLayerMgr* m_iLayerMng;
+        internal unsafe _iencx.IEncLayerMgr* m_iLayerMng;
 
-        internal unsafe global::_iencx.IEncSettings* m_iEnSetting;
+        internal unsafe _iencx.IEncSettings* m_iEnSetting;
 
         private Dictionary<uint, IChartLayer> mLayers;
 
@@ -45,12 +44,10 @@ namespace ElviLorPresentation
             add
             {
                 mStartupHandler += value;
-                GC.KeepAlive(this);
             }
             remove
             {
                 mStartupHandler -= value;
-                GC.KeepAlive(this);
             }
         }
 
@@ -64,7 +61,7 @@ namespace ElviLorPresentation
             // Copying the delegate first keeps it from changing between the null check and the
             // call.
             EventHandler handler = mStartupHandler;
-            if ((object)handler != null)
+            if (handler != null)
             {
                 handler(this, null);
             }
@@ -140,7 +137,6 @@ namespace ElviLorPresentation
             // Dictionary.Add throws on a duplicate ID, and the layer has already been initialised
             // by then.
             this.mLayers.Add(layer.ID, layer);
-            GC.KeepAlive(this);
             return this;
         }
 
@@ -161,7 +157,6 @@ namespace ElviLorPresentation
                 }
                 this.mLayers.Remove(layer.ID);
             }
-            GC.KeepAlive(this);
             return this;
         }
 
@@ -172,11 +167,8 @@ namespace ElviLorPresentation
         {
             if (this.mLayers.ContainsKey(id))
             {
-                IChartLayer result = this.mLayers[id];
-                GC.KeepAlive(this);
-                return result;
+                return this.mLayers[id];
             }
-            GC.KeepAlive(this);
             return null;
         }
 
@@ -186,7 +178,6 @@ namespace ElviLorPresentation
         public bool AddPluginLayer(IntPtr ptr)
         {
             this.mPluginLayers.Add(ptr);
-            GC.KeepAlive(this);
             return true;
         }
 
@@ -200,12 +191,12 @@ namespace ElviLorPresentation
         /// </summary>
         public bool ZoomIn()
         {
-            return this.ZoomIn(((short)(0)));
+            return this.ZoomIn(0);
         }
 
         public bool ZoomOut()
         {
-            return this.ZoomOut(((short)(0)));
+            return this.ZoomOut(0);
         }
 
         /// <summary>
@@ -213,26 +204,22 @@ namespace ElviLorPresentation
         /// </summary>
         public unsafe bool DragEnd()
         {
-            global::_iencx.IElviLor* chart = this.m_iChart;
+            _iencx.IElviLor* chart = this.m_iChart;
             if (chart == null)
             {
                 return false;
             }
-            bool result = EncNative.ChartDragEnd(chart) == 1;
-            GC.KeepAlive(this);
-            return result;
+            return EncNative.ChartDragEnd(chart) == 1;
         }
 
         public unsafe bool CalRemove()
         {
-            global::_iencx.IElviLor* chart = this.m_iChart;
+            _iencx.IElviLor* chart = this.m_iChart;
             if (chart == null)
             {
                 return false;
             }
-            bool result = EncNative.ChartCalRemove(chart) == 1;
-            GC.KeepAlive(this);
-            return result;
+            return EncNative.ChartCalRemove(chart) == 1;
         }
 
         /// <summary>
@@ -240,24 +227,17 @@ namespace ElviLorPresentation
         /// </summary>
         public unsafe IntPtr GetRawPointer()
         {
-            IntPtr pointer = ((IntPtr)(this.m_iChart));
-            IntPtr result = pointer;
-            GC.KeepAlive(this);
-            return result;
+            return (IntPtr)this.m_iChart;
         }
 
         public unsafe IntPtr GetLayerMng()
         {
-            IntPtr pointer = ((IntPtr)(this.m_iLayerMng));
-            IntPtr result = pointer;
-            GC.KeepAlive(this);
-            return result;
+            return (IntPtr)this.m_iLayerMng;
         }
 
         /// <summary>
         /// The return inside try still runs base.Dispose(true) through finally.
         /// </summary>
-        [HandleProcessCorruptedStateExceptions]
         protected override void Dispose(bool disposing)
         {
             if (disposing)

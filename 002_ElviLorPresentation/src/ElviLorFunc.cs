@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Runtime.ExceptionServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -23,9 +22,9 @@ namespace ElviLorPresentation
         public ElviLor()
         {
             mResizePending = false;
-            if (!System.ComponentModel.DesignerProperties.GetIsInDesignMode(this))
+            if (!DesignerProperties.GetIsInDesignMode(this))
             {
-                mContentImage = new System.Windows.Controls.Image();
+                mContentImage = new Image();
                 // Stretch.None draws the bitmap at its pixel size without scaling.
                 mContentImage.Stretch = Stretch.None;
                 Content = mContentImage;
@@ -35,13 +34,13 @@ namespace ElviLorPresentation
                 OnSizeChangedHandler = new SizeChangedEventHandler(onSizeChanged);
                 OnChartUpdatedHandler = new ChartUpdatedHandler(onRender);
 
-                DependencyPropertyDescriptor horizontalProp = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(Control.HorizontalContentAlignmentProperty, this.GetType());
+                DependencyPropertyDescriptor horizontalProp = DependencyPropertyDescriptor.FromProperty(Control.HorizontalContentAlignmentProperty, this.GetType());
                 // The hook is added before the value is set, so setting Stretch also runs
                 // sizeChange.
                 horizontalProp.AddValueChanged(this, onContentAlignmentChanged);
                 horizontalProp.SetValue(this, HorizontalAlignment.Stretch);
 
-                DependencyPropertyDescriptor verticalProp = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(Control.VerticalContentAlignmentProperty, this.GetType());
+                DependencyPropertyDescriptor verticalProp = DependencyPropertyDescriptor.FromProperty(Control.VerticalContentAlignmentProperty, this.GetType());
                 verticalProp.AddValueChanged(this, onContentAlignmentChanged);
                 verticalProp.SetValue(this, VerticalAlignment.Stretch);
 
@@ -52,8 +51,6 @@ namespace ElviLorPresentation
                 // Resizes are batched to at most one per second by default.
                 mResizeTimer.Interval = TimeSpan.FromMilliseconds(1000);
                 mResizeTimer.Tick += OnResizeTimer;
-
-                GC.KeepAlive(this);
             }
         }
 
@@ -75,7 +72,7 @@ namespace ElviLorPresentation
         /// </summary>
         public static void onContextChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            if (!System.ComponentModel.DesignerProperties.GetIsInDesignMode(sender) && sender != null)
+            if (!DesignerProperties.GetIsInDesignMode(sender) && sender != null)
             {
                 ElviLor chart = (ElviLor)sender;
                 if (e.OldValue != null)
@@ -119,15 +116,11 @@ namespace ElviLorPresentation
         {
             get
             {
-                double result;
-                result = mResizeTimer.Interval.TotalMilliseconds;
-                GC.KeepAlive(this);
-                return result;
+                return mResizeTimer.Interval.TotalMilliseconds;
             }
             set
             {
                 mResizeTimer.Interval = TimeSpan.FromMilliseconds(value);
-                GC.KeepAlive(this);
             }
         }
 
@@ -152,15 +145,12 @@ namespace ElviLorPresentation
                     // Sets the Source only on the first refresh or after the bitmap is replaced.
                     if (refresh)
                     {
-                        WriteableBitmap backBuffer = mWriteableBitmap;
-                        if (mContentImage.Source != backBuffer)
+                        if (mContentImage.Source != mWriteableBitmap)
                         {
-                            mContentImage.Source = backBuffer;
+                            mContentImage.Source = mWriteableBitmap;
                         }
                     }
                 }
-
-                GC.KeepAlive(this);
             }
         }
 
@@ -169,7 +159,7 @@ namespace ElviLorPresentation
         /// </summary>
         private void onLoaded(object sender, RoutedEventArgs e)
         {
-            if (!System.ComponentModel.DesignerProperties.GetIsInDesignMode(this))
+            if (!DesignerProperties.GetIsInDesignMode(this))
             {
                 sizeChange();
                 SizeChanged += OnSizeChangedHandler;            
@@ -203,7 +193,6 @@ namespace ElviLorPresentation
                     mResizeTimer.Start();
                 }
             }
-            GC.KeepAlive(this);
         }
 
         private void onContentAlignmentChanged(object sender, EventArgs e)
@@ -225,7 +214,6 @@ namespace ElviLorPresentation
             if (!mResizePending)
             {
                 mResizeTimer.Stop();
-                GC.KeepAlive(this);
             }
             else
             {

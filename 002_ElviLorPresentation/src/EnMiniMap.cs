@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Security;
-using System.Runtime.ExceptionServices;
 using System.ComponentModel;
 using System.Windows.Media;
 
@@ -131,7 +130,6 @@ namespace ElviLorPresentation
                         new WriteableBitmap(this.Context.m_options.width, this.Context.m_options.height, 96, 96, PixelFormats.Bgra32, null);
 
                     mContentImage.Source = mWriteableBitmap;
-                    GC.KeepAlive(this);
                 }
         }
 
@@ -163,7 +161,6 @@ namespace ElviLorPresentation
                     this.mWriteableBitmap.AddDirtyRect(rect);
 
                     this.mWriteableBitmap.Unlock();
-                    GC.KeepAlive(this);
                 }
 
         }
@@ -174,7 +171,6 @@ namespace ElviLorPresentation
         /// <param name="disposing">
         /// The disposing.
         /// </param>
-        [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose(bool disposing)
         {
         }
@@ -186,7 +182,6 @@ namespace ElviLorPresentation
         {
             this.Dispose(true);
             GC.SuppressFinalize(this);
-            GC.KeepAlive(this);
         }
 
     }

@@ -1,6 +1,5 @@
 using System.Security;
 using System.Windows;
-using System.Runtime.ExceptionServices;
 
 namespace ElviLorPresentation
 {
@@ -45,7 +44,6 @@ namespace ElviLorPresentation
         /// <summary>
         /// 소멸함수
         /// </summary>
-        [HandleProcessCorruptedStateExceptions]
         protected override void Dispose(bool isNativeDispose)
         {
             try

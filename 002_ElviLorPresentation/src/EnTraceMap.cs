@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Security;
-using System.Runtime.ExceptionServices;
 using System.ComponentModel;
 using System.Windows.Media;
 
@@ -119,13 +118,11 @@ namespace ElviLorPresentation
                 {
                     this.Unloaded += OnUnloadedHandler;
 
-                    ChartUpdatedHandler renderHandler = OnRenderHandler;
                     // This adds a subscription to the one that onContextChanged adds. Each +=
                     // registers another call to OnRender, so a single update can copy the frame
                     // more than once.
-                    Context.ChartUpdated += renderHandler;
+                    Context.ChartUpdated += OnRenderHandler;
                 }
-                GC.KeepAlive(this);
             }
         }
 
@@ -140,8 +137,7 @@ namespace ElviLorPresentation
             // Context is null at unload time.
             if (Context != null)
             {
-                ChartUpdatedHandler renderHandler = OnRenderHandler;
-                Context.ChartUpdated -= renderHandler;
+                Context.ChartUpdated -= OnRenderHandler;
                 this.Unloaded -= OnUnloadedHandler;
             }
 
@@ -164,8 +160,6 @@ namespace ElviLorPresentation
                 {
                     this.mWriteableBitmap = new WriteableBitmap(this.Context.m_options.width, this.Context.m_options.height, 96, 96, PixelFormats.Bgra32, null);
                     this.mContentImage.Source = this.mWriteableBitmap;
-
-                    GC.KeepAlive(this);
                 }
         }
 
@@ -196,8 +190,6 @@ namespace ElviLorPresentation
                     this.mWriteableBitmap.AddDirtyRect(rect);
 
                     this.mWriteableBitmap.Unlock();
-
-                    GC.KeepAlive(this);
                 }
 
         }
@@ -210,7 +202,6 @@ namespace ElviLorPresentation
         /// <param name="disposing">
         /// The disposing.
         /// </param>
-        [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose(bool disposing)
         {
         }
@@ -222,7 +213,6 @@ namespace ElviLorPresentation
         {
             this.Dispose(true);
             GC.SuppressFinalize(this);
-            GC.KeepAlive(this);
         }
 
         #endregion

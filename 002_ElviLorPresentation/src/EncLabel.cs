@@ -130,10 +130,7 @@ namespace ElviLorPresentation
             if (owner == null)
                 return false;
 
-            bool res = this.SetOwner(owner.ID, owner.Order);
-
-            GC.KeepAlive(this);
-            return res;
+            return this.SetOwner(owner.ID, owner.Order);
         }
 
         /// <summary>
@@ -170,7 +167,6 @@ namespace ElviLorPresentation
         {
             this.Dispose(true);
             GC.SuppressFinalize(this);
-            GC.KeepAlive(this);
         }
 
         #endregion

@@ -23,13 +23,9 @@ namespace ElviLorPresentation
             // With a null layer the native call never runs.
             if (this.m_iLayer == null)
             {
-                GC.KeepAlive(this);
                 return uint.MaxValue;
             }
-            // GC.KeepAlive keeps this editor reachable until the native call returns.
-            uint result = EncNative.LayerEnd(this.m_iLayer);
-            GC.KeepAlive(this);
-            return result;
+            return EncNative.LayerEnd(this.m_iLayer);
         }
 
         /// <summary>
@@ -39,24 +35,18 @@ namespace ElviLorPresentation
         {
             if (this.m_iLayer == null)
             {
-                GC.KeepAlive(this);
                 return false;
             }
-            bool result = EncNative.LayerRemove(this.m_iLayer) == 1;
-            GC.KeepAlive(this);
-            return result;
+            return EncNative.LayerRemove(this.m_iLayer) == 1;
         }
 
         public virtual bool RemovePoint()
         {
             if (this.m_iLayer == null)
             {
-                GC.KeepAlive(this);
                 return false;
             }
-            bool result = EncNative.LayerRemovePoint(this.m_iLayer) == 1;
-            GC.KeepAlive(this);
-            return result;
+            return EncNative.LayerRemovePoint(this.m_iLayer) == 1;
         }
 
         /// <summary>
@@ -70,7 +60,6 @@ namespace ElviLorPresentation
         {
             Dispose(true);
             GC.SuppressFinalize(this);
-            GC.KeepAlive(this);
         }
 
         /// <summary>
@@ -91,8 +80,7 @@ namespace ElviLorPresentation
             public BeginNewParams()
             {
                 this.ID = uint.MaxValue;
-                Point origin = new Point(0, 0);
-                this.ScreenPoint = origin;
+                this.ScreenPoint = new Point(0, 0);
             }
 
         }

@@ -21,8 +21,6 @@ namespace ElviLorPresentation
             // A null layer fails the build and leaves any previously stored layer unchanged.
             if (layer == null)
             {
-                // Keeps this managed object reachable until the failed native-facing call returns.
-                GC.KeepAlive(this);
                 return false;
             }
             // outObj is never written here; success only records the layer.
@@ -66,8 +64,7 @@ namespace ElviLorPresentation
             Cycle = 2500.0; // 2.5 초
             Trail = 0.5; // 30 초
             DisplayType = RadarDisplayType.Line;
-            Color color = Colors.Red;
-            TrailColor = color;
+            TrailColor = Colors.Red;
         }
 
     }

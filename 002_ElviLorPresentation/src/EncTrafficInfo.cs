@@ -15,7 +15,6 @@ namespace ElviLorPresentation
             // Copies the list into an array, so later changes to the list do not change the stored
             // path.
             this.points = points.ToArray();
-            System.GC.KeepAlive(this);
             return this;
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.ExceptionServices;
 
 namespace ElviLorPresentation
 {
@@ -64,14 +63,12 @@ namespace ElviLorPresentation
             {
                 if (this.sources.Contains(source))
                 {
-                    GC.KeepAlive(this);
                     return;
                 }
                 // OnInit runs before the source is added, so if OnInit throws the source is not
                 // recorded.
                 OnInit(source);
                 this.sources.Add(source);
-                GC.KeepAlive(this);
             }
         }
 
@@ -86,7 +83,6 @@ namespace ElviLorPresentation
             {
                 this.sources.Remove(source);
             }
-            GC.KeepAlive(this);
         }
 
         /// <summary>
@@ -104,11 +100,6 @@ namespace ElviLorPresentation
 
         protected abstract void OnRelease(object source);
 
-        /// <summary>
-        /// The attribute lets corrupted-state exceptions thrown inside this method be caught on
-        /// .NET Framework.
-        /// </summary>
-        [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose(bool disposing)
         {
             if (disposing)
@@ -126,7 +117,6 @@ namespace ElviLorPresentation
         {
             Dispose(true);
             GC.SuppressFinalize(this);
-            GC.KeepAlive(this);
         }
     }
 }

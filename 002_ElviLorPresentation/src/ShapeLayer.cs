@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using ElviLorPresentation.Dump;
 using System.Windows.Interop;
 using System.Security;
-using System.Runtime.ExceptionServices;
 
 namespace ElviLorPresentation
 {
@@ -40,7 +39,6 @@ namespace ElviLorPresentation
             return true;
         }
         #region Destructor
-        [HandleProcessCorruptedStateExceptions]
         protected override void Dispose(bool isNativeDispose)
         {
             try

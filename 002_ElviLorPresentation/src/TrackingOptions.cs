@@ -1,4 +1,3 @@
-using System.Runtime.ExceptionServices;
 using System.Windows;
 
 namespace ElviLorPresentation
@@ -25,8 +24,7 @@ namespace ElviLorPresentation
         {
             // The target starts at screen origin (0,0) with no object type, so a new instance does
             // not choose any object.
-            Point target = new Point(0, 0);
-            this.target = target;
+            this.target = new Point(0, 0);
 
             this.objType = ObjType.None;
         }

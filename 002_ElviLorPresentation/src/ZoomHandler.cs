@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.ExceptionServices;
 using System.Windows;
 using System.Windows.Input;
 
@@ -33,12 +32,10 @@ namespace ElviLorPresentation
             // ignored as well.
             if (source.GetType() != typeof(ElviLor))
             {
-                GC.KeepAlive(this);
                 return;
             }
 
             ((ElviLor)source).MouseWheel += this.OnMouseWheelHandler;
-            GC.KeepAlive(this);
         }
 
         /// <summary>
@@ -49,12 +46,10 @@ namespace ElviLorPresentation
         {
             if (source.GetType() != typeof(ElviLor))
             {
-                GC.KeepAlive(this);
                 return;
             }
 
             ((ElviLor)source).MouseWheel -= this.OnMouseWheelHandler;
-            GC.KeepAlive(this);
         }
 
         /// <summary>
@@ -98,8 +93,6 @@ namespace ElviLorPresentation
                     else
                         eChart.Context.ZoomOut(1);
                 }
-
-                GC.KeepAlive(this);
             }
         }
     }
