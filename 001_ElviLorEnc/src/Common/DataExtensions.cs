@@ -25,10 +25,9 @@ public static class DataExtensions
         // A type without a public copy constructor is copied through JSON.
         if (type.GetConstructor([type]) is null)
             return (T)JsonSerializer.Deserialize(JsonSerializer.Serialize(source, type), type)!;
-        var instance = new ConstructorBuilder(type)
+        return (T)new ConstructorBuilder(type)
             .Arguments(type)
             .BindingFlags(BindingFlags.Public | BindingFlags.Instance)
             .Create(source);
-        return (T)instance;
     }
 }
