@@ -36,7 +36,6 @@ public static class LOHCollector
         var timer = new PeriodicTimer(interval);
         try
         {
-            var mode = GCCollectionMode.Aggressive;
             // Loops until the token is cancelled; cancellation surfaces as
             // OperationCanceledException rather than a normal return.
             while (await timer.WaitForNextTickAsync(cancellationToken))
@@ -46,7 +45,7 @@ public static class LOHCollector
                 GCSettings.LargeObjectHeapCompactionMode = GCLargeObjectHeapCompactionMode.CompactOnce;
                 // Blocking, compacting gen-2 collection; with a one-minute default this pauses all
                 // threads once per minute.
-                GC.Collect(Generation, mode, true, true);
+                GC.Collect(Generation, GCCollectionMode.Aggressive, true, true);
             }
         }
         catch (OperationCanceledException)
