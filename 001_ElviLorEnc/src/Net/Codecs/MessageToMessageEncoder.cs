@@ -35,7 +35,7 @@ namespace ElviLor.Enc.Net.Codecs
             }
 
             // Stays null until a message is accepted. DisposeOutputs ignores null.
-            List<object> msg = null;
+            List<object> output = null;
 
             try
             {
@@ -44,12 +44,12 @@ namespace ElviLor.Enc.Net.Codecs
                     return context.WriteAsync(message);
                 }
 
-                msg = [];
+                output = [];
                 var castedMessage = (T)message;
 
                 try
                 {
-                    Encode(context, castedMessage, msg);
+                    Encode(context, castedMessage, output);
                 }
                 finally
                 {
@@ -61,37 +61,37 @@ namespace ElviLor.Enc.Net.Codecs
                     }
                 }
 
-                if (msg.Count == 0)
+                if (output.Count == 0)
                 {
                     // Zero outputs is an error, because the write would otherwise complete without
                     // sending anything.
                     throw new Exceptions.EncoderException(GetType().Name + " must produce at least one message.");
                 }
 
-                return WriteOutputsAsync(context, msg);
+                return WriteOutputsAsync(context, output);
             }
             catch (Exceptions.EncoderException e)
             {
                 // On any failure, outputs made so far and not yet handed on are disposed so pooled
                 // buffers are returned.
-                DisposeOutputs(msg);
+                DisposeOutputs(output);
 
                 return TaskEx.FromException(e);
             }
             catch (InvalidCastException e)  // on (T)message
             {
-                DisposeOutputs(msg);
+                DisposeOutputs(output);
 
                 return TaskEx.FromException(new Exceptions.EncoderException(e));
             }
             catch (ObjectDisposedException e) // on context.WriteAsync(...)
             {
-                DisposeOutputs(msg);
+                DisposeOutputs(output);
                 return TaskEx.FromException(new Exceptions.EncoderException(e));
             }
             catch (Exception e) when (e is not Exceptions.EncoderException) // on context.WriteAsync(...)
             {
-                DisposeOutputs(msg);
+                DisposeOutputs(output);
 
                 return TaskEx.FromException(new Exceptions.EncoderException(e));
             }
