@@ -13,7 +13,7 @@ public abstract class MessageToMessageDecoder<T>
     public override void ChannelRead(IChannelHandlerContext context, object message)
     {
         // A new list per call, so reentrant reads never share one.
-        List<object> inlist = new List<object>();
+        List<object> output = new List<object>();
         try
         {
             if (AcceptInboundMessage(message))
@@ -21,7 +21,7 @@ public abstract class MessageToMessageDecoder<T>
                 var msg = (T)message;
                 try
                 {
-                    Decode(context, msg, inlist);
+                    Decode(context, msg, output);
                 }
                 finally
                 {
@@ -34,7 +34,7 @@ public abstract class MessageToMessageDecoder<T>
             }
             else
             {
-                inlist.Add(message);
+                output.Add(message);
             }
         }
         catch (Exceptions.DecoderException)
@@ -49,7 +49,7 @@ public abstract class MessageToMessageDecoder<T>
         {
             // Runs in finally, so outputs or the unaccepted message are forwarded even when Decode
             // threw, before the exception propagates.
-            foreach (object item in inlist)
+            foreach (object item in output)
             {
                 context?.FireChannelRead(item);
             }
