@@ -85,8 +85,7 @@ public static class DataReaderEventExtensions
 		if (reader.Reader is null) return null;
 
 		var filter = new Filter(expression, parameters);
-		var condition = reader.Reader.CreateQueryCondition(filter, state);
-		return condition;
+		return reader.Reader.CreateQueryCondition(filter, state);
 	}
 
 	public static QueryCondition? CreateQueryCondition(this IDataReader reader, string expression,
@@ -95,8 +94,7 @@ public static class DataReaderEventExtensions
 		if (reader.Reader is null) return null;
 
 		var filter = new Filter(expression, parameters);
-		var condition = reader.Reader.CreateQueryCondition(filter, state);
-		return condition;
+		return reader.Reader.CreateQueryCondition(filter, state);
 	}
 
 	/// <summary>
