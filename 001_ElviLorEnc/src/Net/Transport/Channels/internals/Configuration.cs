@@ -81,11 +81,11 @@ internal record TopicConfiguration : BaseConfiguration<TopicConfiguration, Topic
         }
 
         builder.Append("TopicKey = ");
-        builder.Append((object?) this.TopicKey);
+        builder.Append(this.TopicKey);
         builder.Append(", TopicName = ");
-        builder.Append((object?) this.TopicName);
+        builder.Append(this.TopicName);
         builder.Append(", TypeName = ");
-        builder.Append((object?) this.TypeName);
+        builder.Append(this.TypeName);
         return true;
     }
 
@@ -100,7 +100,7 @@ internal record TopicConfiguration : BaseConfiguration<TopicConfiguration, Topic
     /// comparisons must hold. The resolver is compared as a delegate, so two records with equal
     /// keys and QoS can still differ.
     /// </summary>
-    public virtual bool Equals(TopicConfiguration? other) => (object.ReferenceEquals(this, other) || (base.Equals((BaseConfiguration<TopicConfiguration, TopicQos>?) other) && EqualityComparer<TopicKey>.Default.Equals(this._key, other!._key)) && EqualityComparer<TopicQos>.Default.Equals(this._qos, other!._qos) && EqualityComparer<Func<string,TopicQos>>.Default.Equals(this._resolver, other!._resolver));
+    public virtual bool Equals(TopicConfiguration? other) => (object.ReferenceEquals(this, other) || (base.Equals(other) && EqualityComparer<TopicKey>.Default.Equals(this._key, other!._key)) && EqualityComparer<TopicQos>.Default.Equals(this._qos, other!._qos) && EqualityComparer<Func<string,TopicQos>>.Default.Equals(this._resolver, other!._resolver));
 
     /// <summary>
     /// Used by 'with' expressions. Key, QoS and resolver references are carried over unchanged.
@@ -187,11 +187,11 @@ internal record DataWriterConfiguration : BaseConfiguration<DataWriterConfigurat
         }
 
         builder.Append("TopicKey = ");
-        builder.Append((object?) this.TopicKey);
+        builder.Append(this.TopicKey);
         builder.Append(", TopicName = ");
-        builder.Append((object?) this.TopicName);
+        builder.Append(this.TopicName);
         builder.Append(", TypeName = ");
-        builder.Append((object?) this.TypeName);
+        builder.Append(this.TypeName);
         return true;
     }
 
@@ -212,7 +212,7 @@ internal record DataWriterConfiguration : BaseConfiguration<DataWriterConfigurat
     /// </summary>
     public virtual bool Equals(DataWriterConfiguration? other) =>
         (object.ReferenceEquals(this, other) ||
-        (base.Equals((BaseConfiguration<DataWriterConfiguration, DataWriterQos>?) other) &&
+        (base.Equals(other) &&
         EqualityComparer<TopicKey>.Default.Equals(this._key, other!._key)) &&
         EqualityComparer<DataWriterQos>.Default.Equals(this._qos, other!._qos) &&
         EqualityComparer<Func<string, DataWriterQos>>.Default.Equals(
@@ -290,11 +290,11 @@ internal record DataReaderConfiguration : BaseConfiguration<DataReaderConfigurat
         }
 
         builder.Append("TopicKey = ");
-        builder.Append((object?) this.TopicKey);
+        builder.Append(this.TopicKey);
         builder.Append(", TopicName = ");
-        builder.Append((object?) this.TopicName);
+        builder.Append(this.TopicName);
         builder.Append(", TypeName = ");
-        builder.Append((object?) this.TypeName);
+        builder.Append(this.TypeName);
         return true;
     }
 
@@ -304,7 +304,7 @@ internal record DataReaderConfiguration : BaseConfiguration<DataReaderConfigurat
     /// After the reference check, all four comparisons must hold. Resolvers are compared as
     /// delegates.
     /// </summary>
-    public virtual bool Equals(DataReaderConfiguration? other) => (object.ReferenceEquals(this, other) || (base.Equals((BaseConfiguration<DataReaderConfiguration, DataReaderQos>?) other) && EqualityComparer<TopicKey>.Default.Equals(this._key, other!._key)) && EqualityComparer<DataReaderQos>.Default.Equals(this._qos, other!._qos) && EqualityComparer<Func<string,DataReaderQos>>.Default.Equals(this._resolver, other!._resolver));
+    public virtual bool Equals(DataReaderConfiguration? other) => (object.ReferenceEquals(this, other) || (base.Equals(other) && EqualityComparer<TopicKey>.Default.Equals(this._key, other!._key)) && EqualityComparer<DataReaderQos>.Default.Equals(this._qos, other!._qos) && EqualityComparer<Func<string,DataReaderQos>>.Default.Equals(this._resolver, other!._resolver));
 
     protected DataReaderConfiguration(DataReaderConfiguration original) : base(original) {
 
