@@ -298,9 +298,7 @@ public abstract class SocketTransport<TTransport> : SocketTransport
 
 	protected AsyncSocketEventArgs PrepareReadOperation(Int32 bufferSize = 4096)
 	{
-		var op = this.PrepareReadOperation(bufferSize, () => new AsyncSocketEventArgs(this, setEmptyBuffer: true));
-
-		return op;
+		return this.PrepareReadOperation(bufferSize, () => new AsyncSocketEventArgs(this, setEmptyBuffer: true));
 	}
 
 	/// <summary>
@@ -335,7 +333,7 @@ public abstract class SocketTransport<TTransport> : SocketTransport
 
 		try
 		{
-			op = op = PrepareReadOperation(bufferSize);
+			op = PrepareReadOperation(bufferSize);
 
 			// When the receive completes synchronously the read callback is queued here, as no
 			// completion event will arrive.
@@ -379,9 +377,9 @@ public abstract class SocketTransport<TTransport> : SocketTransport
 				ReturnWriteOperation(writeOp);
 				throw;
 			}
-			catch (Exception sex)
+			catch (Exception ex)
 			{
-				WriteExceptionLog("Write Caught : " + sex.Message, sex);
+				WriteExceptionLog("Write Caught : " + ex.Message, ex);
 				Dispose();
 			}
 		}
