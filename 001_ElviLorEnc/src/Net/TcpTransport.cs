@@ -216,12 +216,12 @@ public class TcpServerTransport : SocketTransport<TcpServerTransport>, IListenab
 			 // Pooled accept args are popped and disposed until the pool returns null.
 			 while (true)
 			 {
-				 var a = _acceptPool.Pop<AsyncSocketEventArgs>();
-				 if (a is null)
+				 var acceptOp = _acceptPool.Pop<AsyncSocketEventArgs>();
+				 if (acceptOp is null)
 				 {
 					 break;
 				 }
-				 a.Dispose();
+				 acceptOp.Dispose();
 			 }
 		 }));
 	}
@@ -402,17 +402,17 @@ public class TcpServerTransport : SocketTransport<TcpServerTransport>, IListenab
 		}
 
 		// Client들에게 데이터 전송
-		foreach (var socket in _clients.Values)
+		foreach (var client in _clients.Values)
 		{
 			try
 			{
-				socket.Write(data);
+				client.Write(data);
 			}
 			catch (Exception)
 			{
 				// A client whose write throws is disposed, which also removes it from the table;
 				// the other clients still get the data.
-				socket.Dispose();
+				client.Dispose();
 			}
 		}
 	}
@@ -420,9 +420,9 @@ public class TcpServerTransport : SocketTransport<TcpServerTransport>, IListenab
 	public void SendToClient(String clientId, Byte[] data)
 	{
 		// An unknown client id sends nothing and raises no error.
-		if (_clients.TryGetValue(clientId, out var socket))
+		if (_clients.TryGetValue(clientId, out var client))
 		{
-			socket.Write((ReadOnlyMemory<Byte>)data);
+			client.Write((ReadOnlyMemory<Byte>)data);
 		}
 	}
 	#endregion
