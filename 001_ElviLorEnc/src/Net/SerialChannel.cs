@@ -21,20 +21,20 @@ public class SerialChannel : AbstractChannel, ISerialChannel
 
     protected SerialPort? serialPort;
 
-    private readonly ISerialChannelConfiguration apr;
+    private readonly ISerialChannelConfiguration config;
     public override ChannelType ChannelType => ChannelType.Serial;
 
     public SerialChannel() : base(null)
     {
-        apr = new DefaultSerialChannelConfiguration(this);
+        config = new DefaultSerialChannelConfiguration(this);
     }
 
     public SerialChannel(IChannel parent) : base(parent)
     {
-        apr = new DefaultSerialChannelConfiguration(this);
+        config = new DefaultSerialChannelConfiguration(this);
     }
 
-    public override ISerialChannelConfiguration Configuration => apr;
+    public override ISerialChannelConfiguration Configuration => config;
 
     public SerialPort? SerialPort => serialPort;
 
@@ -204,8 +204,7 @@ public class SerialChannel : AbstractChannel, ISerialChannel
         {
             return;
         }
-        var open = Open;
-        if (!open)
+        if (!Open)
         {
             return;
         }
