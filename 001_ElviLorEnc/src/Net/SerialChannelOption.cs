@@ -25,12 +25,12 @@ namespace ElviLor.Enc.Net
     /// </summary>
     public static class BaudRateValidator
     {
-        private static readonly int[] exceptBaudRates = { 4800, 9600, 19200, 38400, 57600, 115200, 230400 };
+        private static readonly int[] supportedBaudRates = { 4800, 9600, 19200, 38400, 57600, 115200, 230400 };
         private static readonly int defaultBaudRate = 9600;
 
         public static int Validate(int value)
         {
-            foreach (var baudRate in exceptBaudRates)
+            foreach (var baudRate in supportedBaudRates)
             {
                 if (value == baudRate)
                 {
@@ -46,12 +46,12 @@ namespace ElviLor.Enc.Net
     /// </summary>
     public static class DataBitsValidator
     {
-        private static readonly int[] exceptDataBits = { 5, 6, 7, 8 };
+        private static readonly int[] supportedDataBits = { 5, 6, 7, 8 };
         private static readonly int defaultDataBits = 8;
 
         public static int Validate(int value)
         {
-            foreach (var dataBits in exceptDataBits)
+            foreach (var dataBits in supportedDataBits)
             {
                 if (value == dataBits)
                 {
