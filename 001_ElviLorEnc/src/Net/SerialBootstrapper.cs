@@ -55,7 +55,7 @@ namespace ElviLor.Enc.Net
         /// <summary>
         /// SerialBootstrapper 를 복제합니다.
         /// </summary>        
-        public new SerialBootstrapper Clone(IEventLoopGroup group)
+        public SerialBootstrapper Clone(IEventLoopGroup group)
         {
             // The clone is the same as Clone() except that its event loop group is replaced.
             var boot = new SerialBootstrapper(this);
