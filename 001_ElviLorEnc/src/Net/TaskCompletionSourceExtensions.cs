@@ -28,11 +28,11 @@ public static class TaskCompletionSourceExtensions
     public static void Complete<T>(this TaskCompletionSource<T> source)
         => source.SetResult(default!);
 
-    public static bool SetUnCancellable(this TaskCompletionSource a)
+    public static bool SetUnCancellable(this TaskCompletionSource source)
     {
         return true;
     }
-    public static bool SetUnCancellable<T>(this TaskCompletionSource<T> a)
+    public static bool SetUnCancellable<T>(this TaskCompletionSource<T> source)
     {
         return true;
     }
