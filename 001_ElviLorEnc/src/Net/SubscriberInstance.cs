@@ -455,8 +455,7 @@ public class SubscriberInstance
                 {
                     // Constructor failures are rethrown with the key in the message, and the inner
                     // exception is kept.
-                    var instance = new DataReaderInstance<T>((ISubscriberProvider)this, config);
-                    return instance;
+                    return new DataReaderInstance<T>(this, config);
                 }
                 catch (Exception ex)
                 {
