@@ -145,7 +145,7 @@ public class SubscriberInstance
     {
         // The domain id is captured for logging by the later cleanup action. It is -1 when no
         // participant is reachable.
-        var domainId = Entity?.DomainParticipant?.DomainId ?? -1;
+        var domainId = Entity?.DomainParticipant?.DomainId ?? INVALID_DOMAIN_ID;
 
         // Items are disposed in insertion order, so the key leaves the provider's Subscribers
         // dictionary before the entity is torn down.

@@ -119,7 +119,7 @@ namespace ElviLor.Enc.Net
         /// </summary>
         private void InitializeDisposable(TopicConfiguration config)
         {
-            int domainId = Entity?.DomainParticipant?.DomainId ?? -1;
+            int domainId = Entity?.DomainParticipant?.DomainId ?? INVALID_DOMAIN_ID;
             string topicName = config.TopicName;
             string typeName = config.TypeName;
 
