@@ -345,7 +345,7 @@ namespace ElviLor.Enc.Net
             {
                 // The membership is dropped only when a remote IPEndPoint is still set.
                 // FinishDisconnect runs in either case.
-                if (RemoteAddress is IPEndPoint rm)
+                if (RemoteAddress is IPEndPoint)
                 {
 
                     var level = GetSocketOptionLevelByAddressFamily();
