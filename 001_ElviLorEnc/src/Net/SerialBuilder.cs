@@ -22,8 +22,8 @@ namespace ElviLor.Enc.Net
         /// <summary>
         /// -1 is SerialPort.InfiniteTimeout, meaning reads and writes wait with no time limit.
         /// </summary>
-        private int _writeTimeout = -1;
-        private int _readTimeout = -1;
+        private int _writeTimeout = SerialPort.InfiniteTimeout;
+        private int _readTimeout = SerialPort.InfiniteTimeout;
         private int _readBufferSize = 4096;
         private int _writeBufferSize = 2048;
         private Handshake _handshake = Handshake.None;
@@ -83,16 +83,16 @@ namespace ElviLor.Enc.Net
         }
 
         /// <inheritdoc/>
-        public ISerialBuilder WithTimingControl(int writeTimeout = -1, int readTimeout = -1)
+        public ISerialBuilder WithTimingControl(int writeTimeout = SerialPort.InfiniteTimeout, int readTimeout = SerialPort.InfiniteTimeout)
         {
             // -1 is allowed as infinite. Zero and positive values are milliseconds. Anything below
             // -1 is rejected.
-            if (writeTimeout < -1)
+            if (writeTimeout < SerialPort.InfiniteTimeout)
             {
                 throw new ArgumentOutOfRangeException(nameof(writeTimeout), writeTimeout,
                     "타임아웃은 -1(무한 대기) 이상이어야 합니다.");
             }
-            if (readTimeout < -1)
+            if (readTimeout < SerialPort.InfiniteTimeout)
             {
                 throw new ArgumentOutOfRangeException(nameof(readTimeout), readTimeout,
                     "타임아웃은 -1(무한 대기) 이상이어야 합니다.");
