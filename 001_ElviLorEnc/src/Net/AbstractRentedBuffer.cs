@@ -209,9 +209,7 @@ public abstract class AbstractRentedBuffer<T> : DisposableBase, IReadOnlyRentedB
         get
         {
             ThrowIfDisposed();
-            Memory<T> written = _array != null ? _array.AsMemory(0, Length) : throw new ObjectDisposedException(GetType().Name);
-
-            return written;
+            return _array != null ? _array.AsMemory(0, Length) : throw new ObjectDisposedException(GetType().Name);
         }
     }
 
@@ -223,8 +221,7 @@ public abstract class AbstractRentedBuffer<T> : DisposableBase, IReadOnlyRentedB
         get
         {
             ThrowIfDisposed();
-            ReadOnlySpan<T> written = _array != null ? _array.AsSpan(0, Length) : throw new ObjectDisposedException(GetType().Name);
-            return written;
+            return _array != null ? _array.AsSpan(0, Length) : throw new ObjectDisposedException(GetType().Name);
         }
     }
 
