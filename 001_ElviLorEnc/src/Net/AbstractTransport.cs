@@ -115,11 +115,11 @@ public abstract class AbstractTransport<TTransport> : AbstractTransport, ITransp
                 FireWritabilityChanged();
 
             // 집계 이후 대기 수가 바뀌었다면 새 값으로 다시 판정한다.
-            var cur2 = Volatile.Read(ref _pendingWrites);
+            var latest = Volatile.Read(ref _pendingWrites);
             // Stops only when the live count equals the value just judged. A change made meanwhile
             // by another thread is judged again.
-            if (cur2 == pending) return;
-            pending = cur2;
+            if (latest == pending) return;
+            pending = latest;
         }
     }
 
@@ -253,7 +253,7 @@ public abstract class AbstractTransport<TTransport> : AbstractTransport, ITransp
             case ReadOnlyMemory<byte> ro: Write(ro); break;
             case Memory<byte> mem: Write(mem); break;
             case byte[] bytes: Write(bytes.AsMemory()); break;
-            case ArraySegment<byte> actual when actual.Array is not null: Write(actual.AsMemory()); break;
+            case ArraySegment<byte> segment when segment.Array is not null: Write(segment.AsMemory()); break;
             case IReadOnlyRentedBuffer<byte> buf:
                 using (buf) { Write(buf.ArraySegment.AsMemory(buf.ReaderIndex, buf.ReadableBytes)); }
                 break;
@@ -268,7 +268,7 @@ public abstract class AbstractTransport<TTransport> : AbstractTransport, ITransp
 
     protected virtual void Read0(int readSize = -1) => DoBeginRead(readSize);
 
-    protected virtual void Flush0() => _ = 0;
+    protected virtual void Flush0() { }
 
     protected virtual IReadOnlyRentedBuffer<byte> CreateSendBuffer(ReadOnlyMemory<byte> message)
         => RentedBuffer.Create(message);
