@@ -78,11 +78,11 @@ public class AsyncSocketEventArgs : SocketAsyncEventArgs, IEventArg
 	{
 		// Continuations run asynchronously so an awaiting sender does not resume inline on the
 		// socket completion thread.
-		var instance = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+		var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 		// Only one pending task may exist per operation; a second call before Complete or Reset
 		// throws instead of replacing the first.
-		return (Interlocked.CompareExchange(ref _tcs, instance, comparand: null) == null)
-			? instance : throw new InvalidOperationException("TaskCompletionSource is already initialized.");
+		return (Interlocked.CompareExchange(ref _tcs, tcs, comparand: null) == null)
+			? tcs : throw new InvalidOperationException("TaskCompletionSource is already initialized.");
 	}
 
 	/// <summary>
