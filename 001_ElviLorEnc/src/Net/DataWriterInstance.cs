@@ -309,7 +309,7 @@ public class DataWriterInstance<T>
             return this;
 
         if (_provider?.Channel is not null)
-            DataWriterEventExtensions.WriteAndFlush(this, (object)message, _provider.Channel);
+            DataWriterEventExtensions.WriteAndFlush(this, message, _provider.Channel);
 
         return this;
     }
