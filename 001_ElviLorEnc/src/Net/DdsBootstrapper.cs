@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using ElviLor.Enc.Common;
+using ElviLor.Enc.Net.Transport.Channels.internals;
 
 
 namespace ElviLor.Enc.Net;
@@ -22,8 +23,8 @@ public class DdsReader<T> : DdsReader where T : class, IEquatable<T>
         if (instance == null) return;
 
         instance
-            .GetOrCreateSubscriber(new Transport.Channels.internals.SubscriberConfiguration(this.SubscriberName))
-            .GetOrCreateDataReader<T>(new ElviLor.Enc.Net.Transport.Channels.internals.DataReaderConfiguration(this.TopicKey).WithQos(Profile));
+            .GetOrCreateSubscriber(new SubscriberConfiguration(this.SubscriberName))
+            .GetOrCreateDataReader<T>(new DataReaderConfiguration(this.TopicKey).WithQos(Profile));
     }
 }
 
@@ -38,7 +39,7 @@ public class DdsTopic<T> : DdsTopic where T : class, IEquatable<T>
     {
         if (instance == null) return;
 
-        instance.GetOrCreateTopic<T>(new Transport.Channels.internals.TopicConfiguration(TopicKey).WithQos(Profile));
+        instance.GetOrCreateTopic<T>(new TopicConfiguration(TopicKey).WithQos(Profile));
     }
 }
 
