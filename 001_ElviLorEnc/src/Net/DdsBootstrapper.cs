@@ -237,7 +237,6 @@ public sealed class DdsBootstrapper : AbstractBootstrapper<DdsBootstrapper, IDds
         // Drops the trailing ')' from the base text so the domain id can be appended inside the
         // same parentheses. For example, "X(a)" becomes "X(a, DomainID: 3)".
         buf.Length = buf.Length - 1;
-        var additionalInfo = $", DomainID: {_domainID}";
-        return buf.Append(additionalInfo).Append(')').ToString();
+        return buf.Append($", DomainID: {_domainID}").Append(')').ToString();
     }
 }
