@@ -11,12 +11,12 @@ namespace ElviLor.Enc.Net
         /// The installed port names are queried again on every access, so the list reflects ports
         /// added or removed at runtime.
         /// </summary>
-        private static IEnumerable<string> ExceptPortNames => SerialPort.GetPortNames();
+        private static IEnumerable<string> InstalledPortNames => SerialPort.GetPortNames();
 
         /// <summary>
         /// The default is the first port found on the machine, or "COM1" when none is present.
         /// </summary>
-        private string _portName = ExceptPortNames.FirstOrDefault() ?? "COM1";
+        private string _portName = InstalledPortNames.FirstOrDefault() ?? "COM1";
 
 
         private bool _dtr = false;
@@ -165,7 +165,7 @@ namespace ElviLor.Enc.Net
                 // Only ports that exist when the setter runs are accepted: a listed port, or a
                 // device path (the list leaves out pseudo-terminals and links). Setting the current
                 // value again returns early, before this check.
-                if (!ExceptPortNames.Contains(value) && !File.Exists(value)) {
+                if (!InstalledPortNames.Contains(value) && !File.Exists(value)) {
                     throw new ArgumentOutOfRangeException(nameof(PortName), "Serial Port Out Of Range");
                 }
                 _portName = value;
