@@ -81,9 +81,7 @@ public class DomainParticipantInstance : DdsInstance<DomainParticipantInstance, 
 
         // Built with no channel, so writes are skipped until a channel is assigned through
         // IChannelAssignable.Assign.
-        DomainParticipantInstance instance = new(null, cfg);
-
-        return instance;
+        return new(null, cfg);
     }
     void IChannelAssignable.Assign(IDdsChannel channel) {
         _channel = channel;
