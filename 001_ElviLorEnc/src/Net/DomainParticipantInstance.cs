@@ -410,13 +410,13 @@ public class DomainParticipantInstance : DdsInstance<DomainParticipantInstance, 
             }
             _publishers.Clear();
 
-            foreach (KeyValuePair<TopicKey, IDdsInstance> Topic in _topics.ToList()) {
+            foreach (KeyValuePair<TopicKey, IDdsInstance> topic in _topics.ToList()) {
                 try {
-                    WriteLog($"Disposing Topic: {Topic.Key}", LogLevel.Information);
-                    Topic.Value?.Dispose();
+                    WriteLog($"Disposing Topic: {topic.Key}", LogLevel.Information);
+                    topic.Value?.Dispose();
                 }
                 catch (Exception ex) {
-                    WriteExceptionLog($"Error disposing Topic {Topic.Key}: {ex.Message}", ex);
+                    WriteExceptionLog($"Error disposing Topic {topic.Key}: {ex.Message}", ex);
                 }
             }
             _topics.Clear();
