@@ -64,7 +64,7 @@ public class DomainParticipantInstance : DdsInstance<DomainParticipantInstance, 
         _channel = channel;
         // Domain ID -1 means the participant is identified by name, so the logger is labelled with
         // the name instead, for example "DomainParticipant[Sensors]".
-        Logger = InternalLoggerFactory.GetInstance($"DomainParticipant[{(config.DomainId == -1 ? config.ParticipantName : (object)config.DomainId)}]", false, null);
+        Logger = InternalLoggerFactory.GetInstance($"DomainParticipant[{(config.DomainId == INVALID_DOMAIN_ID ? config.ParticipantName : (object)config.DomainId)}]", false, null);
 
         _topics = new();
         _publishers = new();
@@ -108,7 +108,7 @@ public class DomainParticipantInstance : DdsInstance<DomainParticipantInstance, 
     private bool TryLookupExistingParticipant(ParticipantConfiguration config) {
         // Lookup by domain ID is tried first. A name lookup follows when the ID is -1 or no
         // participant is found for it.
-        if (config.DomainId != -1) {
+        if (config.DomainId != INVALID_DOMAIN_ID) {
             Entity = _factory.LookupParticipant(config.DomainId);
 
             if (Entity is not null) {
