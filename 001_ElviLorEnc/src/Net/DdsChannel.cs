@@ -77,7 +77,6 @@ public class DdsChannel : AbstractChannel, IDdsChannel, IParticipantUpdater, IDi
 
         protected override void Flush0()
         {
-            return;
         }
     }
 
