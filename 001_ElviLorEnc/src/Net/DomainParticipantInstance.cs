@@ -64,7 +64,7 @@ public class DomainParticipantInstance : DdsInstance<DomainParticipantInstance, 
         _channel = channel;
         // Domain ID -1 means the participant is identified by name, so the logger is labelled with
         // the name instead, for example "DomainParticipant[Sensors]".
-        Logger = InternalLoggerFactory.GetInstance($"DomainParticipant[{(config.DomainId == -1 ? config.ParticipantName : (object)config.DomainId)}]", false, null);
+        Logger = InternalLoggerFactory.GetInstance($"DomainParticipant[{(config.DomainId == INVALID_DOMAIN_ID ? config.ParticipantName : (object)config.DomainId)}]", false, null);
 
         _topics = new();
         _publishers = new();
@@ -81,9 +81,7 @@ public class DomainParticipantInstance : DdsInstance<DomainParticipantInstance, 
 
         // Built with no channel, so writes are skipped until a channel is assigned through
         // IChannelAssignable.Assign.
-        DomainParticipantInstance instance = new(null, cfg);
-
-        return instance;
+        return new(null, cfg);
     }
     void IChannelAssignable.Assign(IDdsChannel channel) {
         _channel = channel;
@@ -110,7 +108,7 @@ public class DomainParticipantInstance : DdsInstance<DomainParticipantInstance, 
     private bool TryLookupExistingParticipant(ParticipantConfiguration config) {
         // Lookup by domain ID is tried first. A name lookup follows when the ID is -1 or no
         // participant is found for it.
-        if (config.DomainId != -1) {
+        if (config.DomainId != INVALID_DOMAIN_ID) {
             Entity = _factory.LookupParticipant(config.DomainId);
 
             if (Entity is not null) {
@@ -412,13 +410,13 @@ public class DomainParticipantInstance : DdsInstance<DomainParticipantInstance, 
             }
             _publishers.Clear();
 
-            foreach (KeyValuePair<TopicKey, IDdsInstance> Topic in _topics.ToList()) {
+            foreach (KeyValuePair<TopicKey, IDdsInstance> topic in _topics.ToList()) {
                 try {
-                    WriteLog($"Disposing Topic: {Topic.Key}", LogLevel.Information);
-                    Topic.Value?.Dispose();
+                    WriteLog($"Disposing Topic: {topic.Key}", LogLevel.Information);
+                    topic.Value?.Dispose();
                 }
                 catch (Exception ex) {
-                    WriteExceptionLog($"Error disposing Topic {Topic.Key}: {ex.Message}", ex);
+                    WriteExceptionLog($"Error disposing Topic {topic.Key}: {ex.Message}", ex);
                 }
             }
             _topics.Clear();
