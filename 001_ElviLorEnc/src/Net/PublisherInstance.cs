@@ -138,7 +138,7 @@ public class PublisherInstance
     {
         // The domain id is captured now because the cleanup action runs later and only logs it. It
         // is -1 when no participant is reachable.
-        var domainId = Entity?.DomainParticipant?.DomainId ?? -1;
+        var domainId = Entity?.DomainParticipant?.DomainId ?? INVALID_DOMAIN_ID;
 
         // CompositeDisposable disposes in the order items were added. The key therefore leaves the
         // provider's Publishers dictionary before the entity itself is torn down.
