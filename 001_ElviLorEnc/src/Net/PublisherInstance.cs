@@ -398,28 +398,27 @@ public class PublisherInstance
                         return dataWriter;
                     }
 
-                    var entityType = "";
+                    var message = "";
                     if (writer is IDdsInstance ddsInstance)
                     {
-                        entityType = ddsInstance.IsLookupEntity
+                        message = ddsInstance.IsLookupEntity
                             ? $"DataWriter with key {key} was looked up but has incorrect type."
                             : $"DataWriter with key {key} was created but has incorrect type.";
                     }
                     else
                     {
-                        entityType = $"DataWriter with key {key} was created but has incorrect type.";
+                        message = $"DataWriter with key {key} was created but has incorrect type.";
                     }
 
                     throw new InvalidOperationException(
-                        $"{entityType} Expected {typeof(Rti.Dds.Publication.DataWriter<T>).Name}, found {writer.GetType().Name}");
+                        $"{message} Expected {typeof(Rti.Dds.Publication.DataWriter<T>).Name}, found {writer.GetType().Name}");
                 }
 
                 try
                 {
                     // Constructor failures are wrapped with the key in the message, and the inner
                     // exception is preserved.
-                    var instance = new DataWriterInstance<T>(this, config);
-                    return instance;
+                    return new DataWriterInstance<T>(this, config);
                 }
                 catch (Exception ex)
                 {
