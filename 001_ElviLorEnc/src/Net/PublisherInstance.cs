@@ -411,7 +411,7 @@ public class PublisherInstance
                     }
 
                     throw new InvalidOperationException(
-                        $"{message} Expected {typeof(Rti.Dds.Publication.DataWriter<T>).Name}, found {writer.GetType().Name}");
+                        $"{message} Expected {typeof(DataWriter<T>).Name}, found {writer.GetType().Name}");
                 }
 
                 try
@@ -429,7 +429,7 @@ public class PublisherInstance
             // GetOrAdd skips the factory for a key already held, so a writer of another type is
             // reported here.
             ?? throw new InvalidOperationException(
-                $"DataWriter with key {config.TopicKey} has incorrect type. Expected {typeof(Rti.Dds.Publication.DataWriter<T>).Name}");
+                $"DataWriter with key {config.TopicKey} has incorrect type. Expected {typeof(DataWriter<T>).Name}");
     }
     
     /// <summary>
