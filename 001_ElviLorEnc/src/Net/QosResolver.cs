@@ -283,8 +283,7 @@ namespace ElviLor.Enc.Net
         /// <exception cref="InvalidOperationException">설정된 프로필을 찾을 수 없는 경우</exception>
         public static TopicQos GetTopicQos(string topicName, string libraryName, string profileName)
         {
-            string profile = GetProfile(libraryName, profileName);
-            return GetTopicQos(topicName, profile);
+            return GetTopicQos(topicName, GetProfile(libraryName, profileName));
         }
 
         /// <summary>
@@ -390,8 +389,7 @@ namespace ElviLor.Enc.Net
         /// <exception cref="InvalidOperationException">설정된 프로필을 찾을 수 없는 경우</exception>
         public static DataReaderQos GetDataReaderQos(string topicName, string libraryName, string profileName)
         {
-            string profile = GetProfile(libraryName, profileName);
-            return GetDataReaderQos(topicName, profile);
+            return GetDataReaderQos(topicName, GetProfile(libraryName, profileName));
         }
 
         /// <summary>
@@ -438,8 +436,7 @@ namespace ElviLor.Enc.Net
         /// <exception cref="InvalidOperationException">설정된 프로필을 찾을 수 없는 경우</exception>
         public static DataWriterQos GetDataWriterQos(string topicName, string libraryName, string profileName)
         {
-            string profile = GetProfile(libraryName, profileName);
-            return GetDataWriterQos(topicName, profile);
+            return GetDataWriterQos(topicName, GetProfile(libraryName, profileName));
         }
 
         /// <summary>
