@@ -165,15 +165,15 @@ public static class Operation
                 // A static lambda with state arguments avoids capturing a closure per call.
                 executor.Execute(static (p, func) =>
                 {
-                    var p0 = (TaskCompletionSource<int>?)p;
+                    var tcs = (TaskCompletionSource<int>?)p;
                     try
                     {
                         var t = ((Func<Task>)func)();
-                        TaskEx.LinkOutcome(t, p0!);
+                        TaskEx.LinkOutcome(t, tcs!);
                     }
                     catch (Exception e)
                     {
-                        p0?.TrySetException(e);
+                        tcs?.TrySetException(e);
                     }
                 }, promise, function);
 
@@ -191,7 +191,7 @@ public static class Operation
             return promise.Task;
         }                
     }
-    public static void InvokePromise(this IEventExecutor executor, IRunnable task, System.Threading.Tasks.TaskCompletionSource promise, object msg)
+    public static void InvokePromise(this IEventExecutor executor, IRunnable task, TaskCompletionSource promise, object msg)
     {
         // The message is disposed on every failure path, so the caller must not use it after a
         // failed submission.
