@@ -17,7 +17,7 @@ public interface ISerialBuilder
 
     ISerialBuilder WithDataFormat(int dataBits = 8, Parity parity = Parity.None, StopBits stopBits = StopBits.One);
 
-    ISerialBuilder WithTimingControl(int writeTimeout = -1, int readTimeout = -1);
+    ISerialBuilder WithTimingControl(int writeTimeout = SerialPort.InfiniteTimeout, int readTimeout = SerialPort.InfiniteTimeout);
 
     ISerialBuilder WithBufferSizes(int readBufferSize = 4096, int writeBufferSize = 2048);
 
