@@ -34,7 +34,7 @@ namespace ElviLor.Enc.Net
             } finally {
                 // Runs in finally, so messages already added are forwarded even when Decode
                 // throws, before the exception propagates.
-                for (int i = output.Count, index = 0; index < i; index++) {
+                for (int count = output.Count, index = 0; index < count; index++) {
                     context?.FireChannelRead(output[index]);
                 }
 
