@@ -12,7 +12,7 @@ namespace ElviLor.Enc.Net
         /// <summary>
         /// The default name joins folder, type name and local time to the second.
         /// </summary>
-        private Func<string, Type, string> _pathFormatter = (path, value) => Path.Combine(path, $"{value.Name}_{DateTime.Now:yyyy_MM_dd_HH_mm_ss}.bin");
+        private Func<string, Type, string> _pathFormatter = (path, type) => Path.Combine(path, $"{type.Name}_{DateTime.Now:yyyy_MM_dd_HH_mm_ss}.bin");
         private CancellationTokenSource _cts = new CancellationTokenSource();
         private FileStream stream;
 
