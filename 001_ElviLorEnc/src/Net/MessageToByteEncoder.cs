@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using DotNetty.Buffers;
 
 namespace ElviLor.Enc.Net
 {
@@ -17,7 +18,7 @@ namespace ElviLor.Enc.Net
 
             // Starts as Empty so the finally release does nothing when no buffer was allocated or
             // ownership has already passed on.
-            IByteBuffer buffer = UnPooled.Empty;
+            IByteBuffer buffer = Unpooled.Empty;
             try {
                 Task task;
                 if (this.AcceptOutboundMessage(message)) {
@@ -36,9 +37,9 @@ namespace ElviLor.Enc.Net
                         // An empty result is freed here and an empty buffer is written instead, so
                         // the write still produces a task.
                         buffer.Release();
-                        task = context.WriteAsync(UnPooled.Empty);
+                        task = context.WriteAsync(Unpooled.Empty);
                     }
-                    buffer = UnPooled.Empty; // we must not release it, handler is responsible
+                    buffer = Unpooled.Empty; // we must not release it, handler is responsible
                 } else {
                     // Messages of other types pass through unchanged.
                     return context.WriteAsync(message);
@@ -58,7 +59,7 @@ namespace ElviLor.Enc.Net
             if(context!=null)
                 return context.Allocator.Buffer();
 
-            return UnPooled.Empty;
+            return Unpooled.Empty;
         }
     }
 }

@@ -1,3 +1,5 @@
+using DotNetty.Buffers;
+
 namespace ElviLor.Enc.Net
 {
     public class ObjectToBinaryTransformation : AbstractObjectToBinaryFileTransformation
@@ -15,10 +17,10 @@ namespace ElviLor.Enc.Net
             // Null messages and encoder failures both yield an empty buffer instead of an
             // exception.
             if (message == null)
-                return UnPooled.Empty;
+                return Unpooled.Empty;
 
             if (!_encoder.Encode(message, out var buffer))
-                return UnPooled.Empty;
+                return Unpooled.Empty;
 
             return buffer;
         }
