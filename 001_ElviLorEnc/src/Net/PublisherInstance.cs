@@ -138,7 +138,7 @@ public class PublisherInstance
     {
         // The domain id is captured now because the cleanup action runs later and only logs it. It
         // is -1 when no participant is reachable.
-        var domainId = Entity?.DomainParticipant?.DomainId ?? -1;
+        var domainId = Entity?.DomainParticipant?.DomainId ?? INVALID_DOMAIN_ID;
 
         // CompositeDisposable disposes in the order items were added. The key therefore leaves the
         // provider's Publishers dictionary before the entity itself is torn down.
@@ -398,28 +398,27 @@ public class PublisherInstance
                         return dataWriter;
                     }
 
-                    var entityType = "";
+                    var message = "";
                     if (writer is IDdsInstance ddsInstance)
                     {
-                        entityType = ddsInstance.IsLookupEntity
+                        message = ddsInstance.IsLookupEntity
                             ? $"DataWriter with key {key} was looked up but has incorrect type."
                             : $"DataWriter with key {key} was created but has incorrect type.";
                     }
                     else
                     {
-                        entityType = $"DataWriter with key {key} was created but has incorrect type.";
+                        message = $"DataWriter with key {key} was created but has incorrect type.";
                     }
 
                     throw new InvalidOperationException(
-                        $"{entityType} Expected {typeof(Rti.Dds.Publication.DataWriter<T>).Name}, found {writer.GetType().Name}");
+                        $"{message} Expected {typeof(DataWriter<T>).Name}, found {writer.GetType().Name}");
                 }
 
                 try
                 {
                     // Constructor failures are wrapped with the key in the message, and the inner
                     // exception is preserved.
-                    var instance = new DataWriterInstance<T>(this, config);
-                    return instance;
+                    return new DataWriterInstance<T>(this, config);
                 }
                 catch (Exception ex)
                 {
@@ -430,7 +429,7 @@ public class PublisherInstance
             // GetOrAdd skips the factory for a key already held, so a writer of another type is
             // reported here.
             ?? throw new InvalidOperationException(
-                $"DataWriter with key {config.TopicKey} has incorrect type. Expected {typeof(Rti.Dds.Publication.DataWriter<T>).Name}");
+                $"DataWriter with key {config.TopicKey} has incorrect type. Expected {typeof(DataWriter<T>).Name}");
     }
     
     /// <summary>
