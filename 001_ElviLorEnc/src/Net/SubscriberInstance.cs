@@ -435,20 +435,20 @@ public class SubscriberInstance
                         return dataReader;
                     }
 
-                    var entityType = "";
+                    var message = "";
                     if (reader is IDdsInstance ddsInstance)
                     {
-                        entityType = ddsInstance.IsLookupEntity
+                        message = ddsInstance.IsLookupEntity
                             ? $"DataReader with key {key} was looked up but has incorrect type."
                             : $"DataReader with key {key} was created but has incorrect type.";
                     }
                     else
                     {
-                        entityType = $"DataReader with key {key} was created but has incorrect type.";
+                        message = $"DataReader with key {key} was created but has incorrect type.";
                     }
 
                     throw new InvalidOperationException(
-                        $"{entityType} Expected {typeof(Rti.Dds.Subscription.DataReader<T>).Name}, found {reader.GetType().Name}");
+                        $"{message} Expected {typeof(DataReader<T>).Name}, found {reader.GetType().Name}");
                 }
 
                 try
