@@ -92,7 +92,7 @@ public class UtilityTests
     }
 
     [Fact]
-    public void PostedItemsReachEveryRegisteredHandlerInOrder()
+    public async Task PostedItemsReachEveryRegisteredHandlerInOrder()
     {
         var first = new List<int>();
         var second = new List<int>();
@@ -101,8 +101,10 @@ public class UtilityTests
         queue.RegisterHandler(new ActionHandler<int>("second", async i => { await Task.Yield(); second.Add(i); }));
 
         Assert.True(queue.Post(1));
-        Assert.True(queue.SendAsync(2).Result);
+        Assert.True(await queue.SendAsync(2));
         queue.Post(3);
+        // Dispose gives the loop only 2 seconds, which a busy thread pool may not start it in.
+        await Wait.UntilAsync(() => second.Count == 3, 10000);
         queue.Dispose();
 
         Assert.Equal([1, 2, 3], first);
@@ -114,14 +116,17 @@ public class UtilityTests
     {
         var handled = new List<int>();
         var dropped = new List<int>();
+        using var started = new ManualResetEventSlim();
         using var release = new ManualResetEventSlim();
         var queue = new AsyncBufferedQueue<int>();
-        queue.RegisterHandler(new ActionHandler<int>("slow", i => { release.Wait(5000); lock (handled) handled.Add(i); return Task.CompletedTask; }));
+        queue.RegisterHandler(new ActionHandler<int>("slow", i => { started.Set(); release.Wait(5000); lock (handled) handled.Add(i); return Task.CompletedTask; }));
         // The first drop lets the slow handler finish while the rest are still being dropped.
         queue.DropHandler = i => { lock (dropped) dropped.Add(i); release.Set(); Thread.Sleep(300); };
         queue.Post(1);
         queue.Post(2);
         queue.Post(3);
+        // Dispose only once the loop holds item 1, however late the thread pool starts it.
+        Assert.True(started.Wait(10000));
 
         queue.Dispose();
 
